@@ -1,0 +1,118 @@
+namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote
+{
+	/// <summary>
+	/// Error codes and severities of the protocol.
+	/// </summary>
+	public static class TCF_Codes
+	{
+		/// <summary>
+		/// Error codes.
+		/// </summary>
+		public enum ErrorCode
+		{
+			/// <summary>
+			/// Values 1 to 25 are general protocol codes; 131072 and above form a second range.
+			/// </summary>
+			OTHER = 1,
+			JSON_SYNTAX = 2,
+			PROTOCOL = 3,
+			BUFFER_OVERFLOW = 4,
+			CHANNEL_CLOSED = 5,
+			COMMAND_CANCELLED = 6,
+			UNKNOWN_PEER = 7,
+			BASE64 = 8,
+			END_OF_FILE = 9,
+			ALREADY_STOPPED = 10,
+			ALREADY_EXITED = 11,
+			ALREADY_RUNNING = 12,
+			ALREADY_ATTACHED = 13,
+			IS_RUNNING = 14,
+			INV_DATA_SIZE = 15,
+			INV_CONTEXT = 16,
+			INV_ADDRESS = 17,
+			INV_EXPRESSION = 18,
+			INV_FORMAT = 19,
+			INV_NUMBER = 20,
+			INV_DWARF = 21,
+			SYM_NOT_FOUND = 22,
+			UNSUPPORTED = 23,
+			ALREADY_CONNECTED = 24,
+			ALREADY_DISCONNECTED = 25,
+			/// <summary>
+			/// 131072 is 0x20000, the base of the second range; later values count up from it.
+			/// </summary>
+			NOT_AN_ERROR = 131072,
+			PEER_NOT_RESPONDING = 131073,
+			PEER_CLOSED_CHANNEL = 131074,
+			MALFORMED_REPLY = 131075,
+			JSON_SYNTAX_ERROR = 131076,
+			UNRECOGNIZED_COMMAND = 131077,
+			UNRECOGNIZED_SERVICE = 131078,
+			FAILED_TO_ATTACH_TO_TOOL = 131079,
+			INVALID_ADDRESS = 131080,
+			INVALID_RANGE = 131081,
+			EINVALID_ID = 131082,
+			INVALID_ATTRIBUTE = 131083,
+			NO_SOURCE_FOR_ADDRESS = 131084,
+			NO_SOURCE_FILES = 131085,
+			FAILED_READING_DEBUG_INFORMATION = 131086,
+			UNKNOWN_SYMBOL = 131087,
+			SYMBOL_NOT_IN_SCOPE = 131088,
+			FAILED_TO_SET_PROGRAM_BREAKPOINT = 131089,
+			SYMBOL_LOCATION_NOT_FOUND = 131090,
+			ALREADY_STARTED = 131091,
+			FILE_NOTFOUND = 131092,
+			UNABLE_TO_OPEN_FILE = 131093,
+			INVALID_DATA = 131094,
+			HEXFILE_ERROR = 131095,
+			CHECKSUM_ERROR = 131096,
+			SIZE_ERROR = 131097,
+			FILE_ERROR = 131098,
+			TCF_PROTOCOL = 131099,
+			INVALID_TARGET_STATE = 131100,
+			INVALID_DEVICE = 131101,
+			UNKNOWN_SESSION_TYPE = 131102,
+			INTERNAL_ERROR = 131103,
+			INVALID_CONTEXT_ID = 131104,
+			NOT_INITIALIZED = 131105,
+			NOT_SUPPORTED = 131106,
+			UNKNOWN_ERROR = 131107,
+			LIBDWARF_ERROR = 131108,
+			INVALID_ARGUMENT = 131109,
+			NO_MODULE_FOUND = 131110,
+			INVALID_OBJECTFILE = 131111,
+			ENO_DATA = 131112,
+			FAILED_TO_SET_BREAKPOINT = 131113,
+			FAILED_TO_SET_DATA_BREAKPOINT = 131114,
+			FAILED_TO_REMOVE_DATA_BREAKPOINT = 131115,
+			FAILED_TO_REMOVE_PROGRAM_BREAKPOINT = 131116,
+			INVALID_CONNNECTION = 131117,
+			TOOL_ERROR = 131118,
+			DEVICE_DESCRIPTION_FILE_CONTENT_ERROR = 131119,
+			MISSING_XML_INFORMATION = 131120,
+			SECURITY_BIT_ON = 131121,
+			/// <summary>
+			/// 131328 is 0x20100 and 131584 is 0x20200, starting separate sub-ranges above the
+			/// base.
+			/// </summary>
+			VERIFY_ERROR = 131328,
+			FIRMWARE_NOT_UPDATED = 131584,
+			UPGRADEMODE = 131585,
+		}
+
+		/// <summary>
+		/// Severities.
+		/// </summary>
+		public enum Severity
+		{
+			/// <summary>
+			/// Severities are single bits, so they can be combined and tested as flags.
+			/// </summary>
+			SEV_OK = 0,
+			SEV_WARNING = 2,
+			SEV_ERROR = 4,
+			SEV_CANCEL = 8,
+			SEV_INFO = 16,
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services {
+	/// <summary>
+	/// Empty type with no members.
+	/// </summary>
+	public class IProgressCallback {
+	}
+}

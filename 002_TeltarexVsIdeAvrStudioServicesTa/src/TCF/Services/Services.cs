@@ -1,0 +1,412 @@
+using System;
+using Teltarex.Studio.Services;
+using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
+
+namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services
+{
+    /// <summary>
+    /// Command names for the Disassembly service; the class holds only constants.
+    /// </summary>
+    public class DisassemblyConstants {
+
+        /**
+         * Service name.
+         * 
+         * All instructions and events are represented as patterns: [prefix:]type[.version]
+         * where prefix = <service name>. 
+         * See CoreResource interface for more info.
+         */
+        public const string NAME = "Disassembly";
+
+        /**
+         * Performs disassembling opcodes. Note that this command is optional (not every platform will support it)
+         *
+         * Parameters:
+         *   IMemory.MemoryContext ctx - memory context
+         *                         long position - position of opcode is to be disassembled in bytes by given addressing option (@see IMemory.Option)                          
+         *                         string mem_spc - memory space
+         *                         int length_of - number of bytes of opcodes to be disassembled
+         *                         Map<string, object> params - optional parameters. Keys: options (type: IMemory.Option), 
+         *                                                                           ctx_names_for_higher_priv_lookup (type: Collection<String>)
+         *                         IDone.Interface done - asynchronously returns map of <DisassemblyResult> indexed
+         *                                                by positions of opcodes in list result sorted by position ascending order.
+         */
+        public const string DISASSEMBLE_BUFFER = "disassembleBuffer";
+
+        /**
+		 * Command disassemble.
+		 * @param ctx - memory context
+		 * @param position - address where array of bytes begins. 
+		 * @param mem_spc - memory space.  If null, the main memory space is used
+		 * @param length_of - command array length
+		 * @param params Map<string, object> params - optional parameters. Keys: options (type: IMemory.Option), 
+		 * 														 			 ctx_names_for_higher_priv_lookup (type: Collection<String>) 
+		 * @param done - call back object
+		 *     done.Function() - called when command is done.
+		 *     token (type: IToken) - command token;
+		 *     error (type: Error exception) - null if no error occurred
+		 *     value0 (type: IDisassemblyBuffer) - string with assembler text representation of disassembled command or
+		 *                                        null in case of an error
+		 */
+        public const string DISASSEMBLE = "disassemble";
+
+    };
+
+
+    /// <summary>
+    /// Name strings for Breakpoints service commands and for the keys of the property, status and
+    /// capabilities maps. They are sent in messages, so the text must not change.
+    /// </summary>
+    public abstract class IBreakpointsConstants {
+
+	    /**
+	     * Service name.
+	     * 
+	     * All instructions and events are represented as patterns: [prefix:]type[.version]
+	     * where prefix = <service name>. 
+	     * See CoreResource interface for more info.
+	     */
+	    public const String Name = "Breakpoints";
+
+	    /** @name Range of commands that Breakpoint TCF Service can execute . Below are some instructions:
+	      *       add ( string id, Map<string, object> properties,
+	      *       change ( string id,  Map<string, object> properties,
+	      *       enable ( string[] ids,
+	      *       disable ( string[] ids,
+	      *       remove ( string[] ids,
+	      *       getIDs ( IDone.Interface done,
+	      *       getProperties ( string id, IDone.Interface done,
+	      *       getStatus ( string id, IDone.Interface done,
+	      *       getCapabilities ( Map<String,Object> context, IDone.Interface done, 
+	      *  Added in Breakpoints service version 1.1:
+	      *       set ( <I>findings on version 1.1 of the service.Breakpoint<I/>, IDone.Interface done, 
+	      *       getError ( IToken token, IDone.Interface done,
+	      */
+	    /*@{*/
+	    public const String CommandSet = "set";// (since 1.1)
+	    public const String CommandAdd = "add";
+	    public const String CommandChange = "change";
+	    public const String CommandEnable = "enable";
+	    public const String CommandDisable = "disable";
+	    public const String CommandRemove = "remove";
+	    public const String CommandGetIDs = "getIDs";
+	    public const String CommandGetProperties = "getProperties";
+	    public const String CommandGetStatus = "getStatus";
+	    public const String CommandGetCapabilities = "getCapabilities";
+	    public const String CommandGetError = "getError"; // (since 1.1)
+	    /*@}*/
+
+	    /** @name Map names of breakpoint attributes/properties defined by the protocol.
+	     *         Add new breakpoint to agent.
+	     * @param id - breakpoint ID assigned by client (not relevant to protocol);
+	     *         Normaly it is generated by client as <agent ID>.<command number>
+	     * @param properties - breakpoint properties; See breakpoint properties names.
+	     */
+	    /*@{*/
+	    public const String PropertyId = "ID";
+	    public const String PropertyEnabled = "Enabled";
+	    public const String PropertyType = "BreakpointType";
+	    public const String PropertyContextIds = "ContextIds";
+	    public const String PropertyContextNames = "ContextNames";
+	    public const String PropertyExecutablePaths = "ExecutablePaths";
+	    public const String PropertyLocation = "Location";
+	    public const String PropertyAccessMode = "AccessMode";
+	    public const String PropertySize = "Size";
+	    public const String PropertyFile = "File";
+	    public const String PropertyLine = "Line";
+	    public const String PropertyColumn = "Column";
+	    public const String PropertyMaskValue = "MaskValue";
+	    public const String PropertyMask = "Mask";
+	    public const String PropertyTime = "Time";
+	    public const String PropertyTimeScale = "TimeScale";
+	    public const String PropertyTimeUnits = "TimeUnits";
+	    public const String PropertyCondition = "Condition";
+	    public const String PropertyIgnoreCount = "IgnoreCount";
+	    public const String PropertyIgnoreType = "IgnoreType";
+	    public const String PropertyHitCount = "HitCount";
+	    public const String PropertyStopGroup = "StopGroup";
+	    public const String PropertyTemporary = "Temporary";
+	    public const String PropertyFunction = "Function";
+	    public const String PropertyFunctionLine = "FunctionLine";
+	    public const String PropertyFunctionColumn = "FunctionColumn";
+	    public const String PropertyAddress = "Address";
+	    /// <summary>
+	    /// Unlike the other keys, these two have no Property prefix.
+	    /// </summary>
+	    public const String IsTrue = "IsTrue";
+	    public const String HasChanged = "HasChanged";
+	    /// <summary>
+	    ///  non-destructive conditional breakpoints. Non-destructive conditional breakpoints allow a condition to be
+	    /// evaluated on the target, without the target actually stopping on the breakpoint.
+	    /// PropertyNonIntrusiveCondition  is available only for simple conditions which consist of three operands: a
+	    /// left-hand-side (LHS), a comparison operator and a right-hand-side operand (RHS).
+	    /// </summary>
+	    public const String PropertyNonIntrusiveCondition = "NonIntrusiveCondition";
+	    public const String PropertyConditionInput1 = "ConditionInput1";
+	    public const String PropertyConditionInput2 = "ConditionInput2";
+	    /*@}*/
+
+	    /** @name Map names of breakpoint status info properties defined by the protocol.
+	     *        Status is a dynamic execution state of breakpoint.
+	     *        @see getstatus
+	     */
+	    /*@{*/
+	    public const String StatusPropertyInstances = "Instances";
+	    /// <summary>
+	    /// Error message. No errors -> value is null
+	    /// </summary>
+	    public const String StatusPropertyError = "Error";
+	    public const String StatusPropertyFile = "File";
+	    public const String StatusPropertyLine = "Line";
+	    public const String StatusPropertyColumn = "Column";
+	    /*@}*/
+
+	    /** @name Map names of breakpoint capabilities info properties defined by the protocol.
+	     *        Get breakpoint capabilities.
+	     * @param context_map - properties of execution context where breakpoint capabilities requested;
+	     * @param done - call back object;
+	     *        done.doneGetCapabilities() is called when data is available; 
+	     * @return True if command is waiting for completion. False if the command can't 
+	     *         be executed in given context.
+	     */  
+	    public const String CapabilitiesPropertyId = "ID";
+	    public const String CapabilitiesPropertyHasChildren = "HasChildren";
+	    public const String CapabilitiesPropertyLocation = "Location";
+	    public const String CapabilitiesPropertyCondition = "Condition";
+	    public const String CapabilitiesPropertyFileLine = "FileLine";
+	    public const String CapabilitiesPropertyContextIds = "ContextIds";
+	    public const String CapabilitiesPropertyStopGroup = "StopGroup";
+	    public const String CapabilitiesPropertyIgnoreCount = "IgnoreCount";
+	    public const String CapabilitiesPropertyNonIntrusiveCondition = "NonIntrusiveCondition";
+	    public const String CapabilitiesPropertyConditionInput1 = "ConditionInput1";
+	    public const String CapabilitiesPropertyConditionInput2 = "ConditionInput2";
+	    /*@}*/
+
+	    /** @name Ignore type. 
+	      * Added in Breakpoints service version 1.3. */
+	    /*@{*/
+	    /**
+	     * Ignore After.
+	     * 
+	     * 'always'
+	     * ignore after the specified number of occurrences
+	     */
+	    public const String IgnoreTypeAlways = "always";
+        /**
+	     * Ignore After.
+	     * 
+	     * 'equals'
+	     * ignore after the specified number of occurrences
+	     */
+	    public const String IgnoreTypeEquals = "equals";
+        /**
+	     * Ignore After.
+	     * 
+	     * 'equalorgreater'
+	     * ignore after the specified number of occurrences
+	     */
+	    public const String IgnoreTypeEqualOrGreater = "equalorgreater";
+        /**
+	     * Ignore After.
+	     * 
+	     * 'multiple'
+	     * ignore after the specified number of occurrences
+	     */
+	    public const String IgnoreTypeMultiple = "multiple";
+        /*@}*/
+
+	    /** @name Breakpoint type constants */
+	    /*@{*/
+	    public const int BreakpointTypeAuto = 0;
+	    public const int BreakpointTypeSoftware = 1;
+	    public const int BreakpointTypeHardware = 2;
+	    /*@}*/
+
+	    /** @name Breakpoint access mode constants */
+	    /*@{*/
+	    public const int AccessModeRead = 0x01;
+	    public const int AccessModeWrite = 0x02;
+	    public const int AccessModeExecute = 0x04;
+	    public const int AccessModeChange = 0x08;
+	    /*@}*/
+    }
+
+
+    public class ExpressionInfo {
+
+	    public String ID;
+	    public String ParentID;
+	    public String Language;
+	    public String Expression;
+	    public String FormatString;
+	    public String Type;
+	    public int Bits;
+	    public int Size;
+	    public Boolean CanAssign;
+	    public int Numchildren;
+	    public String Val;
+	    public String ExprPath;
+
+	    /// <summary>
+	    /// True only when ExprPath is a non-empty string.
+	    /// </summary>
+	    public bool IsGdb() {
+		    return (ExprPath != null && ExprPath.Length > 0);
+	    }
+    }
+
+    public class ValueInfo {
+
+	    public int Class = 0;
+	    public String Val = null;
+	    public String Type;
+	    public bool BigEndian = false;
+	    public byte[] Value;
+
+	    public ValueInfo() {
+            // Starts as a one-byte buffer so GetValueAsUlong always has data to read.
+            Value = new byte [1];
+	    }
+
+	    /**
+	     * Get the value field in this instance as a 64 bit unsigned
+	     * integer. Throws FormatException if this isn't
+	     * possible; e.g. the type refers to a float, structure or pointer.
+	     * @return 64 bit equivalent of the value field.
+	     * @throws FormatException if no conversion requested is possible.
+	     */
+	    public ulong GetValueAsUlong() {
+		    // With no text, the raw bytes are read in the machine's byte order; BigEndian is not
+		    // consulted. Lengths other than 1, 2, 4 or 8 give 0.
+		    if (String.IsNullOrEmpty(Val))
+		    {
+			    switch (Value.GetLength(0))
+			    {
+			    case 8 :
+				    return BitConverter.ToUInt64(Value, 0);
+			    case 4 :
+				    return BitConverter.ToUInt32(Value, 0);
+			    case 2 :
+				    return BitConverter.ToUInt16(Value, 0);
+			    case 1 :
+				    return Value[0];
+			    default :
+				    return 0;
+			    }
+		    }
+		    // Get the value part and remove any trailing qualifiers
+		    String value = Val;
+		    // Split always returns at least one element, so the check below always passes.
+		    // Example: "0x1F (int)" becomes "0x1F", which gives 31.
+		    String[] blocks = Val.Split(' ');
+		    if (blocks.GetLength(0) > 0)
+		    {
+			    value = blocks[0];
+		    }
+		    if (value.StartsWith("0x"))
+			    return UInt64.Parse(value.Substring(2), System.Globalization.NumberStyles.HexNumber);
+		    // Decimal text is parsed unsigned; a leading minus sign or text that is not a number
+		    // throws FormatException, and a value above ulong.MaxValue throws OverflowException.
+		    return UInt64.Parse(value);
+	    }
+    }
+
+    public class LineNumbersError : Exception
+    {
+        public LineNumbersError(String msg) : base(msg)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Line-table entry. The interface properties expose the raw public fields as they are.
+    /// </summary>
+    public class CodeLocation : ICodeLocation
+    {
+        public String File;
+        public String Dir;
+        public String Function;
+        public ulong SAddr;
+        public ulong EAddr;
+        public int SLine;
+        public int SCol;
+        public int ELine;
+        public int ECol;
+        public int ISA;
+        public int IsStmt;
+        public int BasicBlock;
+        public int PrologueEnd;
+        public int EpilogueBegin;
+
+        public ulong AddressEnd
+        {
+            get { return EAddr; }
+        }
+
+        public ulong AddressStart
+        {
+            get { return SAddr; }
+        }
+
+        public int ColumnEnd
+        {
+            get { return ECol; }
+        }
+
+        public int ColumnStart
+        {
+            get { return SCol; }
+        }
+
+        public String Directory
+        {
+            get { return Dir; }
+        }
+
+        public String FileName
+        {
+            get { return File; }
+        }
+
+        public String FunctionName
+        {
+            get { return Function; }
+        }
+
+        public uint InstructionSetArchitecture
+        {
+            get { return (uint)ISA; }
+        }
+
+        public LineInformation LineInformation
+        {
+            get
+            {
+                // Each non-zero flag field adds one LineInformation bit; with all four at 0 the
+                // result is the empty set.
+                LineInformation li = (LineInformation)0;
+                if (IsStmt != 0) li |= LineInformation.BeginningOfStatement;
+                if (EpilogueBegin != 0) li |= LineInformation.EpilogueStart;
+                if (PrologueEnd != 0) li |= LineInformation.PrologueEnd;
+                if (BasicBlock != 0) li |= LineInformation.EntryOrBranchTarget;
+
+                return li;
+            }
+        }
+
+        public int LineEnd
+        {
+            get { return ELine; }
+        }
+
+        public int LineStart
+        {
+            get { return SLine; }
+        }
+    }
+
+    public class ObjectFileInfo
+    {
+        public String FileName; /* full path of the executable loaded by the server */
+    }
+}
