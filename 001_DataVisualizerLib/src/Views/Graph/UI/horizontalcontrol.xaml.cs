@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.Axes;
 using DataVisualizerLib.UI;
 
