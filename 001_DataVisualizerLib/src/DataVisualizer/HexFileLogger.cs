@@ -17,6 +17,8 @@ namespace DataVisualizer
     /// </summary>
     public class HexFileLogger : FileLogger
     {
+        private System.IO.StreamWriter sw { get { return this.file; } }
+
         public HexFileLogger(EndpointType type, string name, string filename) : base(filename)
         {
             // Off by default, so a new logger writes bare values with no time stamps or line

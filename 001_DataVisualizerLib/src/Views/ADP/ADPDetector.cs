@@ -1,8 +1,5 @@
-using DataVisualizerLib.Configuration;
 using DataVisualizerLib.Endpoints;
-using DataVisualizerLib.IO;
 using DataVisualizerLib.UI;
-using DataVisualizerLib.Views.Main;
 using System.Collections.Generic;
 
 namespace DataVisualizerLib.Views.ADP

@@ -7,7 +7,7 @@ using System.Windows.Media.TextFormatting;
 using DataVisualizerLib.Endpoints;
 using DataVisualizerLib.UI;
 using DataVisualizerLib.Views.ADP.CmdHandlers;
-using DataVisualizerLib.Views.ADP.CmdHandlers.ProtocolV1;
+using static DataVisualizerLib.Views.ADP.CmdHandlers.ProtocolV1;
 
 namespace DataVisualizerLib.Views.ADP
 {

@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using DataVisualizerLib.Endpoints;
 using DataVisualizerLib.UI;
 using DataVisualizerLib.Views.ADP.CmdHandlers;
-using DataVisualizerLib.Views.ADP.CmdHandlers.ProtocolV1;
+using static DataVisualizerLib.Views.ADP.CmdHandlers.ProtocolV1;
 
 namespace DataVisualizerLib.Views.ADP
 {

@@ -16,7 +16,6 @@ using DataVisualizerLib.Views.Converters.Data_Streamer;
 using DataVisualizerLib.Endpoints;
 using DataVisualizerLib.UI;
 using DataVisualizer;
-using WpfApplication1;
 using DataVisualizerLib.Views.Logging;
 
 

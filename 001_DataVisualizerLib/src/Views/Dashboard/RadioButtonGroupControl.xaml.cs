@@ -7,7 +7,6 @@ namespace DataVisualizerLib.Views.Dashboard {
     using DataVisualizerLib.Views;
     using DataVisualizerLib.UI;
     using DataVisualizerLib.Endpoints;
-    using DataVisualizer.PropertiesControl;
     using DataVisualizerLib.Utils;
     using DataVisualizerLib.Views.Dashboard.Config;
 

@@ -152,6 +152,21 @@ namespace DataVisualizerLib.Views.Dashboard
             canvas.AddElementToCanvas(element);
         }
 
+        public override void RemoveElementFromCanvas(UIElement element)
+        {
+            foreach (TabItem item in TabCtrl.Items)
+            {
+                ((CanvasControl)item.Content).RemoveElementFromCanvas(element);
+            }
+        }
+
+        /// <summary>
+        /// Each tab's canvas gets its selector when Parsing creates it.
+        /// </summary>
+        public override void initConfigSelector()
+        {
+        }
+
         public override void stackpanel_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             foreach (TabItem item in TabCtrl.Items)

@@ -131,7 +131,7 @@ namespace DataVisualizerLib.Views.Graph {
             Chart.EndUpdate();
 
             // The post-buffer is full, so one capture is complete.
-            if (_trigger.RunState == TriggerModule.RunStates.PostBuf) {
+            if (_trigger.RunState == TriggerModule.RunStates.Stopped) {
                 // Single mode stops after one capture. A pending sampling rate change is applied
                 // now that no capture is running.
                 if (RunControl.RunMode == RunControl.RunModes.Single) {

@@ -520,7 +520,7 @@ namespace DataVisualizerLib.Views.Graph
 
             if (_pcPlot != null)
             {
-                _pcPlot.GetMinMax(xMin, xMax, out min, out max);
+                _pcPlot.GetMinMax(xMin, xMax, out min, out max, false);
                 if (min > 0d)
                     min = 0d;
                 if (max < 0d)
@@ -1927,7 +1927,7 @@ namespace DataVisualizerLib.Views.Graph
             double min;
             // The out parameter reuses max and overwrites the newest timestamp, so the clamping
             // above must stay before this call.
-            _powerElementA.GetMinMaxCurrent(start, end, out min, out max);
+            _powerElementA.GetMinMaxCurrent(start, end, out min, out max, false);
             double vMin;
             double vMax;
             _powerElementA.GetMinMaxVoltage(start, end, out vMin, out vMax);
@@ -1957,7 +1957,7 @@ namespace DataVisualizerLib.Views.Graph
             // because this is double division.
             CursorALifetime.SetValue(ACharge / temp * 3600d / 1000d);
 
-            _powerElementB.GetMinMaxCurrent(start, end, out min, out max);
+            _powerElementB.GetMinMaxCurrent(start, end, out min, out max, false);
             _powerElementB.GetMinMaxVoltage(start, end, out vMin, out vMax);
             CursorBCMin.SetValue(min);
             CursorBCMax.SetValue(max);

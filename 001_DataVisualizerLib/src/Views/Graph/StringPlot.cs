@@ -11,7 +11,7 @@ namespace DataVisualizerLib.Views.Graph
     using Arction.Wpf.Charting.Annotations;
     using Arction.Wpf.Charting.Axes;
     using Endpoints;
-    using UI;
+    using DataVisualizerLib.UI;
 
     /// <summary>
     /// Collects text from sinks on any thread and turns it into chart annotations on the UI thread

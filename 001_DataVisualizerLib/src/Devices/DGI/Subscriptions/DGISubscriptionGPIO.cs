@@ -7,6 +7,7 @@ using DataVisualizerLib.Utils;
 
 namespace DataVisualizerLib.Devices.DGI.Subscriptions
 {
+    using UI = DataVisualizerLib.UI;
     /// <summary>
     /// Subscription for up to four digital pins, read as single pins, a 4-bit bus or a latched
     /// 3-bit bus, with optional output from the PC to the device.

@@ -4,6 +4,7 @@ using DataVisualizerLib.Utils;
 
 namespace DataVisualizerLib.Devices.DGI.Subscriptions
 {
+    using UI = DataVisualizerLib.UI;
     /// <summary>
     /// Device print output as a byte stream. Timestamps are made on the host by spreading the time
     /// since the last poll evenly over the bytes received.

@@ -134,12 +134,12 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                 case "USART": interf = DgiLib.Interfaces.USART; break;
                 case "TWI": interf = DgiLib.Interfaces.TWI; break;
                 case "GPIO": interf = DgiLib.Interfaces.GPIO; break;
-                default: return (int)DgiLib.status.STATUS_ERROR;
+                default: return (int)DgiLib.ReturnCodes.RET_FAILED;
             }
 
             // Checked after the name lookup, so both an unknown name and a stopped subscription
-            // give STATUS_ERROR, and the caller keeps the chunk queued.
-            if (!_isStarted) return (int)DgiLib.status.STATUS_ERROR;
+            // give RET_FAILED, and the caller keeps the chunk queued.
+            if (!_isStarted) return (int)DgiLib.ReturnCodes.RET_FAILED;
             return DgiLib.dgi_send(interf, hndl, buffer, ref length);
         }
 
@@ -152,7 +152,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
             // Assumes the queue is non-empty; the timer is only started while chunks remain and is
             // stopped here once the queue drains.
             int size = _dataToSend[0].Length;
-            if (genericDgiSend(_dgiHndl, _dataToSend[0], ref size) == (int)DgiLib.status.STATUS_SUCCESS) _dataToSend.RemoveAt(0);
+            if (genericDgiSend(_dgiHndl, _dataToSend[0], ref size) == (int)DgiLib.ReturnCodes.RET_OK) _dataToSend.RemoveAt(0);
             if (_dataToSend.Count == 0) _sendDataTimer.Stop();
         }
 
@@ -440,7 +440,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                     if (!_sendDataTimer.IsEnabled)
                     {
                         int size = _dataToSend[0].Length;
-                        if (genericDgiSend(_dgiHndl, _dataToSend[0], ref size) == (int)DgiLib.status.STATUS_SUCCESS) _dataToSend.RemoveAt(0);
+                        if (genericDgiSend(_dgiHndl, _dataToSend[0], ref size) == (int)DgiLib.ReturnCodes.RET_OK) _dataToSend.RemoveAt(0);
                         if (_dataToSend.Count != 0) _sendDataTimer.Start();
                     }
                 }

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 
-using DataVisualizerLib.Devices.DGI.Subscriptions.Util;
 
 namespace DataVisualizerLib.Devices.DGI.Subscriptions
 {
+    using UI = DataVisualizerLib.UI;
     /// <summary>
     /// Streams SPI bytes from the gateway as UInt8 samples. Each byte gets a time, either from the
     /// hardware timestamp or spread evenly across the polling interval.
@@ -237,7 +237,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                 return false;
             if (_timestamp)
             {
-                if (DGI.poll_time_spi(_dgiHndl, _byteBuf, _timeBuf, out _size) != 0)
+                if (DGI.poll_time_spi(_dgiHndl, _byteBuf, _timeBuf, ref _size) != 0)
                     return false;
                 lock (_dataBuffer)
                 {
@@ -270,7 +270,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
             else
             {
                 uint overflow = 0;
-                if (DGI.poll_spi(_dgiHndl, _byteBuf, out _size, _ovfIndex, _ovfLength, out _ovfEntryCount, out overflow) != 0)
+                if (DGI.poll_spi(_dgiHndl, _byteBuf, ref _size, _ovfIndex, _ovfLength, ref _ovfEntryCount, ref overflow) != 0)
                     return false;
                 // Despite its name, this is the total slot count: received bytes plus lost bytes.
                 // The interval is split evenly across all of them so gaps keep their place on the

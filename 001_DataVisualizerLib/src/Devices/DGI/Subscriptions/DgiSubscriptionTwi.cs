@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 
-using DataVisualizerLib.Devices.DGI.Subscriptions.Util;
 
 namespace DataVisualizerLib.Devices.DGI.Subscriptions
 {
+    using UI = DataVisualizerLib.UI;
     /// <summary>
     /// Streams TWI bytes as UInt8 samples, with hardware timestamps or times spread evenly over
     /// each poll. There is no overflow reporting here, unlike SPI.
@@ -193,7 +193,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
 
             if (_timestamp)
             {
-                if (DGI.poll_time_twi(_dgiHndl, _byteBuf, _timeBuf, out _size) != 0)
+                if (DGI.poll_time_twi(_dgiHndl, _byteBuf, _timeBuf, ref _size) != 0)
                     return false;
                 if (_size > 0)
                 {
@@ -222,7 +222,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
             }
             else
             {
-                if (DGI.poll_twi(_dgiHndl, _byteBuf, out _size) != 0)
+                if (DGI.poll_twi(_dgiHndl, _byteBuf, ref _size) != 0)
                     return false;
                 if (_size > 0)
                 {

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 
-using DataVisualizerLib.Devices.DGI.Subscriptions.Util;
 using DataVisualizerLib.Endpoints;
 
 namespace DataVisualizerLib.Devices.DGI.Subscriptions
 {
+    using UI = DataVisualizerLib.UI;
     /// <summary>
     /// Streams UART/USART receive data as UInt8 samples. The same class serves both, and the
     /// constructor flag only chooses the name.
@@ -255,7 +255,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
 
             if (_timestamp)
             {
-                if (DGI.poll_time_usart(_dgiHndl, _byteBuf, _timeBuf, out _size) != 0)
+                if (DGI.poll_time_usart(_dgiHndl, _byteBuf, _timeBuf, ref _size) != 0)
                     return false;
                 if (_size > 0)
                 {
@@ -283,7 +283,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
             }
             else
             {
-                if (DGI.poll_usart(_dgiHndl, _byteBuf, out _size) != 0)
+                if (DGI.poll_usart(_dgiHndl, _byteBuf, ref _size) != 0)
                     return false;
                 if (_size > 0)
                 {

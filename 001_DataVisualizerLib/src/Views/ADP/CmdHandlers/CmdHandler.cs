@@ -46,7 +46,7 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
         {
                
             //Handshake
-            if (msgId == ProtocolV1.MsgId.StartNewConnection && !_handshakeSent)
+            if (msgId == ProtocolV1.MsgId.MsgReqHandshake && !_handshakeSent)
             {
                 var handshakePacket = new List<Packet>();
                 _adp.SendDebugDataToStatusBox("Received handshake msgid");

@@ -129,7 +129,7 @@ namespace DataVisualizerLib.Views.Graph.UI
 				return;
 			}
 
-			if (RunMode != RunControl.RunModes.Stop)
+			if (RunMode != RunControl.RunModes.Stopped)
 			{
 				SinkReader(sender, packet);
 			}

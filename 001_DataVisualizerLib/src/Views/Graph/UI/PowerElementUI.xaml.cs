@@ -8,8 +8,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using DataVisualizerLib.UI;
 using DataVisualizerLib.Views.Graph.Plots;
-using anl = DataVisualizerLib.AnalogApi;
-using dcm = DataVisualizerLib.Common.DataItems;
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.SeriesXY;
 using Arction.Wpf.Charting.Axes;

@@ -104,7 +104,7 @@ namespace DataVisualizerLib.Views.Graph.UI
 		{
 			// Seeds the picker with the plot's current RGB and alpha 255; SetColor is the
 			// callback, so a chosen colour updates both the plot and the swatch.
-			ColorPicker f = new ColorPicker((int)_stringPlot.GetColor().R, (int)_stringPlot.GetColor().G, (int)_stringPlot.GetColor().B, 255, false, SetColor);
+			ColorPicker f = new ColorPicker(_stringPlot.GetColor().R, _stringPlot.GetColor().G, _stringPlot.GetColor().B, 255, false, SetColor);
 			f.ShowDialog();
 		}
 	}
