@@ -361,6 +361,7 @@ namespace DataVisualizerLib
 			var connections = new TreeViewItem { Header = "External Connection", Tag = "EXTERNALCONNECTION", Uid = "GUID-977A1C62-4E25-4D69-82A8-49B8DE721299" };
 			connections.Items.Add(new TreeViewItem { Header = "Data Gateway Interface (DGI)", Tag = typeof(EDBGControlPanel), Uid = "GUID-1106DC87-9E9B-4331-991E-0B712AF7A037" });
 			connections.Items.Add(new TreeViewItem { Header = "Serial Port", Tag = typeof(SerialPortControlPanel), Uid = "GUID-809F8335-EF2C-40A1-9422-1C44F20EEE54" });
+			connections.Items.Add(new TreeViewItem { Header = "TCP Server", Tag = typeof(TCPServer) });
 			ViewTree.Items.Add(connections);
 
 			var visualization = new TreeViewItem { Header = "Visualization", Tag = "VISUALIZATION", Uid = "GUID-0140C4D8-A60C-458B-A982-3D3C9AB61C37" };

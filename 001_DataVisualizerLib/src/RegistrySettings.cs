@@ -144,9 +144,8 @@ namespace DataVisualizerLib
 		{
 			try
 			{
-				// The root must already exist and be writable. Only the module key is created
-				// here; with no root, the call throws and false is returned.
-				RegistryKey teltarexKey = Registry.CurrentUser.OpenSubKey(RegistryRoot, true);
+				// The root and module keys are created when missing.
+				RegistryKey teltarexKey = Registry.CurrentUser.CreateSubKey(RegistryRoot);
 				RegistryKey subKey = teltarexKey.CreateSubKey(moduleName);
 				// A bool is stored as a DWORD so that the integer getter, and through it the bool
 				// getter, can read it back.
@@ -165,7 +164,7 @@ namespace DataVisualizerLib
 		{
 			try
 			{
-				RegistryKey teltarexKey = Registry.CurrentUser.OpenSubKey(RegistryRoot, true);
+				RegistryKey teltarexKey = Registry.CurrentUser.CreateSubKey(RegistryRoot);
 				RegistryKey subKey = teltarexKey.CreateSubKey(moduleName);
 				subKey.SetValue(key, value, RegistryValueKind.DWord);
 				subKey.Close();
@@ -182,7 +181,7 @@ namespace DataVisualizerLib
 		{
 			try
 			{
-				RegistryKey teltarexKey = Registry.CurrentUser.OpenSubKey(RegistryRoot, true);
+				RegistryKey teltarexKey = Registry.CurrentUser.CreateSubKey(RegistryRoot);
 				RegistryKey subKey = teltarexKey.CreateSubKey(moduleName);
 				subKey.SetValue(key, value, RegistryValueKind.String);
 				subKey.Close();
@@ -199,7 +198,7 @@ namespace DataVisualizerLib
 		{
 			try
 			{
-				RegistryKey teltarexKey = Registry.CurrentUser.OpenSubKey(RegistryRoot, true);
+				RegistryKey teltarexKey = Registry.CurrentUser.CreateSubKey(RegistryRoot);
 				RegistryKey subKey = teltarexKey.CreateSubKey(moduleName);
 				// The raw bit pattern is stored so the double reads back exactly, with no
 				// culture-dependent text formatting.
@@ -218,7 +217,7 @@ namespace DataVisualizerLib
 		{
 			try
 			{
-				RegistryKey teltarexKey = Registry.CurrentUser.OpenSubKey(RegistryRoot, true);
+				RegistryKey teltarexKey = Registry.CurrentUser.CreateSubKey(RegistryRoot);
 				RegistryKey subKey = teltarexKey.CreateSubKey(moduleName);
 
 				// Create the MRU key

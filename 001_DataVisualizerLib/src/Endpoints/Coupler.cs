@@ -3,20 +3,19 @@ namespace DataVisualizerLib.Endpoints {
 
     public class Coupler {
         /// <summary>
-        /// Order matters: the source records the sink first, then any earlier source loses it, and
-        /// only then does the sink point at the new source. A null on either side does nothing.
+        /// Order matters: any earlier source (the same one too) loses the sink first, then the
+        /// source records it and the sink points at it. A null on either side does nothing.
         /// </summary>
         public static void Couple(SourceUI source, SinkUI sink) {
             if (source == null || sink == null) {
                 return;
             }
 
-            source.AddSink(sink);
-
             if (sink.IsConnected) {
                 sink.GetSource().RemoveSink(sink);
             }
 
+            source.AddSink(sink);
             sink.Connect(source);
         }
 

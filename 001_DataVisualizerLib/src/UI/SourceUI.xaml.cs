@@ -79,13 +79,11 @@ namespace DataVisualizerLib.UI {
         }
 
         /// <summary>
-        /// The ForEach is over the same list that Decouple removes from, so it throws
-        /// InvalidOperationException after the first removal; the catch ends the loop there and
-        /// Clear drops any remaining sinks, which are not told to disconnect.
+        /// The ForEach is over a copy, since Decouple removes each sink from the list.
         /// </summary>
         public void DecoupleAllSinks() {
             try {
-                this.Sinks.ForEach(s => Coupler.Decouple(this, s as SinkUI));
+                new List<ISink>(this.Sinks).ForEach(s => Coupler.Decouple(this, s as SinkUI));
             } catch (InvalidOperationException) {
                 
             }

@@ -117,7 +117,7 @@ namespace DataVisualizerLib.Utils
             while (!cancel)
             {
                 FolderSelectDialog folderDlg = new FolderSelectDialog();
-                folderDlg.InitialDirectory = RegistrySettings.GetRegistrySetting(RegistryModuleName, RegistryPreviousFolder, "c:\\");
+                folderDlg.InitialDirectory = DataVisualizerLib.RegistrySettings.GetRegistrySetting(RegistryModuleName, RegistryPreviousFolder, "c:\\");
                 folderDlg.Title = "Couldn't find configurationfiles. Please browse to folder containing the configuration. Identifier: " + name;
                 if (folderDlg.ShowDialog(IntPtr.Zero))
                 {
@@ -126,7 +126,7 @@ namespace DataVisualizerLib.Utils
                     // dialog opens there.
                     if (path != "")
                     {
-                        RegistrySettings.SetRegistrySetting(RegistryModuleName, RegistryPreviousFolder, path);
+                        DataVisualizerLib.RegistrySettings.SetRegistrySetting(RegistryModuleName, RegistryPreviousFolder, path);
                     }
 
                     if (PathHasAllFiles(path, name, extensions))

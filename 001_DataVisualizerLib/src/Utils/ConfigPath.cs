@@ -82,7 +82,7 @@ namespace DataVisualizerLib.Utils
 
         private void GetSearchPathFromRegistry()
         {
-            string sPath = RegistrySettings.GetRegistrySetting(_registryModuleName, _registryKeyName, ".; configurations;");
+            string sPath = DataVisualizerLib.RegistrySettings.GetRegistrySetting(_registryModuleName, _registryKeyName, ".; configurations;");
             // ConfigPathString keeps the raw value, including folders that do not exist, while the
             // list keeps only existing ones.
             ConfigPathString = sPath;
@@ -115,7 +115,7 @@ namespace DataVisualizerLib.Utils
                 regString += "; ";
             }
 
-            RegistrySettings.SetRegistrySetting(_registryModuleName, _registryKeyName, regString);
+            DataVisualizerLib.RegistrySettings.SetRegistrySetting(_registryModuleName, _registryKeyName, regString);
             ConfigPathString = regString;
          }
     }

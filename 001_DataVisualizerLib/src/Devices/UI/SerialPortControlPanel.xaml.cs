@@ -566,6 +566,8 @@ namespace DataVisualizerLib.Devices.UI
 					{
 						PortName = ((PortInstance) DevicesComboBox.SelectedItem).Name,
 						BaudRate = _baudrate,
+						Parity = (System.IO.Ports.Parity) Parity.SelectedIndex,
+						StopBits = new[] { StopBits.One, StopBits.OnePointFive, StopBits.Two }[Stop.SelectedIndex],
                         ReadTimeout = 1,
 						DtrEnable = DTRBox.IsChecked == true,
 						RtsEnable = RTSBox.IsChecked == true
@@ -623,8 +625,8 @@ namespace DataVisualizerLib.Devices.UI
 						    catch (Exception)
 						    {
 						    }
-						    _ADPdetector = new ADPDetector(SourceUi.Name, SourceUi);
-						    _streamDetector = new StreamDetector(SourceUi.Name, SourceUi);
+						    _ADPdetector = new ADPDetector(SourceUi.SourceName, SourceUi);
+						    _streamDetector = new StreamDetector(SourceUi.SourceName, SourceUi);
 						    _protocolSearchLabel = new Label
 						    {
 						        Content = "Searching for protocols",

@@ -21,13 +21,8 @@ namespace DataVisualizerLib.Views.Logging
 		public BinFileLogger ( EndpointType type, string name, string filename )
 			: base ( filename )
 		{
-			// Closes the StreamWriter the base constructor opened on the same path, so that the
-			// FileStream below can open that file.
-			Close();
-			// OpenOrCreate does not truncate. If the file already exists, the new bytes overwrite
-			// it from the start.
-			var fileStream = new FileStream ( filename, FileMode.OpenOrCreate );
-			file = new BinaryWriter ( fileStream );
+			// Writes to the stream the base constructor opened, so FileLogger.Close() closes it.
+			file = new BinaryWriter ( base.file.BaseStream );
 			SetType ( type );
 		}
 

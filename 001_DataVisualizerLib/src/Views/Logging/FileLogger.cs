@@ -13,8 +13,8 @@ namespace DataVisualizerLib.Views.Logging
     public abstract class FileLogger
     {
         /// <summary>
-        /// Opened in the constructor. Subclasses write to it, except BinFileLogger, which replaces
-        /// it with its own writer.
+        /// Opened in the constructor. Subclasses write to it, except BinFileLogger, which writes
+        /// to its stream through its own writer.
         /// </summary>
         protected StreamWriter file;
 

@@ -122,7 +122,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
 
         /// <summary>
         /// Picks the DGI interface from Name, so a subscription whose Name is not one of these
-        /// strings never sends anything. POWER data goes out on the SPI interface.
+        /// strings never sends anything. Power data goes out on the SPI interface.
         /// </summary>
         private int genericDgiSend(UInt32 hndl, byte[] buffer, ref int length)
         {
@@ -130,7 +130,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
             switch (Name)
             {
                 case "SPI":
-                case "POWER": interf = DgiLib.Interfaces.SPI; break;
+                case "Power": interf = DgiLib.Interfaces.SPI; break;
                 case "USART": interf = DgiLib.Interfaces.USART; break;
                 case "TWI": interf = DgiLib.Interfaces.TWI; break;
                 case "GPIO": interf = DgiLib.Interfaces.GPIO; break;
