@@ -30,21 +30,21 @@ namespace Tests.DataVisualizer
             data.Dispose();
         }
 
-        [Theory]
-        [InlineData(typeof(RamBuffer))]
-        [InlineData(typeof(FileBuffer))]
-        public void StorageAppendsSlicesAndReadsRangesToAnOffset(Type type)
+        [Fact]
+        public void RamAndFileStorageAppendSlicesAndReadRangesToAnOffset()
         {
-            var buffer = (GraphBuffer)Activator.CreateInstance(type);
-            buffer.Add(1.5);
-            buffer.Add(new[] { 9.0, 2.5, 3.5, 9.0 }, 1, 2);
-            buffer.Add(new[] { 4.5 });
-            Assert.Equal(4, buffer.GetCount());
-            Assert.Equal(3.5, buffer.Get(2));
-            var range = new double[5];
-            buffer.GetRange(1, 3, ref range, 2);
-            Assert.Equal(new[] { 0, 0, 2.5, 3.5, 4.5 }, range);
-            ((IDisposable)buffer).Dispose();
+            foreach (GraphBuffer buffer in new GraphBuffer[] { new RamBuffer(), new FileBuffer() })
+            {
+                buffer.Add(1.5);
+                buffer.Add(new[] { 9.0, 2.5, 3.5, 9.0 }, 1, 2);
+                buffer.Add(new[] { 4.5 });
+                Assert.Equal(4, buffer.GetCount());
+                Assert.Equal(3.5, buffer.Get(2));
+                var range = new double[5];
+                buffer.GetRange(1, 3, ref range, 2);
+                Assert.Equal(new[] { 0, 0, 2.5, 3.5, 4.5 }, range);
+                ((IDisposable)buffer).Dispose();
+            }
         }
 
         [Fact]

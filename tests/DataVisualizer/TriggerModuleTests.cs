@@ -12,10 +12,11 @@ namespace Tests.DataVisualizer
         }
 
         [Theory]
-        [InlineData(TriggerModule.TriggerModes.PosEdge, 1.0)]
-        [InlineData(TriggerModule.TriggerModes.NegEdge, -1.0)]
-        public void EdgeAcrossTheLevelCapturesPreAndPostTriggerSamples(TriggerModule.TriggerModes mode, double sign)
+        [InlineData(1.0)]
+        [InlineData(-1.0)]
+        public void EdgeAcrossTheLevelCapturesPreAndPostTriggerSamples(double sign)
         {
+            var mode = sign > 0 ? TriggerModule.TriggerModes.PosEdge : TriggerModule.TriggerModes.NegEdge;
             var trigger = new TriggerModule(8, 1, mode) { TriggerLevel = sign * 5, RunMode = TriggerModule.RunModes.Run };
 
             trigger.AddSamples(Rows(sign, 7, 6, 5, 4));
