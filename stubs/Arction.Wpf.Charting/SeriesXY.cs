@@ -43,8 +43,8 @@ namespace Arction.Wpf.Charting.SeriesXY
 
     public struct SeriesPoint
     {
-        public double X;
-        public double Y;
+        internal double X;
+        internal double Y;
     }
 
     public class PointLineSeries : LineSeriesBase

@@ -11,7 +11,6 @@ using Arction.Wpf.Charting.Annotations;
 using Arction.Wpf.Charting.Axes;
 using Arction.Wpf.Charting.EventMarkers;
 using Arction.Wpf.Charting.SeriesXY;
-using Arction.Wpf.Charting.Titles;
 
 namespace Arction.Wpf.Charting.Views.ViewXY
 {
