@@ -28,7 +28,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             {
                 statusMessage = Resources.ExternalResetReleased;
             }
-            Status deviceStatus = new Status(20000, StatusSeverity.WARNING, statusMessage) { InteractiveMessageTitle = Resources.ExternalResetTitle };
+            Status deviceStatus = new Status(20000, StatusSeverity.Warning, statusMessage) { InteractiveMessageTitle = Resources.ExternalResetTitle };
             ATServiceProvider.StatusService.ReportStatus(deviceStatus);
             
             // Without a DTE, only the status is reported and no window is shown.
@@ -48,7 +48,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             {
                 statusMessage = Resources.TargetPowerOff;
             }
-            Status deviceStatus = new Status(20000, StatusSeverity.WARNING, statusMessage) { InteractiveMessageTitle = Resources.TargetPowerStateTitle };
+            Status deviceStatus = new Status(20000, StatusSeverity.Warning, statusMessage) { InteractiveMessageTitle = Resources.TargetPowerStateTitle };
             ATServiceProvider.StatusService.ReportStatus(deviceStatus);
 
             // Without a DTE, only the status is reported and no window is shown.

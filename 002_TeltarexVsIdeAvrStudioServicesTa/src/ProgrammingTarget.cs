@@ -1102,7 +1102,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 // A mismatch only produces a warning, so the loop continues and all registers are
                 // checked. Read errors and cancellation stop it.
                 while (regCollectionEnumer.MoveNext()
-                       && (status.Response == StatusResponse.Ok || status.Severity == StatusSeverity.Warning))
+                       && (status.Response == StatusResponse.OK || status.Severity == StatusSeverity.Warning))
                 {
                     TargetRegister reg = regCollectionEnumer.Current;
 
@@ -1138,7 +1138,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 
                         if (listener != null)
                         {
-                            if (status.Severity == StatusSeverity.Warning || status.Response == StatusResponse.Ok)
+                            if (status.Severity == StatusSeverity.Warning || status.Response == StatusResponse.OK)
                             {
                                 if (status.IsOk())
                                 {

@@ -13,7 +13,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /// </summary>
         public static IStatus CreateErrorStatus(string errorMessage, System.Exception exception)
         {
-            return new Status(20000, StatusSeverity.ERROR, errorMessage, exception);
+            return new Status(20000, StatusSeverity.Error, errorMessage, exception);
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /// </summary>
         public static IStatus CreateErrorStatus(string errorMessage)
         {
-            return CreateStatus(StatusSeverity.ERROR, errorMessage);
+            return CreateStatus(StatusSeverity.Error, errorMessage);
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /// </summary>
         public static IStatus CreateWarningStatus(string warningMessage)
         {
-            return CreateStatus(StatusSeverity.WARNING, warningMessage);
+            return CreateStatus(StatusSeverity.Warning, warningMessage);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /// </summary>
         public static IStatus CreateInfoStatus(string infoMessage)
         {
-            return CreateStatus(StatusSeverity.INFORMATION, infoMessage);
+            return CreateStatus(StatusSeverity.Info, infoMessage);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /// </summary>
         public static IStatus CreateCancelStatus(string cancelMessage)
         {
-            return new Status(20000, StatusResponse.CANCEL, cancelMessage);
+            return new Status(20000, StatusResponse.Cancel, cancelMessage);
         }
 
         /// <summary>

@@ -194,7 +194,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
             }
             catch (Exception ex)
             {
-                status = new Status(20100, StatusSeverity.ERROR, "Failed to parse Expressions::Compute reply: " + ex.Message);
+                status = new Status(20100, StatusSeverity.Error, "Failed to parse Expressions::Compute reply: " + ex.Message);
                 return false;
             }
             return true;
@@ -632,7 +632,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                 }
                 catch (Exception x)
                 {
-                    ATServiceProvider.StatusService.ReportStatus(new Status(20100, StatusSeverity.ERROR, "failed to parse event", x));
+                    ATServiceProvider.StatusService.ReportStatus(new Status(20100, StatusSeverity.Error, "failed to parse event", x));
                 }
 
             }

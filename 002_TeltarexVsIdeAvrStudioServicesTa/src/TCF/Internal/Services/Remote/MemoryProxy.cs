@@ -82,7 +82,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 			errRanges = null;
 			// Status starts as success, so the early null return for a null context or negative
 			// count still reports Ok.
-			status = new Status(20100, StatusResponse.Ok, "Operation successful.");
+			status = new Status(20100, StatusResponse.OK, "Operation successful.");
 
 			if (contextId == null || byteCount < 0)
 			{
