@@ -1,4 +1,3 @@
-using Teltarex.Scripting.Function;
 using Teltarex.Studio.Services;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using Teltarex.Studio.Services;
 using Teltarex.Studio.Services.Tool;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
-using Teltarex.VsIde.AvrStudio.Services.ToolService;
 using System;
 using System.Text;
 using System.Diagnostics;

@@ -11,11 +11,9 @@ using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Breakpoints;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.RunControl;
 using Teltarex.VsIde.AvrStudio.Utils;
-using Teltarex.VsIde.AvrStudio.Utils.Internal;
 using Teltarex.Studio.Services;
 using System.Reflection;
 using System.Threading;
@@ -351,7 +349,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 
 				// The backend bytes are turned into little-endian order first, because
 				// BitConverter reads them in host order on this platform.
-				byte[] normalized = ByteOperations.ByteEndianess.LittleEndian(regValue, kvp.Value.IsBigEndian());
+				byte[] normalized = Utils.ByteOperations.ByteEndianess.LittleEndian(regValue, kvp.Value.IsBigEndian());
 				ulong finalValue = 0UL;
 
 				// Only sizes 1, 2, 4 and 8 are decoded; any other size leaves the value at zero.

@@ -274,10 +274,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             return target.CalcNumericExpression(frames[0].ID, s, defValue);
         }
 
-        public IronPython.Runtime.List CalcValue(string expr)
+        public IronPython.Runtime.PythonList CalcValue(string expr)
         {
             List<StackTraceInfo> currentStacks = target.GetCurrentStacks();
-            IronPython.Runtime.List ret = new IronPython.Runtime.List();
+            IronPython.Runtime.PythonList ret = new IronPython.Runtime.PythonList();
             if (currentStacks.Count == 0)
                 return ret;
 

@@ -5,7 +5,6 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
     using System.Diagnostics;
     using System.Linq;
     using System.Security;
-    using Teltarex.Studio.Extensibility.Framework.Shell;
     using Teltarex.Studio.Services;
     using Teltarex.Studio.Services.Tool;
     using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;

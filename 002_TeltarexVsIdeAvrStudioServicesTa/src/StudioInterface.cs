@@ -4,8 +4,6 @@ using EnvDTE;
 using Teltarex.Studio.Services;
 using System.Windows.Forms;
 using System.Windows;
-using Teltarex.VsIde.AvrStudio.Windows;
-using Teltarex.VsIde.AvrStudio.Shared;
 using Teltarex.VsIde.AvrStudio.Utils;
 using Microsoft.VisualStudio.Shell;
 using System.Text.RegularExpressions;

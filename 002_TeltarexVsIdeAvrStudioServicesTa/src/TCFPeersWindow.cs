@@ -1,4 +1,3 @@
-using Teltarex.AVRStudio.Internal.Library;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using System;

@@ -1,4 +1,3 @@
-using Teltarex.AVRStudio.Internal.Library;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.UI;
 using System;
 using System.Windows.Forms;

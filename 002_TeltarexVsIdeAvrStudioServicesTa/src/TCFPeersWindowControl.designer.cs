@@ -1,4 +1,3 @@
-using Teltarex.AVRStudio.Internal.Library;
 using System.Windows.Forms;
 
 namespace Teltarex.VsIde.AvrStudio.Services.TargetService

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Teltarex.Studio.Library.Tool;
 using Teltarex.Studio.Services.Tool;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using EnvDTE;

@@ -1,17 +1,10 @@
-using Teltarex.Studio.DocumentModel.Project;
-using Teltarex.Studio.DocumentModel.Projects;
 using Teltarex.Studio.Extensibility.Toolchain;
 using Teltarex.Studio.Services;
-using Teltarex.Studio.Services.CommonToolSupport;
 using Teltarex.Studio.Services.Device;
-using Teltarex.Studio.Services.SolutionAction;
 using Teltarex.Studio.Services.Tool;
 using Teltarex.Studio.Utilities;
 using Teltarex.Studio.Utilities.Shell;
-using Teltarex.Studio360.Services;
 using Teltarex.VsIde.AvrStudio.Utils;
-using Teltarex.VsIde.Studio.TargetService;
-using Teltarex.VsIde.Studio.TargetService.Model;
 using EnvDTE;
 using EnvDTE80;
 using System;

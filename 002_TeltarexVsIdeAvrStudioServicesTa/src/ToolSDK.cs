@@ -1,18 +1,7 @@
-using Teltarex.AVRStudio.Imaging;
-using Teltarex.AVRStudio.Internal.Library;
-using Teltarex.AVRStudio.Languages;
-using Teltarex.Studio.DebugEngine.DebugEngineWrapper.Interfaces;
-using Teltarex.Studio.DebugEngine.TargetDebugger.TargetManagement.Debug;
-using Teltarex.Studio.Diagnostics;
 using Teltarex.Studio.Services;
-using Teltarex.Studio.Utilities.Interface;
 using Teltarex.VsIde.AvrStudio.Services.BackendService;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.ServiceInterfaces;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.ServiceInterfaces.Debugger;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.ServiceInterfaces.FileSystem;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.ServiceInterfaces.RunControl;
 using Teltarex.VsIde.AvrStudio.Utils;
 using EnvDTE;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -24,7 +13,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
-using Teltarex.Studio.Services.Core;
 
 namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 {

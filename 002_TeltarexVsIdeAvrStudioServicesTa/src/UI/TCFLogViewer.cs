@@ -12,7 +12,6 @@ using Teltarex.VsIde.AvrStudio.Services.TargetService.UI.Helpers;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Channel;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Locator;
 
 

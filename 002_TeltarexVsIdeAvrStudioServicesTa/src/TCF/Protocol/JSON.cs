@@ -563,10 +563,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol {
                 }
                 Write(']');
             }
-            else if (o is IronPython.Runtime.List) {
+            else if (o is IronPython.Runtime.PythonList) {
                 Write('[');
                 bool comma = false;
-                foreach (object e in o as IronPython.Runtime.List) {
+                foreach (object e in o as IronPython.Runtime.PythonList) {
                     if (comma) Write(',');
                     WriteObject(e);
                     comma = true;

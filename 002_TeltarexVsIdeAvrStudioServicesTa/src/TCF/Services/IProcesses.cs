@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.processes;
-using Collection = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util.Collection;
+using Collection = System.Collections.ObjectModel.Collection<System.Collections.Generic.Dictionary<string,object>>;
 
 namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services
 {

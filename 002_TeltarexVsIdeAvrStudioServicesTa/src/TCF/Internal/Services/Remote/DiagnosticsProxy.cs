@@ -326,11 +326,11 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
         /// Returns null for a null reply, so DoneGetSymbol may receive a null symbol even when no
         /// error is reported.
         /// </summary>
-        public Services.Diagnostics.ISymbol ToSymbol(Object o) {
+        public TCF.Services.Diagnostics.ISymbol ToSymbol(Object o) {
             if (o == null)
                 return null;
 
-            Services.Diagnostics.ISymbol s = new Symbol((System.Collections.Generic.Dictionary<string , object>)o);
+            TCF.Services.Diagnostics.ISymbol s = new Symbol((System.Collections.Generic.Dictionary<string , object>)o);
             return s;
         }
         #endregion
