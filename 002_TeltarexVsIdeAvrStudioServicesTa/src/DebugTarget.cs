@@ -12,6 +12,7 @@ using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory;
+using IMemoryContext = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory.IMemoryContext;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.RunControl;
 using Teltarex.VsIde.AvrStudio.Utils;
 using Teltarex.Studio.Services;

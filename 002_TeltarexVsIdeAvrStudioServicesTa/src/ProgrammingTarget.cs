@@ -6,6 +6,7 @@ using Teltarex.VsIde.AvrStudio.Services.TargetService.SegmentMemoryOperation;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TargetCommands;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory;
+using IMemoryContext = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory.IMemoryContext;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

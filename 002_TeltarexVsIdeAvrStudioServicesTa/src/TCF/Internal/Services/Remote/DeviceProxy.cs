@@ -72,6 +72,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 			private readonly IService _service;
 			private Dictionary<IDeviceListener, IEventListener> m_listeners = new Dictionary<IDeviceListener, IEventListener>();
 			private readonly DeviceSignatures _deviceSignatures = new DeviceSignatures();	
+			private SessionType _sessionType = SessionType.NoSession;
 			public DeviceContext(IChannel channel, IService service, Dictionary<string, object> props) {
 				_channel = channel;
 				_service = service;
@@ -177,19 +178,39 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 			}
 
 			public bool StartSession(SessionType session, string deviceId, out IStatus status) {
-				var ret = _channel.DoCommand<Dictionary<string, object>>(_service, "startSession", new object[] {deviceId, session.ToString()}, out status);	
+				var ret = ((AbstractChannel)_channel).DoCommand<Dictionary<string, object>>(_service, "startSession", new object[] {deviceId, session.ToString()}, out status);	
 				// Signatures from the start reply are added before status is checked, so a failed
 				// start still passes its reply to AddSignatures.
 				_deviceSignatures.AddSignatures(ret);					
+				if ( status.IsOk() )
+					_sessionType = session;
 				return status.IsOk();
 			}
 
 			public bool EndSession() {
 				ErrorReport report;
 				var ok = AbstractChannel.SendSyncroneouslyReturnBool(_channel, _service, new object[] {GetId()}, "endSession", out report, -4711);
+				_sessionType = SessionType.NoSession;
 				if ( report != null )
 					ATServiceProvider.StatusService.ReportStatus(report.ToStatusObject(StatusSeverity.Error));
 				return ok;
+			}
+
+			public SessionType GetSessionType() {
+				return _sessionType;
+			}
+
+			/// <summary>
+			/// Switches the device into the mode and returns the mode the backend reports; null on
+			/// failure, which is reported.
+			/// </summary>
+			public string SetMode(string mode) {
+				IStatus status;
+				var ret = ((AbstractChannel)_channel).DoCommand<string>(_service, "setMode", new object[] {GetId(), mode}, out status);
+				if ( status.IsOk() )
+					return ret;
+				ATServiceProvider.StatusService.ReportStatus(status);
+				return null;
 			}
 
 			public bool Erase(Dictionary<string, int> erasedata, out IStatus status) {
@@ -209,7 +230,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 			}
 
 			public object getProperty(DeviceProperty prop, out IStatus status) {
-				var o = _channel.DoCommand<object>(_service, "getProperty", new object[] {GetId(), (int)prop}, out status);
+				var o = ((AbstractChannel)_channel).DoCommand<object>(_service, "getProperty", new object[] {GetId(), (int)prop}, out status);
 				return o;
 			}
 
@@ -236,7 +257,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
 		public IDeviceContext GetContext(string contextId) {
 			IStatus status;
-			var props = channel.DoCommand<Dictionary<string, object>>(this, "getContext", new object[] {contextId}, out status);
+			var props = ((AbstractChannel)channel).DoCommand<Dictionary<string, object>>(this, "getContext", new object[] {contextId}, out status);
 
 			// On failure the status is reported and null returned, so callers must check for null.
 			if ( status.IsOk() )
@@ -247,7 +268,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
 		public List<object> GetAvailableApplets(string dev) {
 			IStatus status;
-			var props = channel.DoCommand<List<object>>(this, "getAvailableApplets", new object[] {dev}, out status);
+			var props = ((AbstractChannel)channel).DoCommand<List<object>>(this, "getAvailableApplets", new object[] {dev}, out status);
 
 			if ( status.IsOk() )
 				return props;
@@ -255,9 +276,70 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 			return null;
 		}
 
+		public List<string> GetChildren(string id) {
+			IStatus status;
+			var list = ((AbstractChannel)channel).DoStringListCommand(this, "getChildren", new object[] {id}, out status);
+			if ( status.IsOk() )
+				return list;
+			ATServiceProvider.StatusService.ReportStatus(status);
+			return null;
+		}
+
+		public string GetDeviceConfigurationFile(string deviceName) {
+			IStatus status;
+			var file = ((AbstractChannel)channel).DoCommand<string>(this, "getDeviceConfigurationFile", new object[] {deviceName}, out status);
+			if ( status.IsOk() )
+				return file;
+			ATServiceProvider.StatusService.ReportStatus(status);
+			return null;
+		}
+
+		private readonly Dictionary<IDeviceServiceListener, IEventListener> m_serviceListeners = new Dictionary<IDeviceServiceListener, IEventListener>();
+
+		public void AddListener(IDeviceServiceListener listener) {
+			var jlist = new DeviceServiceEventListener(this, listener);
+			channel.AddEventListener(GetName(), jlist);
+			m_serviceListeners.Add(listener, jlist);
+		}
+
+		public void RemoveListener(IDeviceServiceListener listener) {
+			IEventListener jlist;
+			if ( m_serviceListeners.TryGetValue(listener, out jlist) ) {
+				channel.RemoveEventListener(GetName(), jlist);
+				m_serviceListeners.Remove(listener);
+			}
+		}
+
+		/// <summary>
+		/// Passes on the Device service's contextAdded/Changed (lists of property maps) and
+		/// contextRemoved (a list of ids) events; other events are left to the context listeners.
+		/// </summary>
+		private class DeviceServiceEventListener : IEventListener {
+			private readonly DeviceProxy m_proxy;
+			private readonly IDeviceServiceListener m_listener;
+
+			public DeviceServiceEventListener(DeviceProxy proxy, IDeviceServiceListener listener) {
+				m_proxy = proxy;
+				m_listener = listener;
+			}
+
+			public void Event(string name, byte[] data) {
+				object[] parts = JSON.ParseSequence(data);
+				if ( name.Equals("contextAdded") || name.Equals("contextChanged") ) {
+					var contexts = ((List<object>)parts[0]).ConvertAll(p => (IDeviceContext)new DeviceContext(m_proxy.channel, m_proxy, p as Dictionary<string, object>));
+					if ( name.Equals("contextAdded") )
+						m_listener.ContextAdded(contexts);
+					else
+						m_listener.ContextChanged(contexts);
+				} else if ( name.Equals("contextRemoved") ) {
+					m_listener.ContextRemoved(((List<object>)parts[0]).ConvertAll(o => o.ToString()));
+				}
+			}
+		}
+
 		public List<string> GetSupportedDevices() {
 			IStatus status;
-			var list = channel.DoStringListCommand(this, "getSupportedDevices", new object[0], out status);
+			var list = ((AbstractChannel)channel).DoStringListCommand(this, "getSupportedDevices", new object[0], out status);
 			if ( status.IsOk() )
 				return list;
 			ATServiceProvider.StatusService.ReportStatus(status);

@@ -286,6 +286,18 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                 return ok;
             }
 
+            /// <summary>
+            /// Resumes count times with extra options; a failure is reported, not returned.
+            /// </summary>
+            public bool Resume(int mode, int count, Dictionary<string, object> parms)
+            {
+                ErrorReport error;
+                bool ok = AbstractChannel.SendSyncroneouslyReturnBool(_channel, _service, new object[] { GetID(), mode, count, parms }, "resume", out error, -4711);
+                if (error != null)
+                    ATServiceProvider.StatusService.ReportStatus(error.ToStatusObject(StatusSeverity.Warning));
+                return ok;
+            }
+
             public bool Suspend(out IStatus status)
             {
                 ErrorReport error;

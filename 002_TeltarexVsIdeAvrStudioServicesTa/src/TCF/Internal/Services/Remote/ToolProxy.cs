@@ -370,6 +370,93 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                     ATServiceProvider.StatusService.ReportStatus(report.ToStatusObject(StatusSeverity.Error));
                 return res;
             }
+
+            /// <summary>
+            /// The devices the tool finds on its interface, one property map each; null on
+            /// failure, which is reported.
+            /// </summary>
+            public List<Dictionary<string, object>> DetectDevices()
+            {
+                IStatus status;
+                List<object> reply = ((AbstractChannel) _channel).DoCommand<List<object>>(_service, "detectDevices", new object[] { GetId() }, out status);
+                if (!status.IsOk())
+                {
+                    ATServiceProvider.StatusService.ReportStatus(status);
+                    return null;
+                }
+                return reply == null ? new List<Dictionary<string, object>>() : reply.ConvertAll(d => d as Dictionary<string, object>);
+            }
+
+            /// <summary>
+            /// Cancels the operation the tool is busy with; a failure is reported.
+            /// </summary>
+            public void Cancel()
+            {
+                ErrorReport report;
+                AbstractChannel.SendSyncroneouslyReturnBool(_channel, _service, new object[] { GetId() }, "cancel", out report, -4711);
+                if (report != null)
+                    ATServiceProvider.StatusService.ReportStatus(report.ToStatusObject(StatusSeverity.Error));
+            }
+
+            readonly Dictionary<IToolContextListener, IEventListener> _listeners = new Dictionary<IToolContextListener, IEventListener>();
+
+            public void AddListener(IToolContextListener listener)
+            {
+                IEventListener eListen = new ToolContextEventListener(GetId(), listener);
+                _channel.AddEventListener(_service.GetName(), eListen);
+                _listeners.Add(listener, eListen);
+            }
+
+            public void RemoveListener(IToolContextListener listener)
+            {
+                IEventListener eListen;
+                if (_listeners.TryGetValue(listener, out eListen))
+                {
+                    _channel.RemoveEventListener(_service.GetName(), eListen);
+                    _listeners.Remove(listener);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Passes on the Tool events about one context: contextChanged naming it, and
+        /// boardPropertiesChanged / interfacePropertiesChanged with its id.
+        /// </summary>
+        class ToolContextEventListener : IEventListener
+        {
+            readonly string _id;
+            readonly IToolContextListener _listener;
+
+            public ToolContextEventListener(string id, IToolContextListener listener)
+            {
+                _id = id;
+                _listener = listener;
+            }
+
+            public void Event(string name, byte[] data)
+            {
+                try
+                {
+                    object[] args = JSON.ParseSequence(data);
+                    if (name.Equals("contextChanged"))
+                    {
+                        foreach (object o in (List<object>)args[0])
+                        {
+                            object id;
+                            if (o is Dictionary<string, object> && ((Dictionary<string, object>)o).TryGetValue("ID", out id) && _id.Equals(id))
+                                _listener.ContextChanged();
+                        }
+                    }
+                    else if (name.Equals("boardPropertiesChanged") && _id.Equals(args[0]))
+                        _listener.BoardPropertiesChanged();
+                    else if (name.Equals("interfacePropertiesChanged") && _id.Equals(args[0]))
+                        _listener.InterfacePropertiesChanged();
+                }
+                catch (Exception x)
+                {
+                    ATServiceProvider.StatusService.ReportStatus(new Status(20100, StatusSeverity.Error, "failed to parse events", x));
+                }
+            }
         }
 
         class ToolEventListener : IEventListener
@@ -496,6 +583,16 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
             IStatus status;
             List<string> retVal = ((AbstractChannel) channel).DoStringListCommand(this, "getSupportedToolTypes", null,
                 out status);
+            if (status.IsOk())
+                return retVal;
+            ATServiceProvider.StatusService.ReportStatus(status);
+            return null;
+        }
+
+        public List<string> GetChildren(string id)
+        {
+            IStatus status;
+            List<string> retVal = ((AbstractChannel) channel).DoStringListCommand(this, "getChildren", new object[] { id }, out status);
             if (status.IsOk())
                 return retVal;
             ATServiceProvider.StatusService.ReportStatus(status);
