@@ -67,17 +67,19 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 {
                     // The queue is checked before the shutdown flag, so runnables already queued
                     // still run before the thread exits.
-                    while (true)
+                    // The check and the wait are under the same monitor as InvokeLater's pulse, so a
+                    // runnable queued in between cannot be missed.
+                    lock (this)
                     {
-                        lock (_queue)
+                        while (true)
                         {
-                            if (_queue.Count > 0)
-                                break;
-                        }
-                        if (_shutdown)
-                            return;
-                        lock (this)
-                        {
+                            lock (_queue)
+                            {
+                                if (_queue.Count > 0)
+                                    break;
+                            }
+                            if (_shutdown)
+                                return;
                             Monitor.Wait(this);
                         }
                     }

@@ -117,13 +117,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol {
 
         public void Write(string s)
         {
-        	int len = s.Length;
-        	// Backslashes are doubled, but the loop stops at the original length, so text after a
-        	// doubled backslash is cut off. Example: "a\b" has length 3 and becomes "a\\b", and
-        	// only "a\\" is written.
-        	s = s.Replace("\\",  "\\\\");
-        	for (int i = 0; i < len; i++) {
-        		char ch = s.ToCharArray()[i];
+        	for (int i = 0; i < s.Length; i++) {
+        		char ch = s[i];
                 // The direct store avoids a call except when the buffer is full.
                 if (tmp_buf_pos >= tmp_buf.Length) Write(ch); else tmp_buf[tmp_buf_pos++] = ch;
             }
@@ -431,18 +426,16 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol {
                 Write((double)o);
             }
             else if (o is int) {
-                // This calls Write(double) through implicit conversion, so integers are written in
-                // double text form; very large longs may lose precision.
-                Write((int)o);
+                Write(((int)o).ToString(format));
             }
             else if (o is uint) {
-                Write((uint)o);
+                Write(((uint)o).ToString(format));
             }
             else if (o is long) {
-                Write((long)o);
+                Write(((long)o).ToString(format));
             }
             else if (o is ulong) {
-                Write((ulong)o);
+                Write(((ulong)o).ToString(format));
             }
             else if (o is string) {
                 string n = (string)o;
@@ -464,8 +457,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol {
                     case '\t': Write("\\t");  break;
                     case '\b': Write("\\b");  break;
                     case '\f': Write("\\f");  break;
-                    // Double quotes are dropped from output, not escaped.
-                    case '"':  break;
+                    case '"':  Write("\\\""); break;
                     case '\\': Write("\\\\"); break;
                     default:
                         if (tmp_buf_pos >= tmp_buf.Length) Write(ch); else tmp_buf[tmp_buf_pos++] = ch;
@@ -563,10 +555,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol {
                 }
                 Write(']');
             }
-            else if (o is IronPython.Runtime.List) {
+            else if (o is IronPython.Runtime.PythonList) {
                 Write('[');
                 bool comma = false;
-                foreach (object e in o as IronPython.Runtime.List) {
+                foreach (object e in o as IronPython.Runtime.PythonList) {
                     if (comma) Write(',');
                     WriteObject(e);
                     comma = true;

@@ -57,6 +57,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol {
         if (delay > 0) {
             lock (timer_queue) {
                 timer_queue.Add(new Timer(JavaSystem.currentTimeMillis() + delay, runnable));
+                timer_queue.Sort();
 	            // Wakes the dispatcher, which may be waiting on an empty list or needs to recheck
 	            // the head entry.
 	            Monitor.Pulse(timer_queue);
@@ -121,16 +122,13 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol {
                         else
                         {
 	                        long timerMillis = JavaSystem.currentTimeMillis();
-	                        // The list is kept in insertion order, not sorted, so the head entry
-	                        // is the oldest added, not the earliest due. A later-added timer with
-	                        // a shorter delay waits behind it.
+	                        // The list is sorted, so the head entry is the earliest due.
 	                        Timer lScheduledEvent = timer_queue.First();
 	                        if (lScheduledEvent.time > timerMillis)
 	                        {
-		                        // The sleep keeps the lock, so WaitThenInvoke callers block until
-		                        // it ends. For example, a head entry due in 5000 ms stalls every
-		                        // new timer request for 5 s.
-		                        Thread.Sleep((int)(lScheduledEvent.time - timerMillis));
+		                        // The wait releases the lock and ends early when WaitThenInvoke
+		                        // adds a timer, which may be due sooner.
+		                        Monitor.Wait(timer_queue, (int)(lScheduledEvent.time - timerMillis));
 	                        }
 	                        else
 	                        {
