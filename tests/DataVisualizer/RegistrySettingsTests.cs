@@ -29,12 +29,16 @@ namespace Tests.DataVisualizer
             }
             finally
             {
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Teltarex\" + module, false);
-                using (var root = Registry.CurrentUser.OpenSubKey(@"Software\Teltarex"))
+                try
                 {
-                    if (root != null && root.SubKeyCount == 0 && root.ValueCount == 0)
-                        Registry.CurrentUser.DeleteSubKey(@"Software\Teltarex", false);
+                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Teltarex\" + module, false);
+                    using (var root = Registry.CurrentUser.OpenSubKey(@"Software\Teltarex"))
+                    {
+                        if (root != null && root.SubKeyCount == 0 && root.ValueCount == 0)
+                            Registry.CurrentUser.DeleteSubKey(@"Software\Teltarex", false);
+                    }
                 }
+                catch (System.IO.IOException) { } // Mono writes its registry files lazily
             }
         }
     }
