@@ -174,7 +174,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 {
                     // The first channel in the open state wins; channels that are closing or
                     // already closed are skipped.
-                    if (channel != null && channel.GetState() == IChannel.STATE_OPEN) return channel;
+                    if (channel != null && channel.GetState() == IChannelConstants.STATE_OPEN) return channel;
                 }
             }
             // With openNew false, this method never creates a channel, so the service getters
@@ -193,17 +193,17 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 			{
 				// Waits up to 60000 ms for the remote peer to accept the channel.
 				_channels[0] = _facadePeer.OpenChannel(60000);
-				Protocol.Protocol.Debug("Channel Opened");
+				TCF.Protocol.Protocol.Debug("Channel Opened");
 				// A null channel also clears the timeout flag, so the method can return null
 				// without logging the timeout message.
-				if (_channels[0] == null || _channels[0].GetState() == IChannel.STATE_OPEN)
+				if (_channels[0] == null || _channels[0].GetState() == IChannelConstants.STATE_OPEN)
 					_timedout = false;
 			}
 			catch(IOException)
 			{}
             if (_timedout)
             {
-                Protocol.Protocol.Debug("Failed To Open Channel(timeout)");
+                TCF.Protocol.Protocol.Debug("Failed To Open Channel(timeout)");
                 return null;
             }
 
@@ -249,11 +249,11 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /**
 		 * Returns the host name of connection
 		 */
-        public string Host { get { return _facadePeer.Host; } }
+        public string Host { get { return _facadePeer.GetAttributes()["Host"]; } }
         /**
 		 * Returns the port of connection
 		 */
-        public string Port { get { return _facadePeer.Port; } }
+        public string Port { get { return _facadePeer.GetAttributes()["Port"]; } }
 
         #endregion
         

@@ -233,7 +233,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 				return value;
 
 			DEBUG_PROPERTY_INFO[] sProprertyInfoA = new DEBUG_PROPERTY_INFO[1];
-			hr = pProperty.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DBGPROP_INFO_VALUE, radix, 0, null, 0, sProprertyInfoA);
+			hr = pProperty.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE, radix, 0, null, 0, sProprertyInfoA);
 
 			if (hr != VSConstants.S_OK)
 				return value;

@@ -1282,7 +1282,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 {
                     IDictionary<string, object> binContent = binContEnumerator.Current;
 
-                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binContent, checkOffsetAndSize: true))
+                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binContent, checkAddressSpaceName: true))
                     {
                         long address = (long) binContent[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceOffset];
                         long size = (long) binContent[ModuleServiceConstants.BinaryContentInfoProperties.FileSegmentSize];
@@ -1325,7 +1325,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 var binaryContentInfo = args.ModuleContext.GetBinaryContentInfo(out status);
                 foreach (var segment in binaryContentInfo)
                 {
-                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(segment, checkOffsetAndSize: true))
+                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(segment, checkAddressSpaceName: true))
                     {
                         string segmentName = segment[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName].ToString();
                         content += MemoryTypes.GetPresentationName(segmentName) + ": ";
@@ -1835,15 +1835,15 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 args.ModuleMode = ModuleServiceConstants.ModuleMode.ReadAndDetectFormat;
 
                 // The write mode combines two flags. Erased plus verify gives
-                // AssumeMemoryErasedAndVerifyModule, and neither gives Write.
+                // NoEraseThenWriteAndCompare, and neither gives WriteOnly.
                 if (erasedBeforeProgramming)
                     args.WriteMode = verifyAfterProgram
-                                         ? ModuleServiceConstants.WriteMode.AssumeMemoryErasedAndVerifyModule
-                                         : ModuleServiceConstants.WriteMode.AssumeMemoryErased;
+                                         ? ModuleServiceConstants.WriteMode.NoEraseThenWriteAndCompare
+                                         : ModuleServiceConstants.WriteMode.NoEraseThenWrite;
                 else
                     args.WriteMode = verifyAfterProgram
                                          ? ModuleServiceConstants.WriteMode.WriteAndVerify
-                                         : ModuleServiceConstants.WriteMode.Write;
+                                         : ModuleServiceConstants.WriteMode.WriteOnly;
 
                 ModelMemoryOperationSessionDelegateData dataSet =
                     new ModelMemoryOperationSessionDelegateData(UppercaseFirst(args.OperationName),
@@ -2310,7 +2310,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 return binaryContentInfo
                     .Where(
                         binaryContent =>
-                        ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binaryContent, checkOffsetAndSize: true) &&
+                        ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binaryContent, checkAddressSpaceName: true) &&
                         binaryContent[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName].ToString() ==
                         memoryType)
                     .Select(binaryContent => new
@@ -2352,7 +2352,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         {
             return binaryContentInfo != null && binaryContentInfo.Count == 1 &&
                     ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(
-                        binaryContentInfo[0], checkOffsetAndSize: true) &&
+                        binaryContentInfo[0], checkAddressSpaceName: true) &&
                     binaryContentInfo[0][ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName]
                         .ToString()
                         .Length == 0;
@@ -2486,7 +2486,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             {
                 if (!CyclePower())
                 {
-                    var text = ToolName == ToolName.AvrDragon
+                    var text = KnownTool.ToolName == ToolName.AvrDragon
                                    ? Resources.SetDebugWIREDragonHelp
                                    : Resources.SetDebugWIREHelp;
                     ATServiceProvider.DialogService.ShowDialog(null,

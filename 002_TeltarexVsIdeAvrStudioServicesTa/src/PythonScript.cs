@@ -402,7 +402,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 				// These globals are set after the script body runs, so top-level script code
 				// cannot see them; only functions called later can.
 				scriptScope.SetVariable("TeltarexStudio", StudioInterface.singleton);
-				scriptScope.SetVariable("ATServiceProvider", Teltarex.Studio.Services.ATServiceProvider.Instance());
+				scriptScope.SetVariable("ATServiceProvider", Teltarex.Studio.Services.ATServiceProvider.Instance);
 				_theScript = new SafeCallScriptScope(scriptScope);
 
 			}

@@ -5,6 +5,7 @@ using Teltarex.Studio.Services;
 using System.Windows.Forms;
 using System.Windows;
 using Teltarex.VsIde.AvrStudio.Utils;
+using RegistrySettings = DataVisualizerLib.RegistrySettings;
 using Microsoft.VisualStudio.Shell;
 using System.Text.RegularExpressions;
 

@@ -13,6 +13,7 @@ using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Locator;
 using Teltarex.VsIde.AvrStudio.Utils;
+using RegistrySettings = DataVisualizerLib.RegistrySettings;
 using EnvDTE;
 using Microsoft.VisualStudio.ExtensionManager;
 using Microsoft.VisualStudio.Shell;

@@ -246,7 +246,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                         // set to empty, not null.
                         ExternalTargetFamilyNameEDBG = IsExternalTargetConnectedToEdbg? GetEdbgStringProperty(20, 0): string.Empty;
                         if (device != null && interfaces != null) break;
-                        Thread.Sleep(500);
+                        System.Threading.Thread.Sleep(500);
                     }
                     catch (Exception ex)
                     {

@@ -8,5 +8,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Core
 	internal class LocalHilPeer : RemotePeer
 	{
 		private static int count;
+
+		public LocalHilPeer(System.Collections.Generic.Dictionary<string, string> attrs)
+			: base(attrs)
+		{
+		}
 	}
 }

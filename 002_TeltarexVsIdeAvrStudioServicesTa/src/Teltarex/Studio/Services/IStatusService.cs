@@ -8,6 +8,11 @@ namespace Teltarex.Studio.Services
 		void ReportStatus(IStatus status);
 
 		/// <summary>
+		/// Reports the status under a category, such as "Backend Agent".
+		/// </summary>
+		void ReportStatus(IStatus status, string category);
+
+		/// <summary>
 		/// Reports the status to the user in a message box as well.
 		/// </summary>
 		void ReportStatusInteractive(IStatus status);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Teltarex.Studio.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;

@@ -12,6 +12,16 @@ namespace Teltarex.Studio.Services.Device
 		/// </summary>
 		IDevice GetDeviceFromName(string deviceName);
 
+		/// <summary>
+		/// The device whose signature is the one read from a device, or null.
+		/// </summary>
+		IDevice GetDeviceFromDeviceId(uint signature);
+
+		/// <summary>
+		/// The device whose JTAG id (without its version bits) is the one read, or null.
+		/// </summary>
+		IDevice GetDeviceFromJtagId(uint jtagId);
+
 		Platforms GetPlatform(string deviceName);
 	}
 }

@@ -1,4 +1,4 @@
-namespace Teltarex.VsIde.AvrStudio.Utils
+namespace Teltarex.AVRStudio.Internal.Device
 {
 	/// <summary>
 	/// Maps a memory type onto the address space and memory segment type of the device

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Teltarex.VsIde.AvrStudio.Utils
+namespace Teltarex.AVRStudio.Internal.Device
 {
 	/// <summary>
 	/// The memory types that can be programmed, by the names the tools and modules use.
