@@ -35,7 +35,7 @@ namespace Teltarex.Studio.Services
 		bool IsLogged { get; }
 
 		/// <summary>
-		/// True when the operation succeeded (response OK, Success or Recovered).
+		/// True when the operation succeeded: the severity is normal.
 		/// </summary>
 		bool IsOk();
 	}

@@ -3,8 +3,9 @@ using System;
 namespace Teltarex.Studio.Services
 {
 	/// <summary>
-	/// A status built either from a severity (its response follows: errors fail, warnings end
-	/// with a warning, the rest succeed) or from a response (its severity follows the same way).
+	/// A status built either from a severity or from a response; the other follows from it. Only a
+	/// status of normal severity is OK: an information, like a warning or an error, tells of an
+	/// operation that did not succeed.
 	/// </summary>
 	public class Status : IStatus
 	{
@@ -44,7 +45,7 @@ namespace Teltarex.Studio.Services
 		{
 			ComponentId = componentId;
 			Response = response;
-			Severity = IsOk() ? StatusSeverity.Normal
+			Severity = response == StatusResponse.OK || response == StatusResponse.Success || response == StatusResponse.Recovered ? StatusSeverity.Normal
 				: response == StatusResponse.Warning || response == StatusResponse.Cancel ? StatusSeverity.Warning : StatusSeverity.Error;
 			Message = message;
 			IsLogged = true;
@@ -75,7 +76,7 @@ namespace Teltarex.Studio.Services
 
 		public bool IsOk()
 		{
-			return Response == StatusResponse.OK || Response == StatusResponse.Success || Response == StatusResponse.Recovered;
+			return Severity == StatusSeverity.Normal;
 		}
 	}
 }
