@@ -9,8 +9,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Core
 	{
 		private static int count;
 
-		public LocalHilPeer(System.Collections.Generic.Dictionary<string, string> attrs)
-			: base(attrs)
+		internal LocalHilPeer(System.Collections.Generic.Dictionary<string, string> attrs) : base(attrs)
 		{
 		}
 	}
