@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
-using Collection = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util.Collection;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 
 namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services

@@ -1,6 +1,5 @@
 using System;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol.Json;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util;
 
 namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services

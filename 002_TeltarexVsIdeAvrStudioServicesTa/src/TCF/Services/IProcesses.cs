@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.processes;
-using Collection = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util.Collection;
 
 namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services
 {

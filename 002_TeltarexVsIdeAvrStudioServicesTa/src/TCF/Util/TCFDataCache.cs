@@ -103,7 +103,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util
         {
             // Disconnected caches count as valid, with default data and no error, so waiters are
             // released.
-            if (channel.GetState () != IChannel.State.connected) {
+            if (channel.GetState () != IChannelConstants.STATE_OPEN) {
                 // Validate with no data
                 error = null;
                 command = null;
@@ -137,7 +137,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util
                 return;
             command = null;
             // Data arriving after a disconnect is discarded, matching the state Validate sets.
-            if (channel.GetState() != IChannel.State.connected)
+            if (channel.GetState() != IChannelConstants.STATE_OPEN)
                 data = default(T);
             this.error = error;
             this.data = data;

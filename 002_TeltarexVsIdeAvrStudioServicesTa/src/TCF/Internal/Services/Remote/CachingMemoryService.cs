@@ -6,6 +6,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 {
     using TCF.Protocol;
     using TCF.Services;
+    using IMemoryContext = TCF.Services.Memory.IMemoryContext;
 
     /// <summary>
     /// Memory service wrapper that caches memory reads.

@@ -286,6 +286,12 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                 return ok;
             }
 
+            public bool Resume(int mode, int count, Dictionary<string, object> parms)
+            {
+                ErrorReport error;
+                return AbstractChannel.SendSyncroneouslyReturnBool(_channel, _service, new object[] { GetID(), mode, count, parms }, "resume", out error, -4711);
+            }
+
             public bool Suspend(out IStatus status)
             {
                 ErrorReport error;

@@ -240,6 +240,47 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                 }
             }
 
+            readonly List<IToolContextListener> _listeners = new List<IToolContextListener>();
+
+            public void AddListener(IToolContextListener listener)
+            {
+                _listeners.Add(listener);
+            }
+
+            public void RemoveListener(IToolContextListener listener)
+            {
+                _listeners.Remove(listener);
+            }
+
+            /// <summary>
+            /// Called by the proxy when a contextChanged event replaces this context with next;
+            /// the listeners move to next.
+            /// </summary>
+            internal void Changed(ToolContext next)
+            {
+                next._listeners.AddRange(_listeners);
+                foreach (IToolContextListener l in _listeners.ToArray())
+                    l.ContextChanged();
+            }
+
+            public void Cancel()
+            {
+                ErrorReport report;
+                AbstractChannel.SendSyncroneouslyReturnBool(_channel, _service, new object[] { GetId() }, "cancel", out report);
+                if (report != null)
+                    ATServiceProvider.StatusService.ReportStatus(report.ToStatusObject(StatusSeverity.Error));
+            }
+
+            public List<Dictionary<string, object>> DetectDevices()
+            {
+                IStatus status;
+                List<object> reply = ((AbstractChannel) _channel).DoCommand<List<object>>(_service, "detectDevices", new object[] { GetId() }, out status);
+                if (status.IsOk() && reply != null)
+                    return reply.ConvertAll(o => o as Dictionary<string, object>);
+                ATServiceProvider.StatusService.ReportStatus(status);
+                return null;
+            }
+
             public bool CheckFirmware(out IStatus status)
             {
                 status = new Status(20100, StatusResponse.OK, "Operation successful.");
@@ -491,6 +532,16 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
             return null;
         }
 
+        public List<string> GetChildren(string id)
+        {
+            IStatus status;
+            List<string> retVal = ((AbstractChannel) channel).DoStringListCommand(this, "getChildren", new object[] {id}, out status);
+            if (status.IsOk())
+                return retVal;
+            ATServiceProvider.StatusService.ReportStatus(status);
+            return null;
+        }
+
         public List<string> GetSupportedToolTypes()
         {
             IStatus status;
@@ -677,7 +728,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                     string id = context.GetId();
                     // Changes for ids that were never added are dropped and not inserted.
                     if (_toolContexts.ContainsKey(id))
+                    {
+                        ((ToolContext)_toolContexts[id]).Changed((ToolContext)context);
                         _toolContexts[id] = context;
+                    }
                 }
             }
         }
