@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Core;
+using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Local;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
@@ -25,6 +26,18 @@ namespace Tests.TCF
             object[] reply = new TaskCommand(pair[0], pair[0].GetRemoteService("Diagnostics"), "echo", text).Wait();
             Assert.Equal(text, reply[0]);
             pair[0].Close();
+        }
+
+        [Fact]
+        public void LocalPeerOpensALoopChannelThatServesItsOwnDiagnostics()
+        {
+            TcfSetup.StartProtocol();
+            IChannel loop = LocatorService.GetLocalPeer().OpenChannel(0);
+            for (int i = 0; i < 100 && loop.GetState() != IChannelConstants.STATE_OPEN; i++) Thread.Sleep(50);
+            Assert.IsType<ChannelLoop>(loop);
+            object[] reply = new TaskCommand(loop, loop.GetRemoteService("Diagnostics"), "echoFP", 2.5).Wait();
+            Assert.Equal(2.5, reply[0]);
+            loop.Close();
         }
 
         [Fact]
