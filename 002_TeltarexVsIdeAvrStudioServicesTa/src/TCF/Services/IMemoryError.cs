@@ -1,7 +1,9 @@
-namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services {
+namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services
+{
 	/// <summary>
-	/// Receives the error of a memory operation; no members are called.
+	/// Receives the errors of a memory transfer of <see cref="IMemoryContext"/>.
 	/// </summary>
-	public interface IMemoryError {
+	public interface IMemoryError
+	{
 	}
 }

@@ -1,8 +1,10 @@
-namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services {
+namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services
+{
 	/// <summary>
-	/// Kind of trace source, sent to Trace "activate" as its number; the values are those the
-	/// backend's getSupportedTraceSourceTypes reports.
+	/// A source of trace data, by the number the Trace service gives it (see
+	/// <see cref="ITcfTraceService.GetSupportedTraceSourceTypes"/>).
 	/// </summary>
-	public enum TraceSourceType {
+	public enum TraceSourceType
+	{
 	}
 }
