@@ -7,7 +7,9 @@ using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Loca
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
+using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Diagnostics;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Locator;
+using TcfProtocol = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol.Protocol;
 using Xunit;
 
 namespace Tests.TCF
@@ -22,9 +24,13 @@ namespace Tests.TCF
             Assert.Contains("Diagnostics", pair[0].GetRemoteServices());
             Assert.Contains("Locator", pair[0].GetRemoteServices());
 
+            var diagnostics = Assert.IsType<DiagnosticsProxy>(pair[0].GetRemoteService(typeof(IDiagnostics)));
+            var echoed = new Echoed();
             string text = "esc \u0003 esc-zero \u0003\u0000 end";
-            object[] reply = new TaskCommand(pair[0], pair[0].GetRemoteService("Diagnostics"), "echo", text).Wait();
-            Assert.Equal(text, reply[0]);
+            TcfProtocol.InvokeAndWait(new Run(() => diagnostics.Echo(text, echoed)));
+            Assert.True(echoed.Signal.Wait(5000));
+            Assert.Null(echoed.Error);
+            Assert.Equal(text, echoed.Text);
             pair[0].Close();
         }
 
@@ -44,9 +50,11 @@ namespace Tests.TCF
         public void UnknownCommandAndErrorObjectReachTheCommandAsErrorReports()
         {
             ChannelTCP[] pair = TcfSetup.OpenPair();
-            var rejected = new TaskCommand(pair[0], pair[0].GetRemoteService("Diagnostics"), "not implemented command");
-            var error = Assert.IsType<ErrorReport>(Assert.Throws<AggregateException>(() => rejected.Wait()).InnerException);
-            Assert.Equal(IErrorReportConstants.TCF_ERROR_INV_COMMAND, error.GetErrorCode());
+            var diagnostics = (IDiagnostics)pair[0].GetRemoteService(typeof(IDiagnostics));
+            var rejected = new Echoed();
+            TcfProtocol.InvokeAndWait(new Run(() => diagnostics.Not_implemented_command(rejected)));
+            Assert.True(rejected.Signal.Wait(5000));
+            Assert.Equal(IErrorReportConstants.TCF_ERROR_INV_COMMAND, Assert.IsType<ErrorReport>(rejected.Error).GetErrorCode());
 
             var locator = (ILocator)pair[0].GetRemoteService(typeof(ILocator));
             var redirected = new Redirected();
@@ -54,6 +62,34 @@ namespace Tests.TCF
             Assert.True(redirected.Signal.Wait(5000));
             Assert.Equal(IErrorReportConstants.TCF_ERROR_UNKNOWN_PEER, ((IErrorReport)redirected.Error).GetErrorCode());
             Assert.Contains("Unknown peer ID", redirected.Error.Message);
+            pair[0].Close();
+        }
+
+        [Fact]
+        public void SynchronousCallsTurnErrorFirstRepliesIntoResultOrStatus()
+        {
+            ChannelTCP[] pair = TcfSetup.OpenPair();
+            pair[1].AddCommandServer("Probe", new Probe(pair[1]));
+            var probe = new GenericProxy(pair[0], "Probe");
+
+            Teltarex.Studio.Services.IStatus status;
+            var map = pair[0].DoCommand<System.Collections.Generic.Dictionary<string, object>>(probe, "get", new object[] { "id" }, out status);
+            Assert.True(status.IsOk());
+            SymbolInfo info = AbstractChannel.ParseResult<SymbolInfo>(map);
+            Assert.Equal("id", info.Name);
+            Assert.Equal(5, info.Size);
+            Assert.Equal(ulong.MaxValue, info.Address);
+
+            Assert.Null(pair[0].DoCommand<string>(probe, "fail", null, out status));
+            Assert.False(status.IsOk());
+            Assert.Contains("memories are locked", status.Message);
+
+            ErrorReport report;
+            Assert.True(AbstractChannel.SendSyncroneouslyReturnBool(pair[0], probe, null, "yes", out report));
+            Assert.False(AbstractChannel.SendSyncroneouslyReturnBool(pair[0], probe, null, "no", out report));
+            Assert.Null(report);
+            Assert.False(AbstractChannel.SendSyncroneouslyReturnBool(pair[0], probe, null, "fail", out report));
+            Assert.Equal(131121, report.GetErrorCode());
             pair[0].Close();
         }
 
@@ -86,6 +122,26 @@ namespace Tests.TCF
             Assert.Throws<InvalidOperationException>(() => new TaskCommand(pair[0], new GenericProxy(pair[0], "Silent"), "late"));
         }
 
+        private class Echoed : DoneEcho, DoneNotImplementedCommand
+        {
+            public readonly ManualResetEventSlim Signal = new ManualResetEventSlim();
+            public Exception Error;
+            public string Text;
+
+            public void DoneEcho(IToken token, Exception error, string s)
+            {
+                Error = error;
+                Text = s;
+                Signal.Set();
+            }
+
+            public void DoneNotImplementedCommand(IToken token, Exception error)
+            {
+                Error = error;
+                Signal.Set();
+            }
+        }
+
         private class Redirected : DoneRedirect
         {
             public readonly ManualResetEventSlim Signal = new ManualResetEventSlim();
@@ -106,6 +162,26 @@ namespace Tests.TCF
             public void PeerChanged(IPeer peer) { }
             public void PeerRemoved(string id) { }
             public void PeerHeartBeat(string id) { }
+        }
+
+        /// <summary>
+        /// Replies error first, as the backend's services do.
+        /// </summary>
+        private class Probe : ICommandServer
+        {
+            private readonly IChannel channel;
+            public Probe(IChannel channel) { this.channel = channel; }
+
+            public void Command(IToken token, string name, byte[] data)
+            {
+                object result = name == "get"
+                    ? new System.Collections.Generic.Dictionary<string, object> { { "Name", JSON.ParseSequence(data)[0] }, { "Size", 5 }, { "Address", ulong.MaxValue } }
+                    : (object)(name == "yes");
+                object error = name == "fail"
+                    ? new System.Collections.Generic.Dictionary<string, object> { { "Code", 131121 }, { "Format", "memories are locked" } }
+                    : null;
+                channel.SendResult(token, JSON.ToJSONSequence(new object[] { error, name == "fail" ? null : result }));
+            }
         }
 
         private class Silent : ICommandServer

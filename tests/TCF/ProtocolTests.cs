@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF;
 using Xunit;
 using TcfProtocol = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol.Protocol;
 
@@ -10,13 +9,6 @@ namespace Tests.TCF
 {
     public class ProtocolTests
     {
-        private class Run : IRunnable
-        {
-            private readonly Action action;
-            public Run(Action action) { this.action = action; }
-            void IRunnable.Run() { action(); }
-        }
-
         [Fact]
         public void ShortTimerIsNotHeldBackByALongerOneAddedFirst()
         {

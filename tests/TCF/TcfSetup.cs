@@ -66,6 +66,13 @@ namespace Tests.TCF
         }
     }
 
+    internal class Run : Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.IRunnable
+    {
+        private readonly Action action;
+        public Run(Action action) { this.action = action; }
+        void Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.IRunnable.Run() { action(); }
+    }
+
     /// <summary>
     /// A command whose reply values (or error) complete a task.
     /// </summary>
