@@ -46,6 +46,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 		private volatile int state = IChannelConstants.STATE_OPENING;
 		private readonly object out_lock = new object();
 		private readonly ManualResetEvent open_or_closed = new ManualResetEvent(false);
+		/// <summary>
+		/// Set at the first Hello; the Hello after a redirect only renews the remote services.
+		/// </summary>
+		private bool announced;
 
 		private readonly Dictionary<string, IService> local_services = new Dictionary<string, IService>();
 		private Dictionary<string, IService> remote_services = new Dictionary<string, IService>();
@@ -135,7 +139,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 		}
 
 		private void HandleMessage(byte[] msg) {
-			if (msg.Length == 0 || state == IChannelConstants.STATE_CLOSED) return;
+			if (msg.Length == 0) return;
 			try {
 				char type = (char)msg[0];
 				int pos = 2;
@@ -206,10 +210,11 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 			Dictionary<string, IService> services = new Dictionary<string, IService>();
 			ServiceManager.OnChannelOpened(this, names, services);
 			remote_services = services;
-			bool was_open = state == IChannelConstants.STATE_OPEN;
+			if (state == IChannelConstants.STATE_CLOSED) return;
 			state = IChannelConstants.STATE_OPEN;
 			open_or_closed.Set();
-			if (was_open) return;
+			if (announced) return;
+			announced = true;
 			TransportManager.ChannelOpened(this);
 			foreach (IChannelListener l in channel_listeners.ToArray()) l.OnChannelOpened();
 		}
