@@ -106,20 +106,21 @@ namespace Tests.TCF
         }
 
         [Fact]
-        public void CloseEndsPendingCommandsAndTheOtherSide()
+        public void PeerClosingDeliversItsLastReplyAndEndsPendingCommands()
         {
             ChannelTCP[] pair = TcfSetup.OpenPair();
-            pair[1].AddCommandServer("Silent", new Silent());
-            var pending = new TaskCommand(pair[0], new GenericProxy(pair[0], "Silent"), "wait");
+            pair[1].AddCommandServer("Bye", new Bye(pair[1]));
+            var service = new GenericProxy(pair[0], "Bye");
             var terminated = new ManualResetEventSlim();
             ((RemotePeer)pair[0].GetRemotePeer()).terminateCallback = p => terminated.Set();
 
-            pair[0].Close();
+            var pending = new TaskCommand(pair[0], service, "wait");
+            var answered = new TaskCommand(pair[0], service, "bye");
+            Assert.Equal("bye", answered.Wait()[0]);
             Assert.ThrowsAny<Exception>(() => pending.Wait());
             Assert.True(terminated.Wait(5000));
-            for (int i = 0; i < 100 && pair[1].GetState() != IChannelConstants.STATE_CLOSED; i++) Thread.Sleep(50);
-            Assert.Equal(IChannelConstants.STATE_CLOSED, pair[1].GetState());
-            Assert.Throws<InvalidOperationException>(() => new TaskCommand(pair[0], new GenericProxy(pair[0], "Silent"), "late"));
+            Assert.Equal(IChannelConstants.STATE_CLOSED, pair[0].GetState());
+            Assert.Throws<InvalidOperationException>(() => new TaskCommand(pair[0], service, "late"));
         }
 
         private class Echoed : DoneEcho, DoneNotImplementedCommand
@@ -184,9 +185,20 @@ namespace Tests.TCF
             }
         }
 
-        private class Silent : ICommandServer
+        /// <summary>
+        /// Leaves "wait" unanswered; answers "bye" and then closes its channel.
+        /// </summary>
+        private class Bye : ICommandServer
         {
-            public void Command(IToken token, string name, byte[] data) { }
+            private readonly IChannel channel;
+            public Bye(IChannel channel) { this.channel = channel; }
+
+            public void Command(IToken token, string name, byte[] data)
+            {
+                if (name != "bye") return;
+                channel.SendResult(token, JSON.ToJSONSequence(new object[] { "bye" }));
+                channel.Close();
+            }
         }
     }
 }
