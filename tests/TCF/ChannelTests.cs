@@ -86,6 +86,7 @@ namespace Tests.TCF
 
             ErrorReport report;
             Assert.True(AbstractChannel.SendSyncroneouslyReturnBool(pair[0], probe, null, "yes", out report));
+            Assert.True(AbstractChannel.SendSyncroneouslyReturnBool(pair[0], probe, null, "void", out report));
             Assert.False(AbstractChannel.SendSyncroneouslyReturnBool(pair[0], probe, null, "no", out report));
             Assert.Null(report);
             Assert.False(AbstractChannel.SendSyncroneouslyReturnBool(pair[0], probe, null, "fail", out report));
@@ -177,7 +178,7 @@ namespace Tests.TCF
             {
                 object result = name == "get"
                     ? new System.Collections.Generic.Dictionary<string, object> { { "Name", JSON.ParseSequence(data)[0] }, { "Size", 5 }, { "Address", ulong.MaxValue } }
-                    : (object)(name == "yes");
+                    : name == "void" ? null : (object)(name == "yes");
                 object error = name == "fail"
                     ? new System.Collections.Generic.Dictionary<string, object> { { "Code", 131121 }, { "Format", "memories are locked" } }
                     : null;

@@ -23,7 +23,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 			CommandState state = cmd.WaitForReplyOrTimeout();
 			if (cmd.ErrorReport != null)
 				status = cmd.ErrorReport.ToStatusObject(StatusSeverity.Error);
-			else if (state == CommandState.RECEIVED_REPLY || state == CommandState.SENT)
+			else if (state == CommandState.RECEIVED_REPLY)
 				status = new Status(20100, StatusResponse.OK, "Operation successful.");
 			else
 				status = new Status(20100, StatusSeverity.Error, "TCF command: " + service.GetName() + ":" + command + " failed: " + state);
@@ -54,7 +54,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 			GenericSyncroneusCommand cmd = new GenericSyncroneusCommand(channel, service, args, command, timeoutMs);
 			CommandState state = cmd.WaitForReplyOrTimeout();
 			error = cmd.ErrorReport;
-			return error == null && (state == CommandState.RECEIVED_REPLY || state == CommandState.SENT) && !false.ToString().Equals(cmd.Result);
+			return error == null && state == CommandState.RECEIVED_REPLY && !false.ToString().Equals(cmd.Result);
 		}
 	}
 }

@@ -197,7 +197,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
                         }
 
                         // Example: args {null} gives RECEIVED_REPLY. args {err} keeps
-                        // RECEIVED_ERROR. With two or more elements the earlier state stands. Null
+                        // RECEIVED_ERROR. With two or more elements the earlier state stands,
+                        // except that a reply of nulls only, {null, null}, is a reply too. Null
                         // args leaves State as SENT.
                         if (args != null)
                         {
@@ -214,6 +215,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
                                 {
                                     State = Core.CommandState.RECEIVED_REPLY;
                                 }
+                            }
+                            else if (State == Core.CommandState.SENT)
+                            {
+                                State = Core.CommandState.RECEIVED_REPLY;
                             }
                         }
                     }
