@@ -81,6 +81,20 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         #region Package Members
 
         /// <summary>
+        /// Called once the package is sited: offers the target service, adds the command that
+        /// shows the TCF peers window and lets the IDE's service lookups go through this package.
+        /// </summary>
+        protected override void Initialize()
+        {
+            base.Initialize();
+            Teltarex.Studio.Services.ATServiceProvider.ServiceProvider = this;
+            ((IServiceContainer)this).AddService(typeof(Teltarex.Studio.Services.STargetService), CreateService, true);
+            OleMenuCommandService commands = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
+            if (commands != null)
+                commands.AddCommand(new MenuCommand(ShowTcfPeersWindow, new CommandID(GuidList.guidTargetManagerCmdSet, (int)PkgCmdIDList.targetsView)));
+        }
+
+        /// <summary>
         /// Returns a new TargetService only for STargetService and null for any other type.
         /// </summary>
         private object CreateService(IServiceContainer container, Type serviceType)
