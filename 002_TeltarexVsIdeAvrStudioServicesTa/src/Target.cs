@@ -27,8 +27,6 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 		// The read id follows the marker after one separator, e.g. "Unexpected JTAG ID 0x4970203F".
 		private static readonly Regex signatureInMessage = new Regex(@"Unexpected (signature|Chip Identifier|JTAG ID).(?:0x)?([0-9A-Fa-f]{1,8})");
 
-		private readonly IToolInfo toolInfo;
-		private readonly IDeviceService deviceProxy;
 		private IDeviceContext deviceContext;
 
 		/// <summary>
@@ -51,34 +49,33 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 		protected int targetAge = 1;
 
 		public Target(KnownTool tool)
-			: this(tool, tool == null ? null : tool.ToolConnection, tool == null ? null : tool.ToolInfo,
-				   tool == null ? null : tool.DeviceProxy, null, null, ATServiceProvider.DeviceService)
+			: this(tool, null, null, null, null, null, ATServiceProvider.DeviceService)
 		{
-			AbstractChannel channel = tool == null ? null : tool.GetChannel();
+			AbstractChannel channel = KnownTool.GetChannel();
 			if (channel != null)
 			{
 				moduleProxy = new ModuleProxy(channel);
-				Memory = tool.GetMemoryService();
+				Memory = KnownTool.GetMemoryService();
 			}
 		}
 
 		public Target(KnownTool tool, Connection toolconnection, IToolInfo toolInfo, IDeviceService deviceProxy,
 					  IModuleProxy moduleProxy, IMemory memoryProxy, IDeviceInfoService deviceService)
 		{
-			KnownTool = tool;
-			this.toolInfo = toolInfo;
-			this.deviceProxy = deviceProxy;
+			// Without a tool, one is made of the connection, info and device proxy; it has no peer,
+			// so no channel and none of the proxies below.
+			KnownTool = tool ?? new KnownTool(null, deviceProxy, toolconnection, toolInfo);
 			this.moduleProxy = moduleProxy;
 			Memory = memoryProxy;
 			DeviceService = deviceService;
 
-			AbstractChannel channel = tool == null ? null : tool.GetChannel();
+			AbstractChannel channel = KnownTool.GetChannel();
 			if (channel != null)
 			{
 				ExpressionsProxy = new ExpressionsProxy(channel);
 				StackTraceProxy = new StackTraceProxy(channel);
 				SymbolsProxy = new SymbolsProxy(channel);
-				LineNumbersProxy = new CachingLineNumberService(tool.GetLineNumberService());
+				LineNumbersProxy = new CachingLineNumberService(KnownTool.GetLineNumberService());
 				ProcessesProxyObject = new ProcessesProxy(channel);
 				TraceProxy = new TraceProxy(channel);
 			}
@@ -93,13 +90,12 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 			get { return KnownTool; }
 		}
 
+		/// <summary>
+		/// The tool's name and serial number, e.g. "JTAGICE3 (J30200001234)".
+		/// </summary>
 		public string Name
 		{
-			get
-			{
-				string name = KnownTool == null ? string.Empty : KnownTool.Name;
-				return Device == null ? name : name + " " + Device.Name;
-			}
+			get { return KnownTool.Name; }
 		}
 
 		public TargetStateEnum TargetState { get; set; }
@@ -173,7 +169,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 		{
 			get
 			{
-				CoreProperties props = Device == null || KnownTool == null ? null : KnownTool.GetDeviceDebugInfo(Device.Name);
+				CoreProperties props = Device == null ? null : KnownTool.GetDeviceDebugInfo(Device.Name);
 				return props == null ? null : props.Iface;
 			}
 		}
@@ -213,8 +209,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 		}
 
 		/// <summary>
-		/// Checks that the device is known and that the interface is one the tool and the device
-		/// both have. A null interface leaves the choice to the tool.
+		/// Checks that the device is known and that the tool has the interface. A null interface
+		/// leaves the choice to the tool.
 		/// </summary>
 		public IStatus ValidateInterfaceAndDevice(string targetInterface, string deviceName)
 		{
@@ -229,7 +225,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 			InterfaceName iface = new InterfaceName(targetInterface);
 			if (!iface.IsValidInterface())
 				return StatusUtil.CreateErrorStatus("Unknown interface: '" + targetInterface + "'.");
-			// TODO tool and device interface lists
+			// The tool's own list of interfaces spells debugWIRE "DW".
+			string toolName = iface.Current == ToolDeviceInterfaceName.DebugWire ? "DW" : iface.Current;
+			if (!KnownTool.ToolSdk.SupportsInterface(toolName))
+				return StatusUtil.CreateErrorStatus("The tool has no " + iface.Current + " interface.");
 			return KnownTool.OkStatus;
 		}
 
