@@ -1,5 +1,6 @@
 using Teltarex.AVRStudio.Internal.Device;
 using Teltarex.Studio.Services;
+using Teltarex.VsIde.AvrStudio.Utils;
 using Teltarex.Studio.Services.Device;
 using Teltarex.Studio.Services.Tool;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.SegmentMemoryOperation;
@@ -1281,7 +1282,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 {
                     IDictionary<string, object> binContent = binContEnumerator.Current;
 
-                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binContent, checkOffsetAndSize: true))
+                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binContent, true))
                     {
                         long address = (long) binContent[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceOffset];
                         long size = (long) binContent[ModuleServiceConstants.BinaryContentInfoProperties.FileSegmentSize];
@@ -1324,7 +1325,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 var binaryContentInfo = args.ModuleContext.GetBinaryContentInfo(out status);
                 foreach (var segment in binaryContentInfo)
                 {
-                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(segment, checkOffsetAndSize: true))
+                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(segment, true))
                     {
                         string segmentName = segment[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName].ToString();
                         content += MemoryTypes.GetPresentationName(segmentName) + ": ";
@@ -1834,15 +1835,15 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 args.ModuleMode = ModuleServiceConstants.ModuleMode.ReadAndDetectFormat;
 
                 // The write mode combines two flags. Erased plus verify gives
-                // AssumeMemoryErasedAndVerifyModule, and neither gives Write.
+                // NoEraseThenWriteAndCompare, and neither gives WriteOnly.
                 if (erasedBeforeProgramming)
                     args.WriteMode = verifyAfterProgram
-                                         ? ModuleServiceConstants.WriteMode.AssumeMemoryErasedAndVerifyModule
-                                         : ModuleServiceConstants.WriteMode.AssumeMemoryErased;
+                                         ? ModuleServiceConstants.WriteMode.NoEraseThenWriteAndCompare
+                                         : ModuleServiceConstants.WriteMode.NoEraseThenWrite;
                 else
                     args.WriteMode = verifyAfterProgram
                                          ? ModuleServiceConstants.WriteMode.WriteAndVerify
-                                         : ModuleServiceConstants.WriteMode.Write;
+                                         : ModuleServiceConstants.WriteMode.WriteOnly;
 
                 ModelMemoryOperationSessionDelegateData dataSet =
                     new ModelMemoryOperationSessionDelegateData(UppercaseFirst(args.OperationName),
@@ -2309,7 +2310,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 return binaryContentInfo
                     .Where(
                         binaryContent =>
-                        ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binaryContent, checkOffsetAndSize: true) &&
+                        ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binaryContent, true) &&
                         binaryContent[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName].ToString() ==
                         memoryType)
                     .Select(binaryContent => new
@@ -2351,7 +2352,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         {
             return binaryContentInfo != null && binaryContentInfo.Count == 1 &&
                     ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(
-                        binaryContentInfo[0], checkOffsetAndSize: true) &&
+                        binaryContentInfo[0], true) &&
                     binaryContentInfo[0][ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName]
                         .ToString()
                         .Length == 0;
@@ -2485,7 +2486,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             {
                 if (!CyclePower())
                 {
-                    var text = ToolName == ToolName.AvrDragon
+                    var text = KnownTool.ToolName == ToolName.AvrDragon
                                    ? Resources.SetDebugWIREDragonHelp
                                    : Resources.SetDebugWIREHelp;
                     ATServiceProvider.DialogService.ShowDialog(null,
