@@ -1,6 +1,5 @@
 using Teltarex.AVRStudio.Internal.Device;
 using Teltarex.Studio.Services;
-using Teltarex.VsIde.AvrStudio.Utils;
 using Teltarex.Studio.Services.Device;
 using Teltarex.Studio.Services.Tool;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.SegmentMemoryOperation;
@@ -1283,7 +1282,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 {
                     IDictionary<string, object> binContent = binContEnumerator.Current;
 
-                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binContent, true))
+                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binContent, checkOffsetAndSize: true))
                     {
                         long address = (long) binContent[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceOffset];
                         long size = (long) binContent[ModuleServiceConstants.BinaryContentInfoProperties.FileSegmentSize];
@@ -1326,7 +1325,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 var binaryContentInfo = args.ModuleContext.GetBinaryContentInfo(out status);
                 foreach (var segment in binaryContentInfo)
                 {
-                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(segment, true))
+                    if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(segment, checkOffsetAndSize: true))
                     {
                         string segmentName = segment[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName].ToString();
                         content += MemoryTypes.GetPresentationName(segmentName) + ": ";
@@ -1836,15 +1835,15 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 args.ModuleMode = ModuleServiceConstants.ModuleMode.ReadAndDetectFormat;
 
                 // The write mode combines two flags. Erased plus verify gives
-                // NoEraseThenWriteAndCompare, and neither gives WriteOnly.
+                // AssumeMemoryErasedAndVerifyModule, and neither gives Write.
                 if (erasedBeforeProgramming)
                     args.WriteMode = verifyAfterProgram
-                                         ? ModuleServiceConstants.WriteMode.NoEraseThenWriteAndCompare
-                                         : ModuleServiceConstants.WriteMode.NoEraseThenWrite;
+                                         ? ModuleServiceConstants.WriteMode.AssumeMemoryErasedAndVerifyModule
+                                         : ModuleServiceConstants.WriteMode.AssumeMemoryErased;
                 else
                     args.WriteMode = verifyAfterProgram
                                          ? ModuleServiceConstants.WriteMode.WriteAndVerify
-                                         : ModuleServiceConstants.WriteMode.WriteOnly;
+                                         : ModuleServiceConstants.WriteMode.Write;
 
                 ModelMemoryOperationSessionDelegateData dataSet =
                     new ModelMemoryOperationSessionDelegateData(UppercaseFirst(args.OperationName),
@@ -2311,7 +2310,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 return binaryContentInfo
                     .Where(
                         binaryContent =>
-                        ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binaryContent, true) &&
+                        ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(binaryContent, checkOffsetAndSize: true) &&
                         binaryContent[ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName].ToString() ==
                         memoryType)
                     .Select(binaryContent => new
@@ -2353,7 +2352,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         {
             return binaryContentInfo != null && binaryContentInfo.Count == 1 &&
                     ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(
-                        binaryContentInfo[0], true) &&
+                        binaryContentInfo[0], checkOffsetAndSize: true) &&
                     binaryContentInfo[0][ModuleServiceConstants.BinaryContentInfoProperties.AddressSpaceName]
                         .ToString()
                         .Length == 0;
@@ -2487,7 +2486,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             {
                 if (!CyclePower())
                 {
-                    var text = KnownTool.ToolName == ToolName.AvrDragon
+                    var text = ToolName == ToolName.AvrDragon
                                    ? Resources.SetDebugWIREDragonHelp
                                    : Resources.SetDebugWIREHelp;
                     ATServiceProvider.DialogService.ShowDialog(null,

@@ -12,16 +12,6 @@ namespace Teltarex.Studio.Services.Device
 		/// </summary>
 		IDevice GetDeviceFromName(string deviceName);
 
-		/// <summary>
-		/// The device whose signature (device id) this is, or null.
-		/// </summary>
-		IDevice GetDeviceFromDeviceId(uint deviceId);
-
-		/// <summary>
-		/// The device whose JTAG id this is (version bits masked off), or null.
-		/// </summary>
-		IDevice GetDeviceFromJtagId(uint jtagId);
-
 		Platforms GetPlatform(string deviceName);
 	}
 }
