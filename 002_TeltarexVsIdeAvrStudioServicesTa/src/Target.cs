@@ -28,6 +28,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 		private static readonly Regex signatureInMessage = new Regex(@"Unexpected (signature|Chip Identifier|JTAG ID).(?:0x)?([0-9A-Fa-f]{1,8})");
 
 		private IDeviceContext deviceContext;
+		private DeviceSignatures sessionSignatures;
 
 		/// <summary>
 		/// The project's settings for the device, handed on by KnownTool.SetSavedTargetAttributes.
@@ -175,12 +176,21 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 		}
 
 		/// <summary>
-		/// The backend's context of the device; it is kept until it is replaced or refreshed.
+		/// The backend's context of the device. A refresh gives a new context object for the same
+		/// id, without the signatures its session start read; those are kept for
+		/// DoesSignatureMatch.
 		/// </summary>
 		public IDeviceContext DeviceContext
 		{
 			get { return deviceContext; }
-			set { deviceContext = value; }
+			set
+			{
+				if (value == null || deviceContext == null || value.GetId() != deviceContext.GetId())
+					sessionSignatures = null;
+				else if (deviceContext.GetDeviceSignatures().Count > 0)
+					sessionSignatures = deviceContext.GetDeviceSignatures();
+				deviceContext = value;
+			}
 		}
 
 		public string DeviceContextId
@@ -242,12 +252,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 		{
 			checksumDevice = null;
 			DeviceSignatures signatures = new DeviceSignatures();
-			if (message == null)
-			{
-				if (DeviceContext != null && DeviceContext.GetDeviceSignatures() != null)
-					signatures = DeviceContext.GetDeviceSignatures();
-			}
-			else
+			if (message != null)
 			{
 				foreach (Match match in signatureInMessage.Matches(message))
 				{
@@ -255,7 +260,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 					signatures.AddSignature(match.Groups[1].Value == "JTAG ID" ? DeviceSignatures.SignatureTypes.JtagId : DeviceSignatures.SignatureTypes.DeviceId, value);
 				}
 			}
-			DeviceSignatures = signatures;
+			else if (DeviceContext != null && DeviceContext.GetDeviceSignatures().Count > 0)
+				signatures = DeviceContext.GetDeviceSignatures();
+			else if (sessionSignatures != null)
+				signatures = sessionSignatures;
 
 			IDevice readDevice = null;
 			uint signature = signatures.GetSignature(DeviceSignatures.SignatureTypes.DeviceId);
