@@ -2,7 +2,8 @@
 // serial number, USB ids, firmware, target supply) wired to one simulated AVR device whose
 // memories (flash, EEPROM, fuses, lock bits, signature) are byte arrays. It serves the Tool,
 // Device, Memory and Stream commands of the target service and hands Modules to ModuleService.
-// Replies are error-first ([error|null, result]); errors are {Code, Format, Time}.
+// Replies are error-first ([error|null, result]), but for Memory get ([data|error, error ranges]);
+// errors are {Code, Format, Time}.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -110,7 +111,7 @@ namespace TcfBackend
 				catch (TcfException e)
 				{
 					if (service == "Memory" && name == "get")
-						return new object[] { null, e.Report(), new List<object>() };
+						return new object[] { e.Report(), new List<object>() };
 					return new object[] { e.Report(), null };
 				}
 			}
@@ -284,7 +285,7 @@ namespace TcfBackend
 					var src = Access(args, false);
 					var data = new byte[Convert.ToInt32(args[3])];
 					Array.Copy(src.Data, Convert.ToInt64(args[1]), data, 0, data.Length);
-					return new object[] { Convert.ToBase64String(data), null, new List<object>() };
+					return new object[] { Convert.ToBase64String(data), new List<object>() };
 				case "set":
 					var dst = Access(args, true);
 					var bytes = Convert.FromBase64String((string)args[5]);
