@@ -6,6 +6,7 @@ using Teltarex.VsIde.AvrStudio.Services.TargetService.SegmentMemoryOperation;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TargetCommands;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory;
+using IMemoryContext = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory.IMemoryContext;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -1102,7 +1103,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 // A mismatch only produces a warning, so the loop continues and all registers are
                 // checked. Read errors and cancellation stop it.
                 while (regCollectionEnumer.MoveNext()
-                       && (status.Response == StatusResponse.Ok || status.Severity == StatusSeverity.Warning))
+                       && (status.Response == StatusResponse.OK || status.Severity == StatusSeverity.Warning))
                 {
                     TargetRegister reg = regCollectionEnumer.Current;
 
@@ -1138,7 +1139,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 
                         if (listener != null)
                         {
-                            if (status.Severity == StatusSeverity.Warning || status.Response == StatusResponse.Ok)
+                            if (status.Severity == StatusSeverity.Warning || status.Response == StatusResponse.OK)
                             {
                                 if (status.IsOk())
                                 {

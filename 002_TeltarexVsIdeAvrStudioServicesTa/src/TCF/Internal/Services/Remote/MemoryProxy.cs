@@ -6,6 +6,7 @@ using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory;
+using IMemoryContext = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory.IMemoryContext;
 
 namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote
 {
@@ -82,7 +83,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 			errRanges = null;
 			// Status starts as success, so the early null return for a null context or negative
 			// count still reports Ok.
-			status = new Status(20100, StatusResponse.Ok, "Operation successful.");
+			status = new Status(20100, StatusResponse.OK, "Operation successful.");
 
 			if (contextId == null || byteCount < 0)
 			{
