@@ -18,6 +18,17 @@ namespace StudioStandIn
 			return deviceName == Device.Name ? Device : null;
 		}
 
+		public IDevice GetDeviceFromDeviceId(uint signature)
+		{
+			return signature == SimulatedDevice.Signature ? Device : null;
+		}
+
+		/// <summary>The simulated device has no JTAG interface, so no JTAG id.</summary>
+		public IDevice GetDeviceFromJtagId(uint jtagId)
+		{
+			return null;
+		}
+
 		public Platforms GetPlatform(string deviceName)
 		{
 			return Platforms.AVR;

@@ -18,6 +18,11 @@ namespace StudioStandIn
 			Print(status.Severity + ": " + status.UserMessage);
 		}
 
+		public void ReportStatus(IStatus status, string category)
+		{
+			ReportStatus(status);
+		}
+
 		public void ReportStatusInteractive(IStatus status)
 		{
 			ReportStatus(status);
