@@ -60,7 +60,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             foreach (var tool in service.GetTools())
             {
                 var usbConnection = tool.ToolConnection as UsbToolConnection;
-                if (usbConnection == null)
+                if (usbConnection == null || usbConnection.VendorId != vid)
                 {
                     continue;
                 }

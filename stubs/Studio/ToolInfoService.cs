@@ -10,7 +10,7 @@ namespace StudioStandIn
 	public class ToolInfoService : IToolInfoService
 	{
 		private readonly IToolInfo[] _tools = {
-			new ToolInfo(new UsbToolConnection(new[] { string.Format("0x{0:X4}", SimulatedTarget.UsbProductId) }),
+			new ToolInfo(new UsbToolConnection(new[] { string.Format("0x{0:X4}", SimulatedTarget.UsbProductId) }, SimulatedTarget.UsbVendorId),
 				SimulatedTarget.ToolType, SimulatedTarget.ToolName, "Simulated debugger and programmer", null, 0, true, true, true, true) };
 
 		public IEnumerable<IToolInfo> GetTools()

@@ -10,14 +10,17 @@ namespace Teltarex.Studio.Services.Tool
 	}
 
 	/// <summary>
-	/// A tool on USB, known by its product ids.
+	/// A tool on USB, known by its vendor and product ids.
 	/// </summary>
 	public class UsbToolConnection : IToolConnection
 	{
-		public UsbToolConnection(IEnumerable<string> productIds)
+		public UsbToolConnection(IEnumerable<string> productIds, long vendorId = 0x3EB)
 		{
 			ProductId = new List<string>(productIds);
+			VendorId = vendorId;
 		}
+
+		public long VendorId { get; private set; }
 
 		/// <summary>
 		/// The product ids, as hexadecimal text such as "0x2141".
