@@ -108,8 +108,9 @@ namespace TcfBackend
 					object result = ToolOrDeviceCommand(service + "." + name, args);
 					return result == null ? null : new[] { null, result };
 				}
-				catch (TcfException e)
+				catch (Exception x)
 				{
+					var e = x as TcfException ?? new TcfException(ErrOther, x.Message);
 					if (service == "Memory" && name == "get")
 						return new object[] { e.Report(), new List<object>() };
 					return new object[] { e.Report(), null };

@@ -154,9 +154,17 @@ namespace TcfBackend
 				if (fields.Length < 4 || fields[0] != "C")
 					return;
 				string token = fields[1];
-				object[] args = fields.Skip(4).Where(f => f.Length > 0)
-					.Select(f => Plain(JToken.Parse(f))).ToArray();
-				object[] reply = _server.Target.Command(fields[2], fields[3], args);
+				object[] reply;
+				try
+				{
+					object[] args = fields.Skip(4).Where(f => f.Length > 0)
+						.Select(f => Plain(JToken.Parse(f))).ToArray();
+					reply = _server.Target.Command(fields[2], fields[3], args);
+				}
+				catch (JsonException x)
+				{
+					reply = new object[] { new SimulatedTarget.TcfException(2, x.Message).Report(), null };
+				}
 				if (reply == null)
 					Send("N", token, null, null);
 				else
