@@ -67,19 +67,24 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 {
                     // The queue is checked before the shutdown flag, so runnables already queued
                     // still run before the thread exits.
-                    // The check and the wait are under the same monitor as InvokeLater's pulse, so a
-                    // runnable queued in between cannot be missed.
-                    lock (this)
+                    while (true)
                     {
-                        while (true)
+                        lock (_queue)
                         {
+                            if (_queue.Count > 0)
+                                break;
+                        }
+                        if (_shutdown)
+                            return;
+                        lock (this)
+                        {
+                            // Checked again under the monitor that InvokeLater pulses, so a
+                            // runnable queued, or a shutdown, since the check above cannot be missed.
                             lock (_queue)
                             {
-                                if (_queue.Count > 0)
-                                    break;
+                                if (_queue.Count > 0 || _shutdown)
+                                    continue;
                             }
-                            if (_shutdown)
-                                return;
                             Monitor.Wait(this);
                         }
                     }
