@@ -76,17 +76,42 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 				return;
 			}
 			foreach (LocatorListener l in LocatorService.GetListeners().ToArray()) Notify(() => l.PeerChanged(this));
-			Protocol.Protocol.SendEvent("Locator", "peerChanged", JSON.ToJSONSequence(new object[] { attrs }));
+			SendLocatorEvent("peerChanged", attrs);
 		}
 
 		public void SendPeerAddedEvent() {
 			foreach (LocatorListener l in LocatorService.GetListeners().ToArray()) Notify(() => l.PeerAdded(this));
-			Protocol.Protocol.SendEvent("Locator", "peerAdded", JSON.ToJSONSequence(new object[] { attrs }));
+			SendLocatorEvent("peerAdded", attrs);
 		}
 
 		public void SendPeerRemovedEvent() {
 			foreach (LocatorListener l in LocatorService.GetListeners().ToArray()) Notify(() => l.PeerRemoved(GetID()));
-			Protocol.Protocol.SendEvent("Locator", "peerRemoved", JSON.ToJSONSequence(new object[] { GetID() }));
+			SendLocatorEvent("peerRemoved", GetID());
+		}
+
+		/// <summary>
+		/// Tells the channels that offer Locator. Channels are opened and closed on the dispatch
+		/// thread, so the event is sent from there.
+		/// </summary>
+		private static void SendLocatorEvent(string name, object arg) {
+			byte[] data = JSON.ToJSONSequence(new object[] { arg });
+			if (Protocol.Protocol.IsDispatchThread()) Protocol.Protocol.SendEvent("Locator", name, data);
+			else if (Protocol.Protocol.GetEventQueue() != null) Protocol.Protocol.InvokeLater(new LocatorEvent(name, data));
+		}
+
+		private class LocatorEvent : IRunnable
+		{
+			private readonly string name;
+			private readonly byte[] data;
+
+			internal LocatorEvent(string name, byte[] data) {
+				this.name = name;
+				this.data = data;
+			}
+
+			public void Run() {
+				Protocol.Protocol.SendEvent("Locator", name, data);
+			}
 		}
 
 		private static void Notify(Action call) {
