@@ -70,7 +70,7 @@ namespace TcfBackend
 			_listener.Stop();
 			lock (_channels)
 			{
-				foreach (var c in _channels)
+				foreach (var c in _channels.ToArray())
 					c.Close();
 				_channels.Clear();
 			}
