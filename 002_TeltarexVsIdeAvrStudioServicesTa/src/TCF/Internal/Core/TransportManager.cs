@@ -176,7 +176,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Core
         public static void ChannelOpened(AbstractChannel channel)
         {
             // Listener failures are logged so one bad listener does not stop the rest.
-            lock (channels) channels.Add(channel);
+            channels.Add(channel);
             foreach (ChannelOpenListener listener in listeners)
             {
                 try
@@ -197,7 +197,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Core
 		 */
         public static void ChannelClosed(AbstractChannel channel, Exception x)
         {
-            lock (channels) channels.Remove(channel);
+            channels.Remove(channel);
         }
 
 		/**
@@ -237,11 +237,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Core
    
         public static void SendEvent(string service_name, string event_name, byte[] data)
         {
-		    // Only channels that have a local service with this name get the event. A copy is
-		    // iterated because channels open and close on the dispatch thread meanwhile.
-		    AbstractChannel[] open;
-		    lock (channels) open = channels.ToArray();
-		    foreach (AbstractChannel c in open) {
+		    // Only channels that have a local service with this name get the event.
+		    foreach (AbstractChannel c in channels) {
 			    IService service = c.GetLocalService(service_name);
 			    if (service != null) c.SendEvent(service, event_name, data);
 		    }
