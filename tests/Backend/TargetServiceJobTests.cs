@@ -29,6 +29,8 @@ namespace Tests.Backend
         public TargetServiceJobTests(BackendFixture fixture)
         {
             f = fixture;
+            // Other tests hand ATServiceProvider IDE stand-ins of their own backends.
+            ATServiceProvider.ServiceProvider = f.Studio;
         }
 
         [Fact]
