@@ -13,7 +13,7 @@ namespace Tests.DataVisualizer
             Type type = typeof(Packet).Assembly.GetType("DataVisualizerLib.Views.Converters.Data_Streamer.Checksums.LRC8", true);
             object lrc = Activator.CreateInstance(type);
             type.GetMethod("AddDataBytes").Invoke(lrc, new object[] { new List<byte>(data) });
-            type.GetMethod("AddChecksumBytes").Invoke(lrc, new object[] { new List<byte> { 0x00, checksum } });
+            type.GetMethod("AddChecksumByte").Invoke(lrc, new object[] { checksum });
             return (bool)type.GetMethod("CompareChecksum").Invoke(lrc, null);
         }
 
