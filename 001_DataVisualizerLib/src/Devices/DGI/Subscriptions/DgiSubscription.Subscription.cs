@@ -131,6 +131,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
             {
                 case "SPI":
                 case "Power": interf = DgiLib.Interfaces.SPI; break;
+                case "UART":
                 case "USART": interf = DgiLib.Interfaces.USART; break;
                 case "TWI": interf = DgiLib.Interfaces.TWI; break;
                 case "GPIO": interf = DgiLib.Interfaces.GPIO; break;
