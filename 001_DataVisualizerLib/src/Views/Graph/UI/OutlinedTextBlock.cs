@@ -5,16 +5,13 @@ namespace DataVisualizerLib.Views.Graph.UI
     using System.Windows.Media;
 
     /// <summary>
-    /// Text drawn in the Fill brush with a thin black outline, so a plot colour stays readable on
-    /// light and dark backgrounds.
+    /// A sample text ("Abc") drawn in the Fill brush with a thin black outline, so a plot colour
+    /// stays readable on light and dark backgrounds.
     /// </summary>
     public class OutlinedTextBlock : FrameworkElement
     {
         public static readonly DependencyProperty FillProperty = DependencyProperty.Register("Fill", typeof(Brush),
             typeof(OutlinedTextBlock), new FrameworkPropertyMetadata(Brushes.Black, FrameworkPropertyMetadataOptions.AffectsRender));
-
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string),
-            typeof(OutlinedTextBlock), new FrameworkPropertyMetadata("Abc", FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsRender));
 
         public Brush Fill
         {
@@ -22,15 +19,9 @@ namespace DataVisualizerLib.Views.Graph.UI
             set { SetValue(FillProperty, value); }
         }
 
-        public string Text
-        {
-            get { return (string)GetValue(TextProperty); }
-            set { SetValue(TextProperty, value); }
-        }
-
         private FormattedText CreateText()
         {
-            return new FormattedText(Text ?? "", CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
+            return new FormattedText("Abc", CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
                 new Typeface("Segoe UI"), 14, Fill, VisualTreeHelper.GetDpi(this).PixelsPerDip);
         }
 
