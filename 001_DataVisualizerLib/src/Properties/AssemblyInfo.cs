@@ -1,4 +1,4 @@
 using System.Windows;
 
-// SimpleWindow and the other custom controls take their default style from Themes/Generic.xaml.
+// SimpleWindow takes its default style from Themes/Generic.xaml.
 [assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
