@@ -110,15 +110,13 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 					"Error", DialogButtonSet.Ok, DialogIcon.Error);
 				return false;
 			}
-			// Dialog errors and exceptions are reported here, and the result of
-			// ExecuteCustomCommandAndWait is ignored, so a non-zero exit code or stderr output
-			// still returns true.
+			// Exceptions are reported here in a dialog; a non-zero exit code, stderr output or a
+			// stop of the wait gives false.
 			lock (mutex)
 			{
 				try
 				{
-					ExecuteCustomCommandAndWait(command, timeoutS);
-					return true;
+					return ExecuteCustomCommandAndWait(command, timeoutS);
 				}
 				catch (Exception ex)
 				{
