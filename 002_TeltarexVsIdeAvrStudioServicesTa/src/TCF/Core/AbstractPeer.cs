@@ -16,9 +16,15 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 	{
 		private Dictionary<string, string> attrs;
 
-		public AbstractPeer(Dictionary<string, string> attrs) {
+		public AbstractPeer(Dictionary<string, string> attrs) : this(attrs, true) {
+		}
+
+		/// <summary>
+		/// A peer that the other end of a channel told of is not registered with this side's locator.
+		/// </summary>
+		protected AbstractPeer(Dictionary<string, string> attrs, bool register) {
 			this.attrs = attrs;
-			LocatorService.AddPeer(this);
+			if (register) LocatorService.AddPeer(this);
 		}
 
 		public Dictionary<string, string> GetAttributes() {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
-using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Core;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Locator;
@@ -71,42 +70,9 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 		/// <summary>
 		/// A peer the other end knows; channels to it open through this side's transports.
 		/// </summary>
-		private class Peer : IPeer
+		private class Peer : AbstractPeer
 		{
-			private readonly Dictionary<string, string> attrs;
-
-			internal Peer(Dictionary<string, string> attrs) {
-				this.attrs = attrs;
-			}
-
-			public Dictionary<string, string> GetAttributes() {
-				return attrs;
-			}
-
-			private string Get(string key) {
-				string s;
-				attrs.TryGetValue(key, out s);
-				return s;
-			}
-
-			public string GetID() {
-				return Get(IPeerAttributes.ATTR_ID);
-			}
-
-			public string GetName() {
-				return Get(IPeerAttributes.ATTR_NAME);
-			}
-
-			public string GetOSName() {
-				return Get(IPeerAttributes.ATTR_OS_NAME);
-			}
-
-			public string GetTransportName() {
-				return Get(IPeerAttributes.ATTR_TRANSPORT_NAME);
-			}
-
-			public IChannel OpenChannel(int msecsTimeout) {
-				return TransportManager.OpenChannel(this, msecsTimeout);
+			internal Peer(Dictionary<string, string> attrs) : base(attrs, false) {
 			}
 		}
 
