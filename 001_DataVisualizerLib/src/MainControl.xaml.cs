@@ -387,7 +387,9 @@ namespace DataVisualizerLib
 
 		private void OnTreeViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
-			var element = ViewTree.SelectedItem as TreeViewItem;
+			// Every item on the route, the category too, raises its own double-click; each opens
+			// only its own Tag.
+			var element = sender as TreeViewItem;
 			Mouse.OverrideCursor = Cursors.Wait;
 			if (element != null)
 			{

@@ -34,6 +34,23 @@ namespace Tests.DataVisualizer
         }
 
         [Fact]
+        public void CsvWritesAnXyRowWithPointDecimalsUnderADecimalCommaCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                string path = LogAndClose(p => new CsvFileLogger(EndpointType.XYDouble, "P", p) { TimeIsChecked = true },
+                    At(0.5, Tuple.Create(1.5, -2.25)));
+                Assert.Equal(new[] { "Time,P-X,P-Y", "0.5,1.5,-2.25" }, File.ReadAllLines(path));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void CsvAbsoluteTimesAreUnixSecondsOrTimeOfDay()
         {
             string unix = LogAndClose(p => new CsvFileLogger(EndpointType.UInt8, "B", p), At(0, (byte)1), At(1.5, (byte)2));

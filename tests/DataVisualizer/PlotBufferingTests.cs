@@ -62,5 +62,18 @@ namespace Tests.DataVisualizer
             Assert.Equal(25, buffer.TotalSampleCount());
             Assert.Equal(5.0, buffer.GetXSample(0));
         }
+
+        [Fact]
+        public void PlotBufferFindsARangeThatStartsOnAnIndexEntryPastTheIntLimit()
+        {
+            // Entry 8 of 2^24 per 2^28-sample buffer maps to offset 128; 8 * 2^28 overflows an int.
+            var buffer = new PlotBuffer(1 << 28, 1 << 24);
+            double[] x = Enumerable.Range(0, 200).Select(i => (double)i).ToArray();
+            buffer.AddData(x, x);
+            double[] rx, ry;
+            buffer.GetData(128.0, 133.0, out rx, out ry);
+            Assert.Equal(x.Skip(128).Take(6), rx);
+            Assert.Equal(rx, ry);
+        }
     }
 }

@@ -159,10 +159,8 @@ namespace DataVisualizerLib.Views
             }
             else
             {
-                // The flag lets the handler thread leave its loops. The listener is stopped here
-                // on the UI thread.
-                _stopServer = true;
-                _server.Stop();
+                // The handler thread leaves its loops and returns before the listener is stopped.
+                CleanUp();
                 _server = null;
                 StartButton.Content = "Start";
                 _statusMessage = "Server not started...";

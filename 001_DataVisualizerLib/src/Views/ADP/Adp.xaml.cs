@@ -49,6 +49,7 @@ namespace DataVisualizerLib.Views.ADP
         /// </summary>
         private void Initialize()
         {
+            DataSourceUI.Type = EndpointType.UInt8;
             _app.AddDemoModeHandler(SetDemoMode);
             LoggingEnabled = _app.LoggingEnabled;
             if (_app != null)

@@ -157,7 +157,7 @@ namespace DataVisualizerLib.Views.Logging
 				{
 					// Doubles are formatted here with InvariantCulture, so a culture that uses a
 					// decimal comma cannot split one value into two fields. The other types go
-					// through Write, which uses the default formatting.
+					// through Write, which formats the same way.
 					this.file.WriteLine(MakeTimestamp(packet1.TimeStamp) + "," + data.ToString(CultureInfo.InvariantCulture));
 				}
 				else
@@ -274,20 +274,20 @@ namespace DataVisualizerLib.Views.Logging
 
 
         /// <summary>
-        /// Relies on default ToString through string concatenation, which follows the current
-        /// culture.
+        /// Formats the value with InvariantCulture, so a decimal comma cannot split it into two
+        /// fields.
         /// </summary>
         private void Write<T>(TimeSpan timespan, T data)
         {
 			if (MultiLine)
 			{
-				file.WriteLine(MakeTimestamp(timespan) + "," + data);
+				file.WriteLine(MakeTimestamp(timespan) + "," + Convert.ToString(data, CultureInfo.InvariantCulture));
 			}
 			else
 			{
 				// Single-line mode: no timestamp and no line break. Each value ends with a comma,
 				// so each row also ends with one.
-				file.Write(data + ",");
+				file.Write(Convert.ToString(data, CultureInfo.InvariantCulture) + ",");
 			}
         }
 
@@ -297,11 +297,11 @@ namespace DataVisualizerLib.Views.Logging
 			{
 				// Item1 and Item2 fill two columns, matching the two-column header the constructor
 				// writes for XY and StringNumeric types.
-				file.WriteLine(MakeTimestamp(timespan) + "," + data.Item1 + "," + data.Item2);
+				file.WriteLine(MakeTimestamp(timespan) + "," + Convert.ToString(data.Item1, CultureInfo.InvariantCulture) + "," + Convert.ToString(data.Item2, CultureInfo.InvariantCulture));
 			}
 			else
 			{
-				file.Write(data.Item1 + "," + data.Item2 + ",");
+				file.Write(Convert.ToString(data.Item1, CultureInfo.InvariantCulture) + "," + Convert.ToString(data.Item2, CultureInfo.InvariantCulture) + ",");
 			}
         }
     }

@@ -94,14 +94,14 @@ namespace DataVisualizerLib.Views.Logging
         }
 
         /// <summary>
-        /// Toggles between Start and Stop. Without a connected source the click does nothing and
-        /// shows no message.
+        /// Toggles between Start and Stop. Without a connected source of a type the loggers support
+        /// the click does nothing and shows no message.
         /// </summary>
         private void Start_Click(object sender, RoutedEventArgs e)
         {
             if (!_isStarted)
             {
-                if (SinkUi.GetSource() != null)
+                if (SinkUi.GetSource() != null && FileLogger.IsSupportedType(SinkUi.GetSource().Type))
                 {
                     // Only these three I/O exceptions are reported; any other exception from a
                     // logger constructor propagates. On failure the controls stay unlocked and

@@ -137,8 +137,8 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
         /// </summary>
         public bool Send(Stream stream, List<byte> data)
         {
-            _outBuffer.Add(new Packet(TimeSpan.Zero, 0xFF));
-            _outBuffer.Add(new Packet(TimeSpan.Zero, 0x14));
+            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0xFF));
+            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x14));
 
             // The length covers the id (2 bytes), the count byte and the data. Only the low byte
             // survives the cast. PollStreams caps data at 250, so 3 + 250 = 253 still fits and the
@@ -195,11 +195,11 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
                         // Status reply: FF 12, length 2 as little-endian 02 00, then two zero
                         // payload bytes.
                         case ProtocolV1.MsgId.MsgReqStatus:
-                            _outBuffer.Add(new Packet(TimeSpan.Zero, 0xFF));
-                            _outBuffer.Add(new Packet(TimeSpan.Zero, 0x12));
-                            _outBuffer.Add(new Packet(TimeSpan.Zero, 0x02));
-                            _outBuffer.Add(new Packet(TimeSpan.Zero, 0x00));
-                            _outBuffer.Add(new Packet(TimeSpan.Zero, 0x00));
+                            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0xFF));
+                            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x12));
+                            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x02));
+                            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x00));
+                            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x00));
                             break;
 
                         // Registers a stream. The id must be unused in both the input and output
@@ -397,10 +397,10 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
                                 var addRng = new ProtocolV1.ConfAddToGraph(msgBuffer);
 
                                 AxisControl tmpAxis;
-                                if (_axes.Any(ax => (ax.Item1 == addRng.GraphId && ax.Item2 == addRng.AxisId)))
+                                if (_axes.Any(ax => (ax.Item1 == addRng.AxisId && ax.Item2 == addRng.GraphId)))
                                 {
                                     tmpAxis = _axes.First(
-                                        ax => (ax.Item1 == addRng.GraphId && ax.Item2 == addRng.AxisId)).Item3;
+                                        ax => (ax.Item1 == addRng.AxisId && ax.Item2 == addRng.GraphId)).Item3;
                                 }
                                 else
                                 {
@@ -598,10 +598,10 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
                             if (!letsCreate)
                             {
                                 AxisControl tmpAxis;
-                                if (_axes.Any(ax => ax.Item1 == addCursorToGraph.GraphId && ax.Item2 == addCursorToGraph.AxisId))
+                                if (_axes.Any(ax => ax.Item1 == addCursorToGraph.AxisId && ax.Item2 == addCursorToGraph.GraphId))
                                 {
                                     tmpAxis = _axes.First(
-                                        ax => ax.Item1 == addCursorToGraph.GraphId && ax.Item2 == addCursorToGraph.AxisId).Item3;
+                                        ax => ax.Item1 == addCursorToGraph.AxisId && ax.Item2 == addCursorToGraph.GraphId).Item3;
                                 }
                                 else
                                 {
@@ -1196,18 +1196,18 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
         /// </summary>
         private void AddRsp(bool success)
         {
-            _outBuffer.Add(new Packet(TimeSpan.Zero, 0xFF));
-            _outBuffer.Add(new Packet(TimeSpan.Zero, 0x30));
-            _outBuffer.Add(new Packet(TimeSpan.Zero, 0x01));
-            _outBuffer.Add(new Packet(TimeSpan.Zero, 0x00));
+            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0xFF));
+            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x30));
+            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x01));
+            _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x00));
 
             if (success ==true)
             {
-                _outBuffer.Add(new Packet(TimeSpan.Zero, 0x01));
+                _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x01));
             }
             else
             {
-                _outBuffer.Add(new Packet(TimeSpan.Zero, 0x00));
+                _outBuffer.Add(new Packet(TimeSpan.Zero, (byte)0x00));
             }
         }
 
@@ -1242,7 +1242,7 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
 
                 outputBuffer.Add(_outBuffer[i]);
             }
-            outputBuffer.Add(new Packet(TimeSpan.Zero, 0xFF));
+            outputBuffer.Add(new Packet(TimeSpan.Zero, (byte)0xFF));
 
             if (_adp.LoggingEnabled)
             {

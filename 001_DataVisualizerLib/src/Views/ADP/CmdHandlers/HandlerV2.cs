@@ -391,9 +391,9 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
                             }
                             var addToGraph = new ProtocolV1.ConfAddToGraph(msgBuffer);
                             AxisControl axis;
-                            if (_axes.Any(ax => ax.Item1 == addToGraph.GraphId && ax.Item2 == addToGraph.AxisId))
+                            if (_axes.Any(ax => ax.Item1 == addToGraph.AxisId && ax.Item2 == addToGraph.GraphId))
                             {
-                                axis = _axes.First(ax => ax.Item1 == addToGraph.GraphId && ax.Item2 == addToGraph.AxisId).Item3;
+                                axis = _axes.First(ax => ax.Item1 == addToGraph.AxisId && ax.Item2 == addToGraph.GraphId).Item3;
                             }
                             else
                             {
@@ -576,9 +576,9 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
                             }
                             if (!exists)
                             {
-                                if (_axes.Any(ax => ax.Item1 == addCursorToGraph.GraphId && ax.Item2 == addCursorToGraph.AxisId))
+                                if (_axes.Any(ax => ax.Item1 == addCursorToGraph.AxisId && ax.Item2 == addCursorToGraph.GraphId))
                                 {
-                                    axis = _axes.First(ax => ax.Item1 == addCursorToGraph.GraphId && ax.Item2 == addCursorToGraph.AxisId).Item3;
+                                    axis = _axes.First(ax => ax.Item1 == addCursorToGraph.AxisId && ax.Item2 == addCursorToGraph.GraphId).Item3;
                                 }
                                 else
                                 {

@@ -9,7 +9,7 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
         /// <summary>
         /// Same eight-entry layout as in ProtocolV2; each protocol class carries its own copy.
         /// </summary>
-        public static int[] HandshakeKey = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
+        public static int[] HandshakeKey = new int[] { 0x58, 0x99, 0xab, 0xc9, 0x0f, 0xe2, 0xf7, 0xaa };
         /// <summary>
         /// Request ids sit in the low range and their responses are the request id plus 16 (for
         /// example MsgReqStatus 2 and MsgResStatus 18); configuration ids start at 32 and stream

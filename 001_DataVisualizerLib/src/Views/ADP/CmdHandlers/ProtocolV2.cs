@@ -9,7 +9,7 @@ namespace DataVisualizerLib.Views.ADP.CmdHandlers
         /// <summary>
         /// Same eight-entry layout as in ProtocolV1.
         /// </summary>
-        public static int[] HandshakeKey = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
+        public static int[] HandshakeKey = new int[] { 0x58, 0x99, 0xab, 0xc9, 0x0f, 0xe2, 0xf7, 0xaa };
         /// <summary>
         /// Same numbering as ProtocolV1 except that MsgDataStreamSingle (65) is absent, so 65 casts
         /// to an unnamed value here.

@@ -80,12 +80,14 @@ namespace DataVisualizerLib.Views.Graph.UI
 
 		/// <summary>
 		/// The SinkUi control routes every incoming packet through SampleValve, so the run mode can
-		/// gate it. The defaults give an axis span of -10 to 290 once a plot is connected.
+		/// gate it, and a source connecting to it enables the channel. The defaults give an axis
+		/// span of -10 to 290 once a plot is connected.
 		/// </summary>
 		public ChannelControl()
 		{
 			InitializeComponent();
 			SinkUi.RegisterReader(SampleValve);
+			SinkUi.RegisterConnectionStateChanged((sink, connected) => { if (connected) SinkUi_OnConnect(sink, null); });
 			Range = 300.0;
 			Offset = 10.0;
 		}

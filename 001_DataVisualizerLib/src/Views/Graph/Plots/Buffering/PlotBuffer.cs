@@ -301,7 +301,7 @@ namespace DataVisualizerLib.Views.Graph.Plots.Buffering
             else
             {
                 // Exact hit on an index entry maps straight to its sample offset.
-                return idata * _maxSamplesPerBuffer / _indicesPerBuffer;
+                return (long)idata * _maxSamplesPerBuffer / _indicesPerBuffer;
             }
 
             // Approximate offset from the insertion point; X is assumed ascending.
