@@ -292,8 +292,12 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 			lock (out_tokens) return out_tokens.Count;
 		}
 
+		/// <summary>
+		/// A listener added to a channel that is already open is told it is open, on the dispatch thread.
+		/// </summary>
 		public void AddChannelListener(IChannelListener listener) {
 			channel_listeners.Add(listener);
+			if (state == IChannelConstants.STATE_OPEN) Protocol.Protocol.InvokeLater(new Runner(listener.OnChannelOpened));
 		}
 
 		public void RemoveChannelListener(IChannelListener listener) {
