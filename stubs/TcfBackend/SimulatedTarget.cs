@@ -1,9 +1,10 @@
 // Stand-in for the backend's tool and device layer: one simulated debugger/programmer (type,
 // serial number, USB ids, firmware, target supply) wired to one simulated AVR device whose
 // memories (flash, EEPROM, fuses, lock bits, signature) are byte arrays. It serves the Tool,
-// Device, Memory and Stream commands of the target service and hands Modules to ModuleService.
-// Replies are error-first ([error|null, result]), but for Memory get ([data|error, error ranges]);
-// errors are {Code, Format, Time}.
+// Device, Memory and Stream commands of the target service and the Diagnostics echoes, and hands
+// Modules to ModuleService. Replies are error-first ([error|null, result]), but for Memory get
+// ([data|error, error ranges]) and Diagnostics echo/echoFP ([the value sent]); errors are
+// {Code, Format, Time}.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -105,6 +106,8 @@ namespace TcfBackend
 						return _modules.Command(name, args);
 					if (service == "Memory")
 						return MemoryCommand(name, args);
+					if (service == "Diagnostics")
+						return DiagnosticsCommand(name, args);
 					object result = ToolOrDeviceCommand(service + "." + name, args);
 					return result == null ? null : new[] { null, result };
 				}
@@ -116,6 +119,19 @@ namespace TcfBackend
 					return new object[] { e.Report(), null };
 				}
 			}
+		}
+
+		/// <summary>echo sends back its string and echoFP its number as a double.</summary>
+		private static object[] DiagnosticsCommand(string name, object[] args)
+		{
+			switch (name)
+			{
+				case "echo":
+					return new[] { args[0] };
+				case "echoFP":
+					return new object[] { Convert.ToDouble(args[0]) };
+			}
+			return null;
 		}
 
 		private object ToolOrDeviceCommand(string command, object[] args)

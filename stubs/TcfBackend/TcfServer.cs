@@ -24,7 +24,7 @@ namespace TcfBackend
 
 		public SimulatedTarget Target { get; private set; }
 
-		public string[] Services = { "Locator", "Tool", "Device", "Memory", "Processes", "Modules", "Stream" };
+		public string[] Services = { "Locator", "Tool", "Device", "Memory", "Processes", "Modules", "Stream", "Diagnostics" };
 
 		public TcfServer(int port)
 		{
