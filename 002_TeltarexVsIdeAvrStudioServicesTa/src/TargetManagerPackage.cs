@@ -135,6 +135,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /// </summary>
         private void ShowTcfPeersWindow(object sender, EventArgs e)
         {
+            // Getting the target service starts the TCF protocol that the peer list and log viewer use.
+            GetService(typeof(Teltarex.Studio.Services.STargetService));
             // Get the instance number 0 of this tool window. This window is single instance so this instance
             // is actually the only one.
             // The last flag is set to true so that if the tool window does not exists it will be created.
