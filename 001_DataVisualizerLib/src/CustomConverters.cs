@@ -93,7 +93,7 @@ namespace DataVisualizerLib
 			if (unit.Length > 0 && scaledValue.EndsWith(unit, true, null))
 				scaledValue = scaledValue.Remove(scaledValue.Length - unit.Length); // Remove unit from scaled value
 
-			// Only m, k and M are understood, so values shown with the µ or n prefix do not parse
+			// Only µ, m, k and M are understood, so values shown with the n prefix do not parse
 			// back to their scaled value. The check is case-sensitive, so m means milli and M
 			// means mega.
 			if (scaledValue.EndsWith("m", false, null))
@@ -111,6 +111,11 @@ namespace DataVisualizerLib
 			{
 				scaledValue = scaledValue.Remove(scaledValue.Length - 1);
 				sign = 1000000;
+			}
+			else if (scaledValue.EndsWith("µ", false, null))
+			{
+				scaledValue = scaledValue.Remove(scaledValue.Length - 1);
+				sign = -1000000;
 			}
 
 			// This uses the current thread culture, not the culture parameter.
