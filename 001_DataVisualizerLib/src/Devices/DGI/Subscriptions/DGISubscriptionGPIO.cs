@@ -490,6 +490,10 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
             if (DGI.poll_time_gpio(_dgiHndl, _byteBuf, _timeBuf, ref _size) != 0)
                 return false;
 
+            lock (_dataBuffer0)
+            lock (_dataBuffer1)
+            lock (_dataBuffer2)
+            lock (_dataBuffer3)
             switch (_opMode)
             {
                 case Mode.Pin:
