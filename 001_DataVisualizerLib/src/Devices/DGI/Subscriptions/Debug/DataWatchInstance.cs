@@ -201,6 +201,12 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions.Debug
                     catch (InvalidCastException)
                     {
                     }
+                    catch (OverflowException)
+                    {
+                    }
+                    catch (FormatException)
+                    {
+                    }
                 }
 
                 _sendPacket.Clear();
