@@ -174,7 +174,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                     buffer = new byte[packet.Count];
                     i = 0;
                     foreach (Packet p in packet)
-                        buffer[i++] = Convert.ToByte(p.Data);
+                        buffer[i++] = (byte)Convert.ToSByte(p.Data);
                     break;
 
                 case EndpointType.UInt8:
@@ -249,7 +249,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                     buffer = new byte[packet.Count];
                     i = 0;
                     foreach (Packet p in packet)
-                        buffer[i++] = (byte)(((Boolean)p.Data) ? 0 : 1);
+                        buffer[i++] = (byte)(((Boolean)p.Data) ? 1 : 0);
                     break;
 
                 case EndpointType.XY8:
