@@ -549,7 +549,10 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                 removeDataWatchEndpoint(dataWatch);
                 // The endpoints are removed first, while the watch can still supply its source and
                 // sink.
-                _dataWatchList.Remove(dataWatch);
+                lock (_dataWatchList)
+                {
+                    _dataWatchList.Remove(dataWatch);
+                }
 
                 // Polling is stopped only for a running watch, using its current address and
                 // length.
@@ -676,6 +679,11 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                 {
                     SourceUi.RemoveAt(toRemove);
                     SinkUi.RemoveAt(toRemove);
+                }
+                if (_pcIsRunning || (toRemove != -1 && _isRunning))
+                {
+                    StudioHelper.StudioStopPCPolling();
+                    _pcIsRunning = false;
                 }
                 _PCSource = null;
             }
@@ -1246,20 +1254,24 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                 // A code location of all ones is dropped and never reaches the PC buffer.
                 if(value != 0xFFFFFFFF)
                 {
-                    _PCBuffer.Add(new Packet(time, value));
+                    lock (_PCBuffer)
+                        _PCBuffer.Add(new Packet(time, value));
                 }
             }
             else if(id == (byte)DGIDebugID.SP)
             {
-                _SPBuffer.Add(new Packet(time, value));
+                lock (_SPBuffer)
+                    _SPBuffer.Add(new Packet(time, value));
             }
             else if (id == (byte)DGIDebugID.PRINTF)
             {
-                _OCDMBuffer.Add(new Packet(time, value));
+                lock (_OCDMBuffer)
+                    _OCDMBuffer.Add(new Packet(time, value));
             }
             else if (id == (byte)DGIDebugID.SLEEP)
             {
-                _SleepBuffer.Add(new Packet(time, value));
+                lock (_SleepBuffer)
+                    _SleepBuffer.Add(new Packet(time, value));
             }
             else
             {
