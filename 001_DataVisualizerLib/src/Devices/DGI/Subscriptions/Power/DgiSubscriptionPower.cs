@@ -733,7 +733,8 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions.Power
             if (_circuit == PowerCircuit.Pam)
             {
                 if (!DGI.auxiliary_power_calibration_is_valid(_powerHndl))
-                    MessageBox.Show("The Power Debugger does not have a valid calibration for power measurements.\r\nProceeding without calibration will lead to inaccurate measurements.\r\nDo you want to calibrate now?", "Missing calibration", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    if (MessageBox.Show("The Power Debugger does not have a valid calibration for power measurements.\r\nProceeding without calibration will lead to inaccurate measurements.\r\nDo you want to calibrate now?", "Missing calibration", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                        CalibratePAM();
             }
             // Argument pairs are channel then stream: 0,0 A current, 0,1 A voltage, 0,2 A range,
             // 1,0 B current, 1,1 B voltage.
@@ -800,16 +801,21 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions.Power
 
             // Timestamps are seconds as doubles, scaled to 100 ns ticks and offset by the start
             // time. 1.5 s gives 15,000,000 ticks.
-            for (int i = 0; i < _powerCount_A_Current; i++)
-                _dataBufferAC.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_A_Current[i])) + _timestamp_start, _powerValues_A_Current[i]));
-            for (int i = 0; i < _powerCount_A_Voltage; i++)
-                _dataBufferAV.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_A_Voltage[i])) + _timestamp_start, _powerValues_A_Voltage[i]));
-            for (int i = 0; i < _powerCount_A_Range; i++)
-                _dataBufferRange.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_A_Range[i])) + _timestamp_start, _powerValues_A_Range[i]));
-            for (int i = 0; i < _powerCount_B_Current; i++)
-                _dataBufferBC.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_B_Current[i])) + _timestamp_start, _powerValues_B_Current[i]));
-            for (int i = 0; i < _powerCount_B_Voltage; i++)
-                _dataBufferBV.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_B_Voltage[i])) + _timestamp_start, _powerValues_B_Voltage[i]));
+            lock (_dataBufferAC)
+                for (int i = 0; i < _powerCount_A_Current; i++)
+                    _dataBufferAC.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_A_Current[i])) + _timestamp_start, _powerValues_A_Current[i]));
+            lock (_dataBufferAV)
+                for (int i = 0; i < _powerCount_A_Voltage; i++)
+                    _dataBufferAV.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_A_Voltage[i])) + _timestamp_start, _powerValues_A_Voltage[i]));
+            lock (_dataBufferRange)
+                for (int i = 0; i < _powerCount_A_Range; i++)
+                    _dataBufferRange.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_A_Range[i])) + _timestamp_start, _powerValues_A_Range[i]));
+            lock (_dataBufferBC)
+                for (int i = 0; i < _powerCount_B_Current; i++)
+                    _dataBufferBC.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_B_Current[i])) + _timestamp_start, _powerValues_B_Current[i]));
+            lock (_dataBufferBV)
+                for (int i = 0; i < _powerCount_B_Voltage; i++)
+                    _dataBufferBV.Add(new Packet(new TimeSpan((long)(10000000 * _powerTimestamp_B_Voltage[i])) + _timestamp_start, _powerValues_B_Voltage[i]));
             if (DGI.auxiliary_power_free_data(_powerHndl) != 0)
                 return false;
             return true;
