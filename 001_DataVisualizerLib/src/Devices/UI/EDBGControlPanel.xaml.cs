@@ -210,10 +210,8 @@ namespace DataVisualizerLib.Devices.UI
         {
             _discoverkitsTimer.Stop();
 
-            if (_connectedDevice != null)
+            if (_connectedDevice != null && _connectedDevice.IsConnected())
             {
-                if (!_connectedDevice.IsConnected()) return;
-
                 // Polling is cancelled and ended, then there is a 10 ms pause before Stop and
                 // Disconnect. The same order is used when detection gives up.
                 if(_pollStarted)
@@ -576,6 +574,15 @@ namespace DataVisualizerLib.Devices.UI
                 {
                     // Rather than copying what StartButton_Click does to stop polling, just call the function again.
                     StartButton_Click(sender, e);
+                }
+                else if (_detectorTimer != null && _detectorTimer.IsEnabled)
+                {
+                    _detectorTimer.Stop();
+                    _pollDeviceKickTimer.Stop();
+                    _backgroundPoll.CancelAsync();
+                    _connectedDevice.EndPolling();
+                    _app.stackPanel1.Children.Remove(_protocolSearchLabel);
+                    ConnectButton.IsEnabled = true;
                 }
 
                 DevicesComboBox.IsEnabled = true;
