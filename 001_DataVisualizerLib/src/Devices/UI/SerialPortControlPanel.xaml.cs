@@ -308,7 +308,7 @@ namespace DataVisualizerLib.Devices.UI
 						_sizeOut = 0;
 						foreach (Packet p in data)
 						{
-							_dataOut[_sizeOut++] = (byte) ((bool) p.Data ? 0 : 1);
+							_dataOut[_sizeOut++] = (byte) ((bool) p.Data ? 1 : 0);
 						}
 						_serialPort.Write(_dataOut, 0, _sizeOut);
 						break;
@@ -710,6 +710,11 @@ namespace DataVisualizerLib.Devices.UI
 					Logger.Cleanup();
 					ClearDashboard.Visibility = Visibility.Hidden;
 					DevicesComboBox.IsEnabled = true;
+					if (_detectorTimer != null)
+					{
+						_detectorTimer.Stop();
+						_app.stackPanel1.Children.Remove(_protocolSearchLabel);
+					}
 					_pollDeviceTimer.Stop();
 				    try
 				    {
