@@ -340,7 +340,7 @@ namespace DataVisualizerLib
 			// find parent window if any
 			DependencyObject obj = VisualTreeHelper.GetParent(this);
 			// Walks up the visual tree to the hosting Window that owns the dialog.
-			while (!(obj is Window))
+			while (obj != null && !(obj is Window))
 				obj = VisualTreeHelper.GetParent(obj);
 
 			var aboutBox = new AboutBox(obj as Window);
