@@ -58,8 +58,8 @@ namespace DataVisualizerLib
 		}
 
 		/// <summary>
-		/// _OcdMessagePrintSamplingState is not reset here, so a pending print sampler request
-		/// survives a Reset.
+		/// _OcdMessagePrintSamplingState is reset here too, so a pending print sampler request
+		/// does not survive a Reset.
 		/// </summary>
 		public static void Reset()
 		{
@@ -67,6 +67,7 @@ namespace DataVisualizerLib
 			_SPSamplingState = SamplingState.Off;
 			_SleepMonitorSamplingState = SamplingState.Off;
 			_OcdMessageSamplingState = SamplingState.Off;
+			_OcdMessagePrintSamplingState = SamplingState.Off;
 			if (_DataSamplingState != null)
 			{
 				_DataSamplingState.Clear();
@@ -141,6 +142,10 @@ namespace DataVisualizerLib
 			if (_OcdMessageSamplingState == SamplingState.Started)
 			{
 				_OcdMessageSamplingState = SamplingState.AttemptToStart;
+			}
+			if (_OcdMessagePrintSamplingState == SamplingState.Started)
+			{
+				_OcdMessagePrintSamplingState = SamplingState.AttemptToStart;
 			}
 			if (_DataSamplingState != null)
 			{
@@ -286,10 +291,11 @@ namespace DataVisualizerLib
 				return;
 			}
 
-			// Only this tick changes the timer, never the sampling state. The state stays
-			// AttemptToStart, so a second launch request is not refused with 1.
+			// Once the service accepts, the state becomes Started, so a second launch request is
+			// refused with 1.
 			if (StudioService.StartPCSampler(8) == 0)
 			{
+				_PCSamplingState = SamplingState.Started;
 				// If OK to startPC sampling, stop timer
 				if (_attemptToStartPCSamplerTimer != null)
 				{
@@ -313,6 +319,7 @@ namespace DataVisualizerLib
 
 			if (StudioService.StartSPSampler() == 0)
 			{
+				_SPSamplingState = SamplingState.Started;
 				// If OK to start SP sampling, stop timer
 				if (_attemptToStartSPSamplerTimer != null)
 				{
@@ -336,6 +343,7 @@ namespace DataVisualizerLib
 
 			if (StudioService.StartSleepMonitorSampler() == 0)
 			{
+				_SleepMonitorSamplingState = SamplingState.Started;
 				// If OK to start Sleep Monitor sampling, stop timer
 				if (_attemptToStartSleepMonitorSamplerTimer != null)
 				{
@@ -359,6 +367,7 @@ namespace DataVisualizerLib
 
 			if (StudioService.StartOcdMessageSampler() == 0)
 			{
+				_OcdMessageSamplingState = SamplingState.Started;
 				// If OK to start Ocd Message sampling, stop timer
 				if (_attemptToStartOcdMessageSamplerTimer != null)
 				{
@@ -382,6 +391,7 @@ namespace DataVisualizerLib
 
 			if (StudioService.StartOcdMessagePrintSampler() == 0)
 			{
+				_OcdMessagePrintSamplingState = SamplingState.Started;
 				// If OK to start Ocd Msg Print sampling, stop timer
 				if (_attemptToStartOcdMessagePrintSamplerTimer != null)
 				{
@@ -460,11 +470,12 @@ namespace DataVisualizerLib
 		}
 
 		/// <summary>
-		/// The state is not changed here, so a later launch still sees the earlier state.
+		/// The state is set to Off here, so a later run does not restart the sampler.
 		/// </summary>
 		public static int StudioStopPCPolling()
 		{
 			StudioService.StopPCSampler();
+			_PCSamplingState = SamplingState.Off;
 			return 0;
 		}
 
@@ -486,6 +497,7 @@ namespace DataVisualizerLib
 		public static int StudioStopSPPolling()
 		{
 			StudioService.StopSPSampler();
+			_SPSamplingState = SamplingState.Off;
 			return 0;
 		}
 
@@ -507,6 +519,7 @@ namespace DataVisualizerLib
 		public static int StudioStopSleepMonitorPolling()
 		{
 			StudioService.StopSleepMonitorSampler();
+			_SleepMonitorSamplingState = SamplingState.Off;
 			return 0;
 		}
 
@@ -528,6 +541,7 @@ namespace DataVisualizerLib
 		public static int StudioStopOcdMessagePolling()
 		{
 			StudioService.StopOcdMessageSampler();
+			_OcdMessageSamplingState = SamplingState.Off;
 			return 0;
 		}
 
@@ -549,6 +563,7 @@ namespace DataVisualizerLib
 		public static int StudioStopOcdMessagePrintPolling()
 		{
 			StudioService.StopOcdMessagePrintSampler();
+			_OcdMessagePrintSamplingState = SamplingState.Off;
 			return 0;
 		}
 
