@@ -92,7 +92,7 @@ namespace DataVisualizerLib.UI
                     {
                         label.Content = _interface.SinkUi[i].SinkTag;
                     }
-                    else if (_interface.ForceTag)
+                    else if (_interface.ForceTag && _interface.SinkUi[i] != null)
                     {
                         label.Content = _interface.SinkUi[i].SinkTag;
                     }
