@@ -122,11 +122,11 @@ namespace DataVisualizerLib.UI
             w.Width = 640;
             w.Height = 480;
 
-            // The grid holds a single auto-sized cell; _linkChart is never added to it, so it is
-            // not part of the window content.
+            // The grid holds a single auto-sized cell containing _linkChart.
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition {Width = GridLength.Auto});
             grid.RowDefinitions.Add(new RowDefinition {Height = GridLength.Auto});
+            grid.Children.Add(_linkChart);
 
             w.Content = grid;
             // ShowDialog blocks until the window closes.
