@@ -144,10 +144,10 @@ namespace DataVisualizerLib.Views.ADP
                         case 4:
                             _seqCnt++;
                             break;
-                        // Index 5 is the second variable byte. A mismatch here always clears the
-                        // GPIO flag; nothing shown ever sets it to true.
+                        // Index 5 is the second variable byte. A mismatch here signals GPIO use
+                        // and sets the GPIO flag.
                         case 5:
-                            _useGPIO = false;
+                            _useGPIO = true;
                             _seqCnt++;
                             break;
                         default:
