@@ -18,6 +18,7 @@ namespace DataVisualizerLib.Views.ADP
         private static string _logFilePath; //File location string
         private static TextWriter logFile;
         private static string _logPath;
+        private static readonly object _sync = new object();
 
         public static string LogPath
         {
@@ -63,13 +64,16 @@ namespace DataVisualizerLib.Views.ADP
         /// </summary>
         public static void Cleanup()
         {
-            if (_logFilePath != null && logFile != null)
+            lock (_sync)
             {
-                logFile.Flush();
-                logFile.Close();
+                if (_logFilePath != null && logFile != null)
+                {
+                    logFile.Flush();
+                    logFile.Close();
+                }
+                logFile = null;
+                _instance = null;
             }
-            logFile = null;
-            _instance = null;
         }
 
         /// <summary>
@@ -78,14 +82,28 @@ namespace DataVisualizerLib.Views.ADP
         public void Write(string s)
         {
             // After Cleanup, the writer reopens at _logFilePath and appends to the same file.
-            if (logFile == null)
-                logFile = TextWriter.Synchronized(new StreamWriter(_logFilePath, true));
+            lock (_sync)
+            {
+                if (logFile == null)
+                    logFile = TextWriter.Synchronized(new StreamWriter(_logFilePath, true));
+            }
 
             // The line is written on a pool task, so Write returns before it reaches the file.
             Task.Factory.StartNew(() =>
             {
-                logFile.WriteLine(s);
-                logFile.Flush();
+                lock (_sync)
+                {
+                    if (logFile != null)
+                    {
+                        logFile.WriteLine(s);
+                        logFile.Flush();
+                    }
+                    else
+                    {
+                        using (var w = new StreamWriter(_logFilePath, true))
+                            w.WriteLine(s);
+                    }
+                }
             }
             );
         }
