@@ -300,6 +300,23 @@ namespace DataVisualizerLib.Views.ADP
         }
 
         /// <summary>
+        /// Widens one boxed sample to double. A uint goes through int so that the later
+        /// (int)value shifts keep the same 32-bit pattern.
+        /// </summary>
+        private static double ReadNumeric(object data)
+        {
+            if (data is byte) return (byte)data;
+            if (data is sbyte) return (sbyte)data;
+            if (data is ushort) return (ushort)data;
+            if (data is short) return (short)data;
+            if (data is uint) return (int)(uint)data;
+            if (data is int) return (int)data;
+            if (data is float) return (float)data;
+            if (data is double) return (double)data;
+            return 0;
+        }
+
+        /// <summary>
         /// A zero byte ends a string, and each string becomes its own packet. Trailing text with no
         /// terminator is still emitted. Consecutive zeros produce empty strings. Each byte maps
         /// directly to a char with no text decoding.
@@ -747,49 +764,8 @@ namespace DataVisualizerLib.Views.ADP
                     // double and then narrowed to the stream's wire type.
                     if (_sinkUI.Type == EndpointType.Numeric)
                     {
-                        //fetch and convert the numeric value from numeric format
-                        double value = 0;
-                        if (_dataBuffer[0].Data is byte)
-                        {
-                            value = (byte)_dataBuffer[0].Data;
-                        }
-                        else
-                        if (_dataBuffer[0].Data is sbyte)
-                        {
-                            value = (sbyte)_dataBuffer[0].Data;
-                        }
-                        else
-                        if (_dataBuffer[0].Data is ushort)
-                        {
-                            value = (ushort)_dataBuffer[0].Data;
-                        }
-                        else
-                        if (_dataBuffer[0].Data is short)
-                        {
-                            value = (short)_dataBuffer[0].Data;
-                        }
-                        else
-                        if (_dataBuffer[0].Data is uint)
-                        {
-                            // A uint goes through int so that the later (int)value shifts keep the
-                            // same 32-bit pattern.
-                            value = (int)(uint)_dataBuffer[0].Data;
-                        }
-                        else
-                        if (_dataBuffer[0].Data is int)
-                        {
-                            value = (int)_dataBuffer[0].Data;
-                        }
-                        else
-                        if (_dataBuffer[0].Data is float)
-                        {
-                            value = (float)_dataBuffer[0].Data;
-                        }
-                        else
-                        if (_dataBuffer[0].Data is double)
-                        {
-                            value = (double)_dataBuffer[0].Data;
-                        }
+                        //each value is fetched and converted from numeric format as it is packed
+                        double value;
 
                         //pack value into data buffer
                         switch (_type)
@@ -799,6 +775,7 @@ namespace DataVisualizerLib.Views.ADP
                             case Type.Int8:
                                 while (consumed < count)
                                 {
+                                    value = ReadNumeric(_dataBuffer[0].Data);
                                     ret.Add((byte)value);
                                     _dataBuffer.RemoveAt(0);
                                     consumed++;
@@ -808,6 +785,7 @@ namespace DataVisualizerLib.Views.ADP
                             case Type.Int16:
                                 while (consumed < count)
                                 {
+                                    value = ReadNumeric(_dataBuffer[0].Data);
                                     // Values are packed little-endian, low byte first. For
                                     // example, 0x1234 becomes 0x34, 0x12.
                                     ret.Add((byte)value);
@@ -820,6 +798,7 @@ namespace DataVisualizerLib.Views.ADP
                             case Type.Int32:
                                 while (consumed < count)
                                 {
+                                    value = ReadNumeric(_dataBuffer[0].Data);
                                     ret.Add((byte)value);
                                     ret.Add((byte)((int)value >> 8));
                                     ret.Add((byte)((int)value >> 16));
@@ -831,6 +810,7 @@ namespace DataVisualizerLib.Views.ADP
                             case Type.Float:
                                 while (consumed < count)
                                 {
+                                    value = ReadNumeric(_dataBuffer[0].Data);
                                     // BitConverter follows the machine's byte order.
                                     var data = BitConverter.GetBytes((float)value);
                                     ret.Add(data[0]);
@@ -844,6 +824,7 @@ namespace DataVisualizerLib.Views.ADP
                             case Type.Double:
                                 while (consumed < count)
                                 {
+                                    value = ReadNumeric(_dataBuffer[0].Data);
                                     var data = BitConverter.GetBytes((double)value);
                                     ret.Add(data[0]);
                                     ret.Add(data[1]);
@@ -879,6 +860,11 @@ namespace DataVisualizerLib.Views.ADP
                                 {
                                     // Reads only the first queued string, so one call never joins
                                     // two packets.
+                                    if (((string)_dataBuffer[0].Data).Length == 0)
+                                    {
+                                        _dataBuffer.RemoveAt(0);
+                                        break;
+                                    }
                                     ret.Add((byte)((string)_dataBuffer[0].Data).ToCharArray()[consumed++]);
                                     if (consumed == ((string)_dataBuffer[0].Data).Length)
                                     {
