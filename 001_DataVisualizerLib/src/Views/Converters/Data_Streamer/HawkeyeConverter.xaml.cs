@@ -436,6 +436,8 @@ namespace DataVisualizerLib.Views.Converters.Data_Streamer
 				}
 
 				 _variables.Clear();
+				_configured = false;
+				_variableCounter = 0;
 
 				// Raw size of package to be expected from device
 				_rawSize = 0;
@@ -596,18 +598,18 @@ namespace DataVisualizerLib.Views.Converters.Data_Streamer
 							}
 						}
 
-						// Positions up to and including 256 are accepted.
-						if(varXposition > GridXMax)  //Check for Out of bounds position
+						// Positions from 1 up to and including 256 are accepted.
+						if(varXposition > GridXMax || varXposition < 1)  //Check for Out of bounds position
 						{
-							MessageBox.Show("Grid X index exceeds " + GridXMax +
+							MessageBox.Show("Grid X index must be from 1 to " + GridXMax +
 											". Line " + lineCount + ".",
 											"File parsing error");
 							return;
 						}
 
-						if(varYposition > GridYMax)  //Check for Out of bounds position
+						if(varYposition > GridYMax || varYposition < 1)  //Check for Out of bounds position
 						{
-							MessageBox.Show("Grid Y index exceeds " + GridYMax +
+							MessageBox.Show("Grid Y index must be from 1 to " + GridYMax +
 											". Line " + lineCount + ".",
 											"File parsing error");
 
