@@ -148,7 +148,10 @@ namespace DataVisualizerLib.Views.Converters
         {
             try
             {
-                _sampleRate = double.Parse(SampleRate.Text);
+                var rate = double.Parse(SampleRate.Text);
+                if (!(rate > 0))
+                    throw new FormatException();
+                _sampleRate = rate;
             }
             catch (FormatException)
             {
