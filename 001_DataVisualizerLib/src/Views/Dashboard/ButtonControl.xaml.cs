@@ -374,6 +374,12 @@ namespace DataVisualizerLib.Views.Dashboard
         /// <param name="size"> The size to set the text to. </param>
         public void SetFontSize(int size)
         {
+            // WPF only accepts a font size above zero, so a size of 0 keeps the current size.
+            if (size <= 0)
+            {
+                return;
+            }
+
             Btn.FontSize = size;
             _fontSizeConf.Value = size;
         }
