@@ -358,7 +358,7 @@ namespace DataVisualizerLib.Views.Dashboard
                         }
                         else
                         {
-                            ConfigSelect((FrameworkElement)_dragElement);
+                            ConfigSelect((FrameworkElement)(Object)o);
 
                         }
                     }
