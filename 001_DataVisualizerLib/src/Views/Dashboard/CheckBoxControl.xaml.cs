@@ -242,7 +242,8 @@ namespace DataVisualizerLib.Views.Dashboard
         public void SetFontSize(int fontSize)
         {
             _fontSize = fontSize;
-            CheckBox.FontSize = fontSize;
+            if (fontSize > 0)
+                CheckBox.FontSize = fontSize;
         }
 
         /// <summary>
