@@ -98,10 +98,14 @@ namespace DataVisualizerLib.Views.Dashboard.Config
             {
                 try
                 {
-                    // Text is parsed with the current culture, while the constructor and Value
-                    // write it with the invariant culture; on a FormatException nothing changes
-                    // and the setter is not called.
-                    float tmp = float.Parse(_box.Text);
+                    // Text is parsed with the invariant culture, as the constructor and Value
+                    // write it, and otherwise with the current culture; on a FormatException
+                    // nothing changes and the setter is not called.
+                    float tmp;
+                    if (!float.TryParse(_box.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out tmp))
+                    {
+                        tmp = float.Parse(_box.Text, NumberStyles.Float, CultureInfo.CurrentCulture);
+                    }
                     if(tmp < _min)
                     {
                         tmp = _min;
@@ -111,7 +115,7 @@ namespace DataVisualizerLib.Views.Dashboard.Config
                         tmp = _max;
                     }
                     _value = tmp;
-                    _box.Text = tmp.ToString(CultureInfo.CurrentCulture);
+                    _box.Text = tmp.ToString(CultureInfo.InvariantCulture);
                     _setter(tmp);
                 }
                 catch (FormatException)
