@@ -140,6 +140,9 @@ namespace DataVisualizerLib.Views.Dashboard.Config
                 catch (FormatException)
                 {
                 }
+                catch (OverflowException)
+                {
+                }
             }
         }
 
@@ -241,6 +244,10 @@ namespace DataVisualizerLib.Views.Dashboard.Config
                 {
                     case Size.Byte:
                         Value = int.Parse(data.Split(',')[0]);
+                        break;
+
+                    case Size.SignedByte:
+                        Value = unchecked((sbyte)int.Parse(data.Split(',')[0]));
                         break;
 
                     case Size.Short:
@@ -484,10 +491,10 @@ namespace DataVisualizerLib.Views.Dashboard.Config
                 {
                     return 0;
                 }
-                // When no element has this id, First throws and the byte is not consumed. The
+                // When no element has this id, First throws but the byte is still consumed. The
                 // setter still receives the previous selection.
-                _value = _elements.First(el => el.Item1 == parameters[pointer]);
-                pointer++;
+                var id = parameters[pointer++];
+                _value = _elements.First(el => el.Item1 == id);
 
                 foreach (ComboBoxItem item in _box.Items)
                 {
