@@ -324,12 +324,12 @@ namespace DataVisualizerLib.Views.Dashboard.Config
                 {
                     return;
                 }
-                // Assigns the fields directly, so the text boxes are not refreshed here.
-                _zindex = (generalParameters[0]);
-                _left = (uint)(generalParameters[1] + (generalParameters[2] << 8));
-                _top = (uint)(generalParameters[3] + (generalParameters[4] << 8));
-                _width = (uint)(generalParameters[5] + (generalParameters[6] << 8));
-                _height = (uint)(generalParameters[7] + (generalParameters[8] << 8));
+                // Assigns through the properties, so the text boxes are refreshed as well.
+                Zindex = (generalParameters[0]);
+                Left = (uint)(generalParameters[1] + (generalParameters[2] << 8));
+                Top = (uint)(generalParameters[3] + (generalParameters[4] << 8));
+                Width = (uint)(generalParameters[5] + (generalParameters[6] << 8));
+                Height = (uint)(generalParameters[7] + (generalParameters[8] << 8));
 
                 if (_setter != null)
                 {
