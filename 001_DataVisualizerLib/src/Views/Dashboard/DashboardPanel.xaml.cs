@@ -287,12 +287,17 @@ namespace DataVisualizerLib.Views.Dashboard
 
         /// <summary>
         /// Removes the demo-mode handler added in Initialize, so a closed panel no longer receives
-        /// demo-mode changes.
+        /// demo-mode changes, and closes a running log file.
         /// </summary>
         public void CleanUp()
         {
             _app.RemoveDemoModeHandler(SetDemoMode);
             containerControl.CleanUpCanvas();
+            if (_dashboardLogger != null)
+            {
+                _dashboardLogger.Close();
+                _dashboardLogger = null;
+            }
         }
 
         #endregion
@@ -1066,8 +1071,11 @@ namespace DataVisualizerLib.Views.Dashboard
                     _dashboardLogger = new HexFileLogger(EndpointType.All, name, saveFileDialog.FileName);
                     break;
                 default:
-                    // Any extension other than the four in the filter throws here.
-                    throw new ArgumentOutOfRangeException(ext);
+                    // Any extension other than the four in the filter decouples the sinks again
+                    // and leaves logging stopped.
+                    ConnectLogSink(false);
+                    MessageBox.Show("Unsupported log file type: " + ext, "Dashboard");
+                    return;
             }
             LogData.Content = "Stop"; // change to stop button, in case user decides he doesn't want to save the data
         }
