@@ -734,7 +734,7 @@ namespace DataVisualizerLib.Views.Dashboard
                 }
                 else
                 {
-                    _yAxisTitles.AddRange(splitArray);
+                    _yAxisTitles.AddRange(splitArray.Take(_numOfPlots));
                 }
             }
             UpdateLegend();
