@@ -289,7 +289,7 @@ namespace DataVisualizerLib.Views.Dashboard
                }
                else if (pack.Last().Data is bool)
                { 
-                  value = (bool)pack.Last().Data ? progress.Minimum : progress.Maximum;
+                  value = (bool)pack.Last().Data ? progress.Maximum : progress.Minimum;
                }
                // The packet stays in pack, so every tick re-applies it and overrides a value set
                // through SetVal until new data arrives. ProgressBar coerces Value into the Minimum
@@ -346,6 +346,8 @@ namespace DataVisualizerLib.Views.Dashboard
       //Called when the element is deleted to clean up
       public void CleanUp()
       {   
+         _updateTimer.Stop();
+         _updateTimer.Tick -= UpdateValue;
       }
    }
 }
