@@ -277,6 +277,7 @@ namespace DataVisualizerLib.Views.Dashboard
         public void SetBase(int basenum)
         {
             _base = basenum;
+            _oldValue = ~_value;
         }
 
         /// <summary>
@@ -336,6 +337,7 @@ namespace DataVisualizerLib.Views.Dashboard
                 for (int i = 0; i < diff; i++)
                 {
                     SegmentControl segment = new SegmentControl();
+                    segment.SetColor(_color);
                     if (_segments.Count == 0)
                     {
                         Canvas.SetLeft(segment, 0);
@@ -357,6 +359,7 @@ namespace DataVisualizerLib.Views.Dashboard
             // the right edge of the last. With two digits of width 20, that is 24 + 20 = 44.
             canvas.Height = _segments[0].GetHeight();
             canvas.Width  = Canvas.GetLeft(_segments.Last()) + _segments.Last().GetWidth();
+            _oldValue = ~_value;
         }
 
         /// <summary>
@@ -437,7 +440,8 @@ namespace DataVisualizerLib.Views.Dashboard
 
         public void CleanUp()
         {
-            
+            _updateTimer.Stop();
+            _updateTimer.Tick -= UpdateSegments;
         }
 
         #endregion
