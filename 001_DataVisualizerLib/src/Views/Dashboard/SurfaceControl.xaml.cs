@@ -385,13 +385,18 @@ namespace DataVisualizerLib.Views.Dashboard
                             break;
                     }
 
-                    // The buffer is emptied only when a source is set; without one, queued packets
-                    // are kept until a later tick.
+                    // The buffer is emptied when a source is set; without one, queued packets
+                    // are dropped and nothing is drawn.
                     _gridBuffer.Clear();
+                }
+                else
+                {
+                    _gridBuffer.Clear();
+                    return;
                 }
             }
 
-            // With an empty grid (no source, or Data not matching the endpoint type) these loops
+            // With an empty grid (Data not matching the endpoint type) these loops
             // don't run, so gridMin stays double.MaxValue and gridMax stays double.MinValue, the
             // most negative double.
             double gridMin = double.MaxValue;
@@ -896,6 +901,7 @@ namespace DataVisualizerLib.Views.Dashboard
 
         public void CleanUp()
         {
+            _updateTimer.Stop();
             // Each sink is disconnected before the panel is cleared so that no source keeps
             // sending to a removed sink.
             foreach (SinkUI sink in SinkUiPanel.Children)
