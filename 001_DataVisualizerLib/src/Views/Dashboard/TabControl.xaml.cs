@@ -28,6 +28,7 @@ namespace DataVisualizerLib.Views.Dashboard
         public TabControl(DashboardPanel dashboard)
         {
             InitializeComponent();
+            this._dashboard = dashboard;
         }
 
         public void dashboardInitialize(DashboardPanel dashboard)
