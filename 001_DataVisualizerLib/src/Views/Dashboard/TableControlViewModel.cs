@@ -95,7 +95,7 @@ namespace DataVisualizerLib.Views.Dashboard
                 int column, row;
                 // Entries whose first coordinate does not parse, or whose coordinates fall outside
                 // the current grid, are skipped without changing any cell.
-                if (Int32.TryParse(segments[0], out column) && Int32.TryParse(segments[1], out row) &&
+                if (segments.Length >= 3 && Int32.TryParse(segments[0], out column) && Int32.TryParse(segments[1], out row) &&
                     row < NumOfRows && row >= 0 && column < NumOfColumns && column >= 0)
                 {
                     Cells[column][row].IsLabel = true;
