@@ -545,6 +545,11 @@
     public void RemoveAxis(AxisControl axis) 
     {
       AxesPanel.Children.Remove(axis);
+      if (AxesPanel.Children.Count == 0)
+      {
+        // Lets new axes start again from index 0 once the last axis is gone.
+        _axisCnt = 0;
+      }
     }
 
     public void SetTitle(String title)
@@ -561,8 +566,8 @@
 
     private void AddAxisBtn_Click(object sender, RoutedEventArgs e)
     {
-      // Allows at most eight axes. The counter also becomes the axis index and is reset only by
-      // ClearAxes.
+      // Allows at most eight axes. The counter also becomes the axis index and is reset by
+      // ClearAxes or when the last axis is removed.
       if (_axisCnt < 8)
       {
         AxesPanel.Children.Add(new AxisControl(_axisCnt++, _chart, _chart.ViewXY.XAxes[0], _graphId, _colorHandler, this));
