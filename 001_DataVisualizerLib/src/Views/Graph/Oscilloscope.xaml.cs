@@ -91,11 +91,13 @@ namespace DataVisualizerLib.Views.Graph {
         }
 
         /// <summary>
-        /// Unregisters the demo mode handler so MainControl no longer calls into this view, then
-        /// disposes the chart.
+        /// Unregisters the demo mode handler and stops the update timer, so neither MainControl
+        /// nor a tick calls into this view, then disposes the chart.
         /// </summary>
         public void CleanUp() {
             _main.RemoveDemoModeHandler(SetDemoMode);
+            UpdateTimer.Stop();
+            UpdateTimer.Tick -= UpdatePlots;
             Chart.Dispose();
         }
 
@@ -195,6 +197,7 @@ namespace DataVisualizerLib.Views.Graph {
 
         private void CommitSamplingRateChange() {
             _synchronizer.SetResamplingFactors(_resamplingFactorL, _resamplingFactorM);
+            _samplingRateChanged = false;
             // For example, 100000 / 10 gives 10000 samples per second, which becomes the time step
             // of the plotted series.
             _effectiveSamplingRate = _hardwareSamplingFrequency/_resamplingFactorM;
