@@ -49,11 +49,11 @@ namespace DataVisualizerLib.Views.Graph.Plots
             set
             {
                 _chart.BeginUpdate();
-                // Inverse of the mapping in Update_ValueChanged: value = line * num / den -
-                // offset, so line = (value + offset) / (num / den). With num 2, den 1, offset 10,
-                // a value of 30 puts the line at 20. The cast to double avoids integer division of
+                // Inverse of the mapping in Update_ValueChanged: value = line * num / den +
+                // offset, so line = (value - offset) / (num / den). With num 2, den 1, offset 10,
+                // a value of 30 puts the line at 10. The cast to double avoids integer division of
                 // num / den.
-                _constantLine.Value = (value + _scaleOffset) / (((double)_scaleNumerator) / _scaleDenominator);
+                _constantLine.Value = (value - _scaleOffset) / (((double)_scaleNumerator) / _scaleDenominator);
                 _chart.EndUpdate();
             }
         }
