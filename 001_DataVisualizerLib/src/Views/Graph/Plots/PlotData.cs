@@ -110,8 +110,8 @@ namespace DataVisualizerLib.Views.Graph.Plots
                         // level 3 one.
                         if (_deletedBuffers[i] < _deletedBuffers[0]>>i)
                         {
-                            _maxMinDecimatedData[i - 1].DeleteBuffer();
-                            _movingAverageDecimatedData[i - 1].DeleteBuffer();
+                            lock (_maxMinDecimatedData[i - 1]) _maxMinDecimatedData[i - 1].DeleteBuffer();
+                            lock (_movingAverageDecimatedData[i - 1]) _movingAverageDecimatedData[i - 1].DeleteBuffer();
                             _deletedBuffers[i]++;
                         }
                     }
@@ -323,8 +323,8 @@ namespace DataVisualizerLib.Views.Graph.Plots
             }
             else
             {
-                if (fillDecimated) _maxMinDecimatedData[_decimationFactor - 1].GetData(_min, _max, out xDecimatedData, out yDecimatedData, _invalidated);
-                if (fillAveraged) _movingAverageDecimatedData[_decimationFactor - 1].GetData(_min, _max, out xAveragedData, out yAveragedData, _invalidated);
+                if (fillDecimated) lock (_maxMinDecimatedData[_decimationFactor - 1]) _maxMinDecimatedData[_decimationFactor - 1].GetData(_min, _max, out xDecimatedData, out yDecimatedData, _invalidated);
+                if (fillAveraged) lock (_movingAverageDecimatedData[_decimationFactor - 1]) _movingAverageDecimatedData[_decimationFactor - 1].GetData(_min, _max, out xAveragedData, out yAveragedData, _invalidated);
             }
 
             if (!_invalidated) return false;
@@ -353,11 +353,13 @@ namespace DataVisualizerLib.Views.Graph.Plots
         {
             int count = 0;
             long rawDataCount;
+            long decimatedAtStart;
             int prospectiveDecimationFactor;
             lock (_rawData)
             {
                 count = _rawXDataToBeDecimated.Count;
                 rawDataCount = _rawData.TotalSampleCount();
+                decimatedAtStart = _decimatedRawSamples;
                 double xmin = _rawData.GetXSample(0);
                 double xmax = _rawData.GetXSample(rawDataCount - 1);
                 // Needs at least one sample, because it reads the first and last X.
@@ -384,18 +386,21 @@ namespace DataVisualizerLib.Views.Graph.Plots
                         newXData = decimatedXMinMaxData;
                         newYData = decimatedYMinMaxData;
                         _maxMinDecimators[j].DecimateData(newXData, newYData, out decimatedXMinMaxData, out decimatedYMinMaxData);
-                        _maxMinDecimatedData[j].AddData(decimatedXMinMaxData, decimatedYMinMaxData);
+                        lock (_maxMinDecimatedData[j]) _maxMinDecimatedData[j].AddData(decimatedXMinMaxData, decimatedYMinMaxData);
                         newXData = decimatedXMovingAverageData;
                         newYData = decimatedYMovingAverageData;
                         _movingAverageDecimators[j].DecimateData(newXData, newYData, out decimatedXMovingAverageData, out decimatedYMovingAverageData);
-                        _movingAverageDecimatedData[j].AddData(decimatedXMovingAverageData, decimatedYMovingAverageData);
+                        lock (_movingAverageDecimatedData[j]) _movingAverageDecimatedData[j].AddData(decimatedXMovingAverageData, decimatedYMovingAverageData);
                     }
                     _decimatedXMinMaxToBeDecimated.Add(decimatedXMinMaxData);
                     _decimatedYMinMaxToBeDecimated.Add(decimatedYMinMaxData);
                     _decimatedXMovingAverageToBeDecimated.Add(decimatedXMovingAverageData);
                     _decimatedYMovingAverageToBeDecimated.Add(decimatedYMovingAverageData);
                 }
-                _decimatedRawSamples = rawDataCount;
+                lock (_rawData)
+                {
+                    _decimatedRawSamples += rawDataCount - decimatedAtStart;
+                }
             }
             
             // True when new levels are about to be built, so the view is refreshed with them at
@@ -424,7 +429,7 @@ namespace DataVisualizerLib.Views.Graph.Plots
                     
                     double[] decimatedXMinMaxData, decimatedYMinMaxData;
                     _maxMinDecimators.Last().DecimateData(newXData, newYData, out decimatedXMinMaxData, out decimatedYMinMaxData);
-                    _maxMinDecimatedData.Last().AddData(decimatedXMinMaxData, decimatedYMinMaxData);
+                    lock (_maxMinDecimatedData.Last()) _maxMinDecimatedData.Last().AddData(decimatedXMinMaxData, decimatedYMinMaxData);
                     _decimatedXMinMaxToBeDecimated.Add(decimatedXMinMaxData);
                     _decimatedYMinMaxToBeDecimated.Add(decimatedYMinMaxData);
                 }
@@ -439,7 +444,7 @@ namespace DataVisualizerLib.Views.Graph.Plots
 
                     double[] decimatedXMovingAverageData, decimatedYMovingAverageData;
                     _movingAverageDecimators.Last().DecimateData(newXData, newYData, out decimatedXMovingAverageData, out decimatedYMovingAverageData);
-                    _movingAverageDecimatedData.Last().AddData(decimatedXMovingAverageData, decimatedYMovingAverageData);
+                    lock (_movingAverageDecimatedData.Last()) _movingAverageDecimatedData.Last().AddData(decimatedXMovingAverageData, decimatedYMovingAverageData);
                     _decimatedXMovingAverageToBeDecimated.Add(decimatedXMovingAverageData);
                     _decimatedYMovingAverageToBeDecimated.Add(decimatedYMovingAverageData);
                 }
