@@ -661,6 +661,7 @@ namespace DataVisualizerLib.Views.Graph.Plots
 		{
 			Stop();
 			_chart.ViewXY.PointLineSeries.Remove(_decimatedPointLine);
+			_chart.ViewXY.PointLineSeries.Remove(_averagePointLine);
 		}
 
 		#region Destructor
@@ -682,6 +683,7 @@ namespace DataVisualizerLib.Views.Graph.Plots
 				}
 
 				_chart.ViewXY.PointLineSeries.Remove(_decimatedPointLine);
+				_chart.ViewXY.PointLineSeries.Remove(_averagePointLine);
 				_buffer.Clear();
 				_buffer = null;
 			}
