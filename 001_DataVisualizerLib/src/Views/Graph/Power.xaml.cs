@@ -1216,7 +1216,8 @@ namespace DataVisualizerLib.Views.Graph
             _chart.ViewXY.XAxes[0].SteppingInterval = (eventArgs.NewMax - eventArgs.NewMin) / 10d;
             // Shares the new window with other views. SetWindowSize skips it when it arrives back
             // with this view as the sender.
-            TimeMachine.SetWindows(this, eventArgs.NewMin, eventArgs.NewMax);
+            if (!_ignoreRangeChange)
+                TimeMachine.SetWindows(this, eventArgs.NewMin, eventArgs.NewMax);
         }
 
         public void AddGpio0Data(SinkUI sender, List<Packet> packet)
