@@ -341,6 +341,9 @@ namespace DataVisualizerLib.Views.Graph
         /// </summary>
         private void Window_OnClose(object sender, EventArgs e)
         {
+            _updateTimer.Stop();
+            _updateTimer.Tick -= UpdateGrid;
+            SinkUi.DisconnectSource();
            
 
             ((StackPanel)Parent).Children.Remove(this);
