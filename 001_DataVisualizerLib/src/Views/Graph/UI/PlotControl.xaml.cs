@@ -241,6 +241,8 @@ namespace DataVisualizerLib.Views.Graph.UI
 
         private void UpdateBoxes()
         {
+            if (!_cx1.Visible)
+                return;
             X1Box.SetValue(_cx1.ValueAtXAxis);
             X2Box.SetValue(_cx2.ValueAtXAxis);
             // NaN means the plot has no value at this X; the dotted Y line is then hidden instead
