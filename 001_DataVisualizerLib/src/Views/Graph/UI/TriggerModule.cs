@@ -343,6 +343,7 @@ namespace DataVisualizerLib.Views.Graph.UI
             // Buffer contents and post-trigger counters are kept, so a new trigger found while
             // still buffering restarts the capture with the samples already held.
             RunState = RunStates.PostTrigArmed;
+            PreCondition = null;
         }
 
         /// <summary>
