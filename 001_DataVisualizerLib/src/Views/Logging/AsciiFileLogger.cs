@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using DataVisualizerLib.Endpoints;
 
 namespace DataVisualizerLib.Views.Logging
@@ -37,10 +38,10 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				// High part first. The Int16 is sign-extended to 32 bits before the shift, and the
-				// char cast keeps the low 16 bits of the result.
-				file.Write ( ( char ) ( ( UInt32 ) ( Int16 ) packet1.Data >> 8 ) );
-				// The low part is the whole 16-bit value cast to char, not only its low byte.
-				file.Write ( ( char ) ( Int16 ) packet1.Data );
+				// (Byte) cast keeps the low 8 bits of the result.
+				file.Write ( ( char ) ( Byte ) ( ( UInt32 ) ( Int16 ) packet1.Data >> 8 ) );
+				// The low part is only the low byte of the value.
+				file.Write ( ( char ) ( Byte ) ( Int16 ) packet1.Data );
 			}
 		}
 
@@ -49,7 +50,7 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				file.Write ( ( char ) ( ( UInt16 ) packet1.Data >> 8 ) );
-				file.Write ( ( char ) ( UInt16 ) packet1.Data );
+				file.Write ( ( char ) ( Byte ) ( UInt16 ) packet1.Data );
 			}
 		}
 
@@ -58,11 +59,11 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				// Four chars are written per sample, from the top byte down. Each shifted value
-				// keeps all lower bits, and the char cast keeps only the low 16 bits.
+				// keeps all lower bits, and the (Byte) cast keeps only the low 8 bits.
 				file.Write ( ( char ) ( ( UInt32 ) ( Int32 ) packet1.Data >> 24 ) );
-				file.Write ( ( char ) ( ( UInt32 ) ( Int32 ) packet1.Data >> 16 ) );
-				file.Write ( ( char ) ( ( UInt32 ) ( Int32 ) packet1.Data >> 8 ) );
-				file.Write ( ( char ) ( Int32 ) packet1.Data );
+				file.Write ( ( char ) ( Byte ) ( ( UInt32 ) ( Int32 ) packet1.Data >> 16 ) );
+				file.Write ( ( char ) ( Byte ) ( ( UInt32 ) ( Int32 ) packet1.Data >> 8 ) );
+				file.Write ( ( char ) ( Byte ) ( Int32 ) packet1.Data );
 			}
 		}
 
@@ -71,9 +72,9 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				file.Write ( ( char ) ( ( UInt32 ) packet1.Data >> 24 ) );
-				file.Write ( ( char ) ( ( UInt32 ) packet1.Data >> 16 ) );
-				file.Write ( ( char ) ( ( UInt32 ) packet1.Data >> 8 ) );
-				file.Write ( ( char ) ( UInt32 ) packet1.Data );
+				file.Write ( ( char ) ( Byte ) ( ( UInt32 ) packet1.Data >> 16 ) );
+				file.Write ( ( char ) ( Byte ) ( ( UInt32 ) packet1.Data >> 8 ) );
+				file.Write ( ( char ) ( Byte ) ( UInt32 ) packet1.Data );
 			}
 		}
 
@@ -84,9 +85,9 @@ namespace DataVisualizerLib.Views.Logging
 				// The double is converted to UInt32 before splitting, so the fraction is dropped.
 				// For example, 3.7 is written as 3.
 				file.Write ( ( char ) ( ( UInt32 ) ( Double ) packet1.Data >> 24 ) );
-				file.Write ( ( char ) ( ( UInt32 ) ( Double ) packet1.Data >> 16 ) );
-				file.Write ( ( char ) ( ( UInt32 ) ( Double ) packet1.Data >> 8 ) );
-				file.Write ( ( char ) ( UInt32 ) ( Double ) packet1.Data );
+				file.Write ( ( char ) ( Byte ) ( ( UInt32 ) ( Double ) packet1.Data >> 16 ) );
+				file.Write ( ( char ) ( Byte ) ( ( UInt32 ) ( Double ) packet1.Data >> 8 ) );
+				file.Write ( ( char ) ( Byte ) ( UInt32 ) ( Double ) packet1.Data );
 			}
 		}
 
@@ -105,9 +106,10 @@ namespace DataVisualizerLib.Views.Logging
 		{
 			foreach ( Packet packet1 in packet )
 			{
-				// Only the text label is written, followed by CRLF. The numeric part, Item1, does
-				// not appear in this output.
+				// The numeric part, Item1, is written first, then the text label, followed by
+				// CRLF.
 				var tuple = ( Tuple< object, String > ) packet1.Data;
+				file.Write ( Convert.ToString ( tuple.Item1, CultureInfo.InvariantCulture ) );
 				file.Write ( ", " );
 				file.Write ( tuple.Item2 );
 				file.Write ( "\r\n" );
@@ -140,7 +142,7 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				var tuple = ( Tuple< Int16, Int16 > ) packet1.Data;
-				// The (Byte) cast limits each part to one byte, unlike Log16, so every char here
+				// The (Byte) cast limits each part to one byte, as in Log16, so every char here
 				// is in the range 0 to 255.
 				file.Write ( ( char ) ( Byte ) ( tuple.Item1 >> 8 ) );
 				file.Write ( ( char ) (Byte) tuple.Item1 );
