@@ -150,7 +150,10 @@ namespace DataVisualizerLib.Views.Logging
 					var ch2 = ch1[ index ];
 					// Write(char) encodes each char with the writer's encoding, UTF-8 by default,
 					// so one char can take one to three bytes.
-					file.Write(ch2);
+					if ( Char.IsHighSurrogate(ch2) && index + 1 < length )
+						file.Write(new[] { ch2, ch1[ ++index ] });
+					else
+						file.Write(ch2);
 				}
 				// A zero byte ends each string, so a reader can find where it stops.
 				file.Write((Byte) 0);
@@ -224,7 +227,10 @@ namespace DataVisualizerLib.Views.Logging
 				for ( var index = 0; index < length; ++index )
 				{
 					var ch1 = chArray1[ index ];
-					file.Write(ch1);
+					if ( Char.IsHighSurrogate(ch1) && index + 1 < length )
+						file.Write(new[] { ch1, chArray1[ ++index ] });
+					else
+						file.Write(ch1);
 				}
 				file.Write((Byte) 0);
 			}
