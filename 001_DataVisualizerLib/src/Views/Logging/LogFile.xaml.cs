@@ -55,6 +55,11 @@ namespace DataVisualizerLib.Views.Logging
         private void Window_OnClose(object sender, EventArgs e)
         {
             SinkUi.DisconnectSource();
+            if (_isStarted && filelogger != null)
+            {
+                _isStarted = false;
+                filelogger.Close();
+            }
             ((StackPanel)Parent).Children.Remove(this);
         }
 
