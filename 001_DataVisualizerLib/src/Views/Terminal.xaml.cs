@@ -339,9 +339,9 @@ namespace DataVisualizerLib.Views
                                     var s = (string)item.Data;
                                     foreach (var c in s.ToCharArray())
                                     {
-                                        // Each char is converted to a single byte, so only chars
-                                        // up to U+00FF convert. 'A' gives "41 ".
-                                        tempBuffer.Append(Convert.ToByte(c).ToString("X2") + " ");
+                                        // Each char prints as its code in at least two hex
+                                        // digits. 'A' gives "41 ".
+                                        tempBuffer.Append(((int)c).ToString("X2") + " ");
                                     }
                                     tempBuffer.AppendLine();
                                 }
@@ -395,7 +395,7 @@ namespace DataVisualizerLib.Views
                                     for (int i = 0; i < s.Length; i++)
                                     {
                                         char c = s[i];
-                                        tempBuffer.AppendFormat("{0:X2} ", Convert.ToByte(c));
+                                        tempBuffer.AppendFormat("{0:X2} ", (int)c);
                                     }
                                 }
                             }
