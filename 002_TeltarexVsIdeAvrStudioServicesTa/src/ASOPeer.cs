@@ -117,9 +117,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                             fnd += service + ",";
                         }
                         string host = "";
-                        // Reaching here means the service list was read through an open channel,
-                        // so _channels has been created.
-                        ChannelTCP tc = _channels[0] as ChannelTCP;
+                        // The service list may still be cached after the channels were closed,
+                        // so _channels can be null here.
+                        IChannel[] channels = _channels;
+                        ChannelTCP tc = channels != null ? channels[0] as ChannelTCP : null;
                         if (tc != null)
                         {
                             host = tc.GetHostString();
