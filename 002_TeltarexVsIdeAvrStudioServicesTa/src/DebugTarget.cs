@@ -335,6 +335,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 				//The backend probably crashed, due to a busy communication channel. Return an old register file.
 				return registerContexts;
 			}
+			if (data == null)
+				return registerContexts;
 
 			i = 0;
 			int p = 0;
@@ -548,6 +550,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 							Dictionary<string, object> newInterfaceProps = new Dictionary<string, object>(properties);
 							newInterfaceProps.Remove("JtagEnableExtResetOnStartSession");
 							deviceInitData["InterfaceProperties"] = newInterfaceProps;
+							properties = newInterfaceProps;
 						}
 					}
 					
@@ -1243,6 +1246,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 				throw new ArgumentNullException("e");
 			TargetState = TargetStateEnum.BreakpointHit;
 			InvalidateCaches();
+			targetIsStopped = true;
 			if (targetBreakedNotifyList != null)
 				targetBreakedNotifyList(this, e);
 		}
