@@ -353,6 +353,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             // old breakpoint.
             if (tag == "")
                 tag = "progrBpAt#" + adr.ToString("X");
+            foreach (List<Breakpoint> l in managedBps.Values)
+                l.RemoveAll(b => b.Tag == tag);
             foreach (object o in ((_DTE)PythonScript.dte).Debugger.Breakpoints)
             {
                 Breakpoint bp = o as Breakpoint;
