@@ -421,6 +421,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 if (context != null && status.IsOk())
                     toolContext = context;
                 deviceContexts.Clear();
+                if (this.toolContext == null)
+                    return;
                 // Device slots 0 to 8 are probed; empty ids and contexts the device proxy cannot
                 // resolve are skipped, so the list may be shorter than nine.
                 for (int i = 0; i < 9; i++)
@@ -454,6 +456,12 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 else
                 {
                     RefreshToolContext();
+                    if (toolContext == null)
+                    {
+                        ToolProxy.TearDownTool(ToolContextId);
+                        ToolContextId = null;
+                        status = StatusUtil.CreateCancelStatus("Failed to get tool context.");
+                    }
                 }
             }
         }
@@ -535,9 +543,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 var packPath = string.Empty;
                 if (ATServiceProvider.PackService != null && ATServiceProvider.PackService.DeviceManager != null)
                     packPath = ATServiceProvider.PackService.DeviceManager.GetPackPath(deviceName);
-                // The PackService null check above covers only packPath; this line still reads
-                // PackService.DeviceManager directly.
-                var prereqs = ATServiceProvider.PackService.DeviceManager.GetPrerequisiteManager(deviceName);
+                // Without a PackService or DeviceManager there are no prerequisites to check.
+                var prereqs = (ATServiceProvider.PackService != null && ATServiceProvider.PackService.DeviceManager != null)
+                    ? ATServiceProvider.PackService.DeviceManager.GetPrerequisiteManager(deviceName)
+                    : null;
 
                 if (prereqs != null && !prereqs.IsStudioVersionHonoured)
                 {
