@@ -1323,7 +1323,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             if (status.IsOk() && args.ModuleContext != null)
             {
                 var binaryContentInfo = args.ModuleContext.GetBinaryContentInfo(out status);
-                foreach (var segment in binaryContentInfo)
+                foreach (var segment in binaryContentInfo ?? new List<IDictionary<string, object>>())
                 {
                     if (ModuleServiceConstants.BinaryContentInfoProperties.IsValidBinaryContent(segment, checkAddressSpaceName: true))
                     {
@@ -1636,26 +1636,26 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 status = StatusUtil.CreateErrorStatus("Invalid delegate parameter passed to DeviceInfoDelegate");
             }
 
+            if (resultValue != null)
+            {
+                if(status.IsOk())
+                {
+                    Type valueType = resultValue.GetType();
+                    // The security bit counts as verified only when the property comes back as
+                    // the string "True". "False" and non-string values fail.
+                    if (valueType.Name == "String" && resultValue.ToString() == "False")
+                        status = StatusUtil.CreateErrorStatus("Security bit not set");
+                    else if (valueType.Name != "String")
+                        status = StatusUtil.CreateErrorStatus("Verify Security bit failed");
+                }
+                else
+                {
+                    status = StatusUtil.CreateErrorStatus("Verify Security bit failed");
+                }
+            }
+
             if (listener != null)
             {
-                if (resultValue != null)
-                {
-                    if(status.IsOk())
-                    {
-                        Type valueType = resultValue.GetType();
-                        // The security bit counts as verified only when the property comes back as
-                        // the string "True". "False" and non-string values fail. This check runs
-                        // only when a listener is given.
-                        if (valueType.Name == "String" && resultValue.ToString() == "False")
-                            status = StatusUtil.CreateErrorStatus("Security bit not set");
-                        else if (valueType.Name != "String")
-                            status = StatusUtil.CreateErrorStatus("Verify Security bit failed");
-                    }
-                    else
-                    {
-                        status = StatusUtil.CreateErrorStatus("Verify Security bit failed");
-                    }
-                }
                 if (status.IsOk())
                 {
                     listener.WriteToLog(UppercaseFirst(operationName) + "...OK");
@@ -2290,7 +2290,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                                                    IList<IMemorySegment> memorySegments)
         {
             if (binaryContentInfo == null)
-                return false;
+                return true;
 
             // This indexes the first entry without checking for an empty list.
             if ((string)binaryContentInfo[0][ModuleServiceConstants.BinaryContentInfoProperties.FileSegmentName] == "Binary")
