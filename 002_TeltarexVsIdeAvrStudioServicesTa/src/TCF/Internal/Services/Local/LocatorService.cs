@@ -124,7 +124,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 		out_buf[6] = 0;
 		out_buf[7] = 0;
 		if (IsTaken(DISCOVERY_PORT)) {
-		    socket = new UdpClient();
+		    socket = new UdpClient(0);
 		}
 		else {
                     socket = new UdpClient(DISCOVERY_PORT);
