@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
@@ -160,10 +161,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
         public List<int> GetBitNumbers()
         {
-            // These direct casts throw if the JSON parser produced a different collection or
-            // number type than expected.
+            // The JSON reader gives lists as List<object> holding longs, so each bit number is
+            // converted.
             if (_props.ContainsKey("Bits"))
-                return (List<int>)_props["Bits"];
+                return ((System.Collections.IEnumerable)_props["Bits"]).Cast<object>().Select(b => Convert.ToInt32(b)).ToList();
             return null;
         }
 
@@ -189,7 +190,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
         public List<string> CanSearch()
         {
             if (_props.ContainsKey("CanSearch"))
-                return (List<string>)_props["CanSearch"];
+                return ((System.Collections.IEnumerable)_props["CanSearch"]).Cast<string>().ToList();
             return null;
         }
 
@@ -357,10 +358,15 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
             IStatus status;
             res = channel.DoCommand<object>(this, "getm", new object[] { locs_list }, out status);
+            if (!status.IsOk())
+            {
+                ATServiceProvider.StatusService.ReportStatus(status);
+                return null;
+            }
             
-            // res.GetType() throws NullReferenceException when the reply is null.
-            Type type = res.GetType();
-            if (type.Name == "String")
+            // A null reply is treated like a non-string reply.
+            Type type = res == null ? null : res.GetType();
+            if (type != null && type.Name == "String")
                 v = res.ToString();
 
             byte[] bytes = null;
