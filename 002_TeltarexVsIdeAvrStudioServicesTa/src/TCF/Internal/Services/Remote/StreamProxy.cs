@@ -138,7 +138,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
                         // With no subscriber on OnStreamEvent this throws NullReferenceException,
                         // which the catch below swallows along with everything else.
-                        m_proxy.OnStreamEvent(m_proxy, new StreamEventArgs(name, device, id, size));
+                        if (m_listener == m_proxy)
+                            m_proxy.OnStreamEvent(m_proxy, new StreamEventArgs(name, device, id, size));
                     }
                 }
                 catch (Exception)
