@@ -227,13 +227,17 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                     GenericSyncroneusCommand gsc = new GenericSyncroneusCommand(_channel, _service, new object[] { GetId(), setBootMode }, "startUpgrade", TCFConstants.LAUNCH_TIMEOUT, progress);
                     int maxminutes = 3;
                     // Waits up to maxminutes minutes, 3 × 60000 ms = 180000 ms, for the upgrade to
-                    // finish. On timeout without an error report the status stays OK and the
-                    // result may be null.
+                    // finish. On timeout without an error report the status is set to an error and
+                    // the result may be null.
                     if (gsc.WaitForReplyOrTimeout(60000 * maxminutes) != CommandState.RECEIVED_REPLY)
                     {
                         if (gsc.ErrorReport != null)
                         {
                             status = gsc.ErrorReport.ToStatusObject(StatusSeverity.Error);
+                        }
+                        else
+                        {
+                            status = new Status(20100, StatusSeverity.Error, "Timed out waiting for the firmware upgrade to finish.");
                         }
                     }
                     return (string) gsc.Result;
