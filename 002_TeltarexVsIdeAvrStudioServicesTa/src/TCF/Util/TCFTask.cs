@@ -46,8 +46,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util {
 			  this.task = task;
 		   }
 			public void Run() {
-		        // Queued right after the work item, so it runs on the dispatch thread as soon as
-		        // Run returns; the timeout value itself is never used.
+		        // Queued when the timeout expires, so it runs on the dispatch thread after the
+		        // timeout has elapsed.
 		        task.Cancel(true);
 		    }
 	    }
@@ -121,7 +121,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util {
 	     */
 	    public TCFTask(long timeout) {
 	        Protocol.Protocol.InvokeLater(new TCFTaskRunnable(this));
-	        Protocol.Protocol.InvokeLater(new TCFTaskRunnableCancel(this));
+	        Protocol.Protocol.WaitThenInvoke(timeout, new TCFTaskRunnableCancel(this));
 	    }
 
 	    /**
@@ -136,8 +136,9 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util {
 
 	    [MethodImplAttribute(MethodImplOptions.Synchronized)]
 	    public void Done(T result) {
-	        // Ignored after cancel so a late reply cannot overwrite the cancel outcome.
-	        if (canceled) return;
+	        // Ignored once the task is done, failed or cancelled, so a late reply cannot overwrite
+	        // the first outcome.
+	        if (canceled || IsDone()) return;
 	        this.result = result;
 	        done = true;
 	        // Detach the close listener so a later close does not try to cancel a finished task.
@@ -147,9 +148,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Util {
 
 	    [MethodImplAttribute(MethodImplOptions.Synchronized)]
 	    public void Error(Exception error) {
-	        // Unlike Done, this does not check for an earlier error; a second call replaces the
-	        // stored error.
-	        if (canceled) return;
+	        // Ignored once the task is done, failed or cancelled, so the first outcome is kept.
+	        if (canceled || IsDone()) return;
 	        this.error = error;
 	        if (channel != null) channel.RemoveChannelListener(channel_listener);
 	        Monitor.PulseAll(this);
