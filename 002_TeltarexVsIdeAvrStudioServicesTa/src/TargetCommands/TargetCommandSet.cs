@@ -250,10 +250,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TargetCommands
 				completedCommands++;
 
 				// Cancel running command
-				if (CurrentCommand.Listener != null)
+				if (CurrentCommandListener != null)
 				{
 					// Done with this task.
-					CurrentCommand.Listener.ReportAsDone(status, null);
+					CurrentCommandListener.ReportAsDone(status, null);
 				}
 				
 				LoadNextCommand();
