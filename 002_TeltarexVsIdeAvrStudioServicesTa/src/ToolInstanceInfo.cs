@@ -480,7 +480,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                     {
                         ifaceProps[dName] = (int)GetClock(true);
                     }
-                    else
+                    else if (dName != pName)
                     {
                         if (dName != "AWireMaxBaud" && dName != "UpdiClock" &&
                             dName != "PdiClock" && dName != "IspClock" && dName != "SwdClock")
@@ -677,10 +677,9 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             var erasePages = CanErasePages(device);
 
             // The rule is set when it is empty, to the stored value or "0", or when page erase is
-            // possible and the rule is not "0", which writes back the same value. A non-zero rule
-            // on a device that cannot erase pages is left as it is.
+            // not possible and the rule erases only changed pages, which resets it to "0".
             if (string.IsNullOrEmpty(erasePagesPost) ||
-                erasePages && erasePagesPost != "0")
+                !erasePages && erasePagesPost == DebugTarget.EraseOnlyChangedPages.ToString())
                 SetPropertyAsString("eraseonlaunchrule", erasePages ? erasePagesPost : "0");
         }
 
