@@ -201,9 +201,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                     for (int i = 6; i < 6 + size; i++)
                         result[i - 6] = returnVal[i];
                 }
-                // This also runs when the reply was too short, so a null result is cached for idx
-                // below 10.
-                if (idx < 10)
+                // Only a non-null result is cached, and only for idx below 10.
+                if (idx < 10 && result != null)
                     binProperties[key] = result;
             }
             catch (Exception ex)
@@ -239,7 +238,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                         // MB2.2: validate all necessary infomation to check if ext programming interface is connected to edbg.
                         byte[] bytResponse = GetEdbgProperty(19, 0);
                         // Only a first byte of exactly 0x01 counts.
-                        _isExternalProgrammingInterfaceExistsinBoard = (bytResponse.Length > 0 && (bytResponse[0] == 0x01))? true: false;
+                        _isExternalProgrammingInterfaceExistsinBoard = (bytResponse != null && bytResponse.Length > 0 && (bytResponse[0] == 0x01))? true: false;
                         
                         IsExternalTargetConnectedToEdbg = _isExternalProgrammingInterfaceExistsinBoard && CheckIfExternalTargetConnected();
                         // The family name is read only when a target is connected. Otherwise it is
@@ -378,7 +377,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                     else if (returnVal[lenIndex] == 3) result = returnVal[lenIndex + 1] != 0 ? "True" : "False";
 
                 }
-                if (idx < 10)
+                if (idx < 10 && result != null)
                     stringProperties[key] = result;
             }
             catch (Exception e)
