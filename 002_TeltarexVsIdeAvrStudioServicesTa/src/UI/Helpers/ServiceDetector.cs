@@ -64,9 +64,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.UI.Helpers
 		{
 			try
 			{
-				// BeginUpdate is called on the channel thread, while nodes are added on the UI
-				// thread through Invoke.
-				_view.BeginUpdate();
+				// BeginUpdate is called on the UI thread through Invoke, as are the node additions.
+				_view.Invoke(new MethodInvoker(_view.BeginUpdate));
 				ICollection<String> services = _channel.GetRemoteServices();
 				foreach (String serviceName in services)
 				{
@@ -74,8 +73,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.UI.Helpers
 					// in list order.
 					_view.Invoke(new AddServiceDelegate(AddService), new object[] { serviceName });
 				}
-				_view.EndUpdate();
-				_view.Refresh();
+				_view.Invoke(new MethodInvoker(_view.EndUpdate));
+				_view.Invoke(new MethodInvoker(_view.Refresh));
 			}
 			catch (Exception x)
 			{
