@@ -214,16 +214,19 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.UI
             // for that id appears.
             if (message == null) return;
             try {
-                // These dictionaries are also touched from non-UI threads without locks, so their
-                // contents around tab creation depend on timing.
-                if (!_boxes.ContainsKey(id)) {
-                    if (!_cache.ContainsKey(id)) {
-                        _cache.Add(id, new StringBuilder());
+                // _boxes and _cache are also touched from non-UI threads, so they are guarded by
+                // a lock on _cache.
+                RichTextBox box;
+                lock (_cache) {
+                    if (!_boxes.ContainsKey(id)) {
+                        if (!_cache.ContainsKey(id)) {
+                            _cache.Add(id, new StringBuilder());
+                        }
+                        _cache[id].Append(message);
+                        return;
                     }
-                    _cache[id].Append(message);
-                    return;
+                    box = _boxes[id];
                 }
-                RichTextBox box = _boxes[id];
                 if (box == null) return;
                 if (box.InvokeRequired) {
                     // The call re-enters itself on the box's thread, which keeps the order of
@@ -264,14 +267,16 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.UI
                 // The box is registered before the cache is flushed, so text that arrives later
                 // goes straight into the box.
                 _pages.Add(id, page);
-                _boxes.Add(id, box);
-                this.ResumeLayout(false);
-                page.ResumeLayout(false);
-                box.ResumeLayout(false);
+                lock (_cache) {
+                    _boxes.Add(id, box);
+                    this.ResumeLayout(false);
+                    page.ResumeLayout(false);
+                    box.ResumeLayout(false);
 
-                if (_cache.ContainsKey(id)) {
-                    box.AppendText(_cache[id].ToString());
-                    _cache.Remove(id);
+                    if (_cache.ContainsKey(id)) {
+                        box.AppendText(_cache[id].ToString());
+                        _cache.Remove(id);
+                    }
                 }
             }
             catch (Exception x) {
@@ -317,8 +322,9 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.UI
         protected override void Dispose(bool disposing) {
             if (disposing && (components != null)) {
                 components.Dispose();
-                // The channel-open listener is removed only when components is non-null; this
-                // class never assigns components.
+            }
+            if (disposing) {
+                // The channel-open listener is removed whenever the viewer is disposed.
                 Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol.Protocol.RemoveChannelOpenListener(this);
             }
             base.Dispose(disposing);
