@@ -277,6 +277,11 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.UI
         */
         protected override void Dispose(bool disposing)
         {
+            // The locator exists only once the protocol has started.
+            if (disposing && TCF.Protocol.Protocol.GetLocator() != null)
+            {
+                TCF.Protocol.Protocol.GetLocator().RemoveListener(this);
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
