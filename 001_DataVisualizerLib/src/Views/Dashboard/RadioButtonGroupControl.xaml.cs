@@ -177,6 +177,10 @@ namespace DataVisualizerLib.Views.Dashboard {
         int _fontSize;
 
         public void SetFontSize(int fontSize) {
+            // WPF only accepts a font size above zero, so a size of 0 keeps the current size.
+            if (fontSize <= 0) {
+                return;
+            }
             this._fontSize = fontSize;
             foreach (Object item in this.RBStackPanel.Children) {
                 if (item is RadioButton) {
