@@ -492,7 +492,7 @@ namespace DataVisualizerLib.Views.Dashboard
                 }
                 else
                 {
-                    yAxisTitles.AddRange(titles);
+                    yAxisTitles.AddRange(titles.Take(_numOfPlots));
                 }
             }
             UpdateLegend();
