@@ -73,10 +73,26 @@ namespace Tests.DataVisualizer
         }
 
         [Fact]
+        public void BinWritesAStringOutsideTheBasicPlaneAsUtf8EndedByZero()
+        {
+            string path = LogAndClose(p => new BinFileLogger(EndpointType.String, "S", p), At(0, "a\U0001F600"));
+            Assert.Equal(new byte[] { 0x61, 0xF0, 0x9F, 0x98, 0x80, 0x00 }, File.ReadAllBytes(path));
+        }
+
+        [Fact]
         public void AsciiWritesEachByteAsACharacter()
         {
             string path = LogAndClose(p => new AsciiFileLogger(EndpointType.UInt8, "S", p), At(0, (byte)'H'), At(0, (byte)'i'));
+            string wide = LogAndClose(p => new AsciiFileLogger(EndpointType.UInt16, "S", p), At(0, (ushort)0x4869));
             Assert.Equal("Hi", File.ReadAllText(path));
+            Assert.Equal("Hi", File.ReadAllText(wide));
+        }
+
+        [Fact]
+        public void AsciiWritesTheNumberBeforeItsLabel()
+        {
+            string path = LogAndClose(p => new AsciiFileLogger(EndpointType.StringNumeric, "S", p), At(0, Tuple.Create((object)1.5, "V")));
+            Assert.Equal("1.5, V\r\n", File.ReadAllText(path));
         }
 
         [Fact]

@@ -32,6 +32,21 @@ namespace Tests.DataVisualizer
         }
 
         [Fact]
+        public void ReArmingWhilePostBufferingWaitsForANewCrossing()
+        {
+            var trigger = new TriggerModule(8, 1, TriggerModule.TriggerModes.PosEdge) { TriggerLevel = 5, RunMode = TriggerModule.RunModes.Run };
+            trigger.AddSamples(Rows(1, 1, 6));
+            Assert.True(trigger.HasTriggered);
+
+            trigger.ReArmWhilePostBuffering();
+            trigger.AddSamples(Rows(1, 7, 8));
+            Assert.False(trigger.HasTriggered);
+            Assert.Equal(TriggerModule.RunStates.PostTrigArmed, trigger.RunState);
+            trigger.AddSamples(Rows(1, 2, 6));
+            Assert.True(trigger.HasTriggered);
+        }
+
+        [Fact]
         public void NormalModeWaitsForAnEdgeWhileAutoModeTriggersAtOnce()
         {
             var trigger = new TriggerModule(8, 1, TriggerModule.TriggerModes.PosEdge) { TriggerLevel = 5, RunMode = TriggerModule.RunModes.Run };
