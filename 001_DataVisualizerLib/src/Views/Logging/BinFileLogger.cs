@@ -143,17 +143,17 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				var obj = (String) packet1.Data;
-				var ch1 = obj.ToCharArray();
-				var length = ch1.Length;
+				var chars = obj.ToCharArray();
+				var length = chars.Length;
 				for ( var index = 0; index < length; ++index )
 				{
-					var ch2 = ch1[ index ];
+					var c = chars[ index ];
 					// Write(char) encodes each char with the writer's encoding, UTF-8 by default,
 					// so one char can take one to three bytes.
-					if ( Char.IsHighSurrogate(ch2) && index + 1 < length )
-						file.Write(new[] { ch2, ch1[ ++index ] });
+					if ( Char.IsHighSurrogate(c) && index + 1 < length )
+						file.Write(new[] { c, chars[ ++index ] });
 					else
-						file.Write(ch2);
+						file.Write(c);
 				}
 				// A zero byte ends each string, so a reader can find where it stops.
 				file.Write((Byte) 0);
@@ -173,7 +173,7 @@ namespace DataVisualizerLib.Views.Logging
 					file.Write((Byte) 0);
 					file.Write((Byte) 0);
 					file.Write((Byte) 0);
-					file.Write((Byte) (Byte) obj.Item1);
+					file.Write((Byte) obj.Item1);
 				}
 				else if (obj.Item1 is SByte)
 				{
@@ -221,16 +221,15 @@ namespace DataVisualizerLib.Views.Logging
 				}
 				// The label follows the number and is zero-terminated, the same way LogString does
 				// it.
-				var ch = obj.Item2.ToCharArray();
-				var chArray1 = ch;
-				var length = chArray1.Length;
+				var chars = obj.Item2.ToCharArray();
+				var length = chars.Length;
 				for ( var index = 0; index < length; ++index )
 				{
-					var ch1 = chArray1[ index ];
-					if ( Char.IsHighSurrogate(ch1) && index + 1 < length )
-						file.Write(new[] { ch1, chArray1[ ++index ] });
+					var c = chars[ index ];
+					if ( Char.IsHighSurrogate(c) && index + 1 < length )
+						file.Write(new[] { c, chars[ ++index ] });
 					else
-						file.Write(ch1);
+						file.Write(c);
 				}
 				file.Write((Byte) 0);
 			}
@@ -261,12 +260,12 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				var tuple = ( Tuple< Int16, Int16 > ) packet1.Data;
-				Int16 num1 = tuple.Item1;
-				Int16 num2 = tuple.Item2;
-				file.Write((Byte) ( num1 >> 8 ));
-				file.Write((Byte) (Int16) num1);
-				file.Write((Byte) ( num2 >> 8 ));
-				file.Write((Byte) (Int16) num2);
+				Int16 x = tuple.Item1;
+				Int16 y = tuple.Item2;
+				file.Write((Byte) ( x >> 8 ));
+				file.Write((Byte) x);
+				file.Write((Byte) ( y >> 8 ));
+				file.Write((Byte) y);
 			}
 		}
 
@@ -275,12 +274,12 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				var tuple = ( Tuple< UInt16, UInt16 > ) packet1.Data;
-				UInt16 num1 = tuple.Item1;
-				UInt16 num2 = tuple.Item2;
-				file.Write((Byte) ( num1 >> 8 ));
-				file.Write((Byte) (UInt16) num1);
-				file.Write((Byte) ( num2 >> 8 ));
-				file.Write((Byte) (UInt16) num2);
+				UInt16 x = tuple.Item1;
+				UInt16 y = tuple.Item2;
+				file.Write((Byte) ( x >> 8 ));
+				file.Write((Byte) x);
+				file.Write((Byte) ( y >> 8 ));
+				file.Write((Byte) y);
 			}
 		}
 
@@ -289,16 +288,16 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				var tuple = ( Tuple< Int32, Int32 > ) packet1.Data;
-				Int32 num1 = tuple.Item1;
-				Int32 num2 = tuple.Item2;
-				file.Write((Byte) ( num1 >> 24 ));
-				file.Write((Byte) ( num1 >> 16 ));
-				file.Write((Byte) ( num1 >> 8 ));
-				file.Write((Byte) (Int32) num1);
-				file.Write((Byte) ( num2 >> 24 ));
-				file.Write((Byte) ( num2 >> 16 ));
-				file.Write((Byte) ( num2 >> 8 ));
-				file.Write((Byte) (Int32) num2);
+				Int32 x = tuple.Item1;
+				Int32 y = tuple.Item2;
+				file.Write((Byte) ( x >> 24 ));
+				file.Write((Byte) ( x >> 16 ));
+				file.Write((Byte) ( x >> 8 ));
+				file.Write((Byte) x);
+				file.Write((Byte) ( y >> 24 ));
+				file.Write((Byte) ( y >> 16 ));
+				file.Write((Byte) ( y >> 8 ));
+				file.Write((Byte) y);
 			}
 		}
 
@@ -307,16 +306,16 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				var tuple = ( Tuple< UInt32, UInt32 > ) packet1.Data;
-				UInt32 num1 = tuple.Item1;
-				UInt32 num2 = tuple.Item2;
-				file.Write((Byte) ( num1 >> 24 ));
-				file.Write((Byte) ( num1 >> 16 ));
-				file.Write((Byte) ( num1 >> 8 ));
-				file.Write((Byte) (UInt32) num1);
-				file.Write((Byte) ( num2 >> 24 ));
-				file.Write((Byte) ( num2 >> 16 ));
-				file.Write((Byte) ( num2 >> 8 ));
-				file.Write((Byte) (UInt32) num2);
+				UInt32 x = tuple.Item1;
+				UInt32 y = tuple.Item2;
+				file.Write((Byte) ( x >> 24 ));
+				file.Write((Byte) ( x >> 16 ));
+				file.Write((Byte) ( x >> 8 ));
+				file.Write((Byte) x);
+				file.Write((Byte) ( y >> 24 ));
+				file.Write((Byte) ( y >> 16 ));
+				file.Write((Byte) ( y >> 8 ));
+				file.Write((Byte) y);
 			}
 		}
 
@@ -327,16 +326,16 @@ namespace DataVisualizerLib.Views.Logging
 				var tuple = ( Tuple< Double, Double > ) packet1.Data;
 				// Both coordinates are truncated toward zero to Int32, then written X first, four
 				// bytes each.
-				var num1 = (Int32) tuple.Item1;
-				var num2 = (Int32) tuple.Item2;
-				file.Write((Byte) ( num1 >> 24 ));
-				file.Write((Byte) ( num1 >> 16 ));
-				file.Write((Byte) ( num1 >> 8 ));
-				file.Write((Byte) (Int32) num1);
-				file.Write((Byte) ( num2 >> 24 ));
-				file.Write((Byte) ( num2 >> 16 ));
-				file.Write((Byte) ( num2 >> 8 ));
-				file.Write((Byte) (Int32) num2);
+				var x = (Int32) tuple.Item1;
+				var y = (Int32) tuple.Item2;
+				file.Write((Byte) ( x >> 24 ));
+				file.Write((Byte) ( x >> 16 ));
+				file.Write((Byte) ( x >> 8 ));
+				file.Write((Byte) x);
+				file.Write((Byte) ( y >> 24 ));
+				file.Write((Byte) ( y >> 16 ));
+				file.Write((Byte) ( y >> 8 ));
+				file.Write((Byte) y);
 			}
 		}
 	}
