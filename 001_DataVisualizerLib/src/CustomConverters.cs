@@ -69,11 +69,11 @@ namespace DataVisualizerLib
 		{
 			// This initial value is overwritten by TryParse, and on a parse failure the method
 			// returns null.
-			double original = 1.0f;         // Because we are working with doubles, we need to return a double, default is 1
-			int sign = 1;
+			double parsed = 1.0f;         // Because we are working with doubles, we need to return a double, default is 1
+			int scale = 1;
 
 			if (!(value is string))         // To prevent databinding crashes, we use an error value of zero
-				return (int)0;
+				return 0;
 
 			if (parameter != null)
 				if (!(parameter is object[]))
@@ -100,27 +100,27 @@ namespace DataVisualizerLib
 			{
 				scaledValue = scaledValue.Remove(scaledValue.Length - 1);
 				// A negative value marks division. For example, "5m" gives 5 / 1000 = 0.005.
-				sign = -1000;
+				scale = -1000;
 			}
 			else if (scaledValue.EndsWith("k", false, null))
 			{
 				scaledValue = scaledValue.Remove(scaledValue.Length - 1);
-				sign = 1000;
+				scale = 1000;
 			}
 			else if (scaledValue.EndsWith("M", false, null))
 			{
 				scaledValue = scaledValue.Remove(scaledValue.Length - 1);
-				sign = 1000000;
+				scale = 1000000;
 			}
 			else if (scaledValue.EndsWith("µ", false, null))
 			{
 				scaledValue = scaledValue.Remove(scaledValue.Length - 1);
-				sign = -1000000;
+				scale = -1000000;
 			}
 
 			// This uses the current thread culture, not the culture parameter.
-			if (double.TryParse(scaledValue, out original))
-				return sign >= 0 ? original * sign : original / -sign;
+			if (double.TryParse(scaledValue, out parsed))
+				return scale >= 0 ? parsed * scale : parsed / -scale;
 
 			return null;
 		}
