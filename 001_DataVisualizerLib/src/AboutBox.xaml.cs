@@ -148,10 +148,10 @@ namespace DataVisualizerLib
                 builder.AppendLine(string.Format("{0} ({1}): Version {2}", this.ProductTitle, Path.GetFileName(Assembly.GetEntryAssembly().CodeBase), GetVersion(Assembly.GetEntryAssembly())));
                 builder.AppendLine(string.Format("{0} ({1}): Version {2}", GetProductTitle(Assembly.GetExecutingAssembly()), Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase), GetVersion(Assembly.GetExecutingAssembly())));
 
-                Assembly dgilibAssembly = Assembly.GetExecutingAssembly();
+                Assembly thisAssembly = Assembly.GetExecutingAssembly();
                 // The DGI library is expected in the same folder as this library, and its version comes
                 // from the file version resource rather than assembly metadata.
-                FileVersionInfo dgilibFile = FileVersionInfo.GetVersionInfo(Path.GetDirectoryName(dgilibAssembly.Location) + "\\" + "dgilib-adv-4.1.141.dll");
+                FileVersionInfo dgilibFile = FileVersionInfo.GetVersionInfo(Path.GetDirectoryName(thisAssembly.Location) + "\\" + "dgilib-adv-4.1.141.dll");
                 builder.AppendLine(string.Format("{0} ({1}): Version {2}", dgilibFile.OriginalFilename, Path.GetFileName(dgilibFile.FileName), dgilibFile.FileVersion));
 
                 Assembly lcrtAssembly = Assembly.GetAssembly(typeof(LightningChartUltimate));

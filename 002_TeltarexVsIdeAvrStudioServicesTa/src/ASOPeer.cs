@@ -20,7 +20,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 	/// </summary>
 	public class ASOPeer : IToolServiceListener
 	{
-        private readonly TargetTracker _super;
+        private readonly TargetTracker _tracker;
         
 		// underlying facade peer for this wrapper
         private readonly RemotePeer _facadePeer;
@@ -45,12 +45,12 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /**
 		 * Creates a new remote tcf peer
 		 * 
-		 * @param facadee a remote peer representing this peer
+		 * @param facadePeer a remote peer representing this peer
 		 */
-        public ASOPeer(TargetTracker super, RemotePeer facadee)
+        public ASOPeer(TargetTracker tracker, RemotePeer facadePeer)
         {
-            _super = super;
-            _facadePeer = facadee;
+            _tracker = tracker;
+            _facadePeer = facadePeer;
 
             // Opens the channel eagerly so that the later lookups, which call GetChannel(false),
             // can find an open connection.
@@ -224,14 +224,14 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         public override void attachedToolsChanged(List<TCF.Services.Connection> attachedTools)
         {
             // The peer passes itself so the tracker can tell which peer the tool list came from.
-            _super.SetNewTargetList(this, attachedTools);
+            _tracker.SetNewTargetList(this, attachedTools);
         }
 
         public override void connectionLost(System.Collections.Generic.List<string> toolsThatLostConnection)
         {
             foreach (string toolid in toolsThatLostConnection)
             {
-                _super.ConnectionLost(toolid);
+                _tracker.ConnectionLost(toolid);
             }
         }
 

@@ -28,7 +28,7 @@ namespace DataVisualizerLib.Views
         /// Code page 0 selects the system default ANSI code page. The decoder keeps state between
         /// calls, so a lead byte is held until the byte that completes it arrives.
         /// </summary>
-        private readonly Decoder _d = Encoding.GetEncoding(0).GetDecoder();
+        private readonly Decoder _decoder = Encoding.GetEncoding(0).GetDecoder();
         private readonly MainControl _app;
         private readonly int _terminalId;
         /// <summary>
@@ -245,7 +245,7 @@ namespace DataVisualizerLib.Views
                                             // While the decoder holds a lead byte it returns 0
                                             // chars and nothing is appended. The full char appears
                                             // on a later sample.
-                                            if (_d.GetChars(bytes, 0, 1, chars, 0) == 1)
+                                            if (_decoder.GetChars(bytes, 0, 1, chars, 0) == 1)
                                             {
                                                 tempBuffer.Append(chars[0]);
                                             }
@@ -259,7 +259,7 @@ namespace DataVisualizerLib.Views
                                             // Negative values keep their low byte, so -1 becomes
                                             // 0xFF.
                                             var bytes = new[] { (byte)Convert.ToInt32(item.Data) };
-                                            if (_d.GetChars(bytes, 0, 1, chars, 0) == 1)
+                                            if (_decoder.GetChars(bytes, 0, 1, chars, 0) == 1)
                                             {
                                                 tempBuffer.Append(chars[0]);
                                             }

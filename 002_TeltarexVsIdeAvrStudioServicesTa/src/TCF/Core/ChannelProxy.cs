@@ -9,32 +9,32 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Core
 	/// </summary>
 	public class ChannelProxy : IChannelListener
 	{
-		private readonly AbstractChannel x;
-		private readonly AbstractChannel y;
+		private readonly AbstractChannel requester;
+		private readonly AbstractChannel target;
 
-		public ChannelProxy(IChannel x, IChannel y) {
-			this.x = (AbstractChannel)x;
-			this.y = (AbstractChannel)y;
-			if (y == null) {
-				x.Terminate(new IOException("Cannot open channel to the redirect target"));
+		public ChannelProxy(IChannel requester, IChannel target) {
+			this.requester = (AbstractChannel)requester;
+			this.target = (AbstractChannel)target;
+			if (target == null) {
+				requester.Terminate(new IOException("Cannot open channel to the redirect target"));
 				return;
 			}
-			this.x.proxy = this;
-			this.y.proxy = this;
-			x.AddChannelListener(this);
-			y.AddChannelListener(this);
+			this.requester.proxy = this;
+			this.target.proxy = this;
+			requester.AddChannelListener(this);
+			target.AddChannelListener(this);
 		}
 
 		internal void Forward(AbstractChannel from, byte[] msg) {
-			(from == x ? y : x).WriteRaw(msg);
+			(from == requester ? target : requester).WriteRaw(msg);
 		}
 
 		public void OnChannelOpened() {
 		}
 
 		public void OnChannelClosed(System.Exception error) {
-			if (x.GetState() != IChannelConstants.STATE_CLOSED) x.Terminate(error);
-			if (y.GetState() != IChannelConstants.STATE_CLOSED) y.Terminate(error);
+			if (requester.GetState() != IChannelConstants.STATE_CLOSED) requester.Terminate(error);
+			if (target.GetState() != IChannelConstants.STATE_CLOSED) target.Terminate(error);
 		}
 
 		public void CongestionLevel(int level) {

@@ -45,7 +45,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
         protected Int32 _byteCounter;
         protected List<byte[]> _dataToSend;
 
-        protected MainControl bd;
+        protected MainControl _mainControl;
         private readonly DispatcherTimer _sendDataTimer;
 
         protected DgiSubscription(UInt32 hndl)
@@ -64,7 +64,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
 
         public virtual void SetApp(MainControl app)
         {
-            bd = app;
+            _mainControl = app;
         }
 
         public virtual int GetId()
