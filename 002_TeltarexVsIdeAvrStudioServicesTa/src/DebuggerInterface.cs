@@ -108,7 +108,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             memErrors[0].addr = adr;
             if (context == null)
                 return 0;
-            byte[] data = target.Memory.GetMemory(context, (ulong)adr, 1, 4, 1, out memErrors);
+            byte[] data = target.Memory.GetMemory(context, adr, 1, 4, 1, out memErrors);
 
             // Any error or short read returns 0, so a result of 0 is ambiguous. Call GetLastError
             // to tell them apart.
@@ -124,7 +124,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
             memErrors[0].addr = adr;
             if (context == null)
                 return 0;
-            byte[] data = target.Memory.GetMemory(context, (ulong)adr, 1, 1, 1, out memErrors);
+            byte[] data = target.Memory.GetMemory(context, adr, 1, 1, 1, out memErrors);
 
             if (memErrors.Length != 0 || data.Length != 1)
                 return 0;
@@ -260,7 +260,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 return new byte[0];
             }
 
-            var ret = target.Memory.GetMemory(context, (ulong)adr, 1, count, 1, out memErrors);
+            var ret = target.Memory.GetMemory(context, adr, 1, count, 1, out memErrors);
             return ret;
         }
 

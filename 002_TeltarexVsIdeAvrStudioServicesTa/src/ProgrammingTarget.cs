@@ -1133,7 +1133,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                             if (!regsAreEqual)
                             {
                                 status = StatusUtil.CreateWarningStatus("Register differs " + reg.Name);
-                                pdiRegisterValues.Add(reg.Name, (uint) (maskedPdiVal ^ maskedRegVal));
+                                pdiRegisterValues.Add(reg.Name, maskedPdiVal ^ maskedRegVal);
                             }
                         }
 

@@ -805,7 +805,7 @@ namespace DataVisualizerLib.Devices.UI
 	                {
 	                    // Puts back the rate the user entered, undoing the rate the search last
 	                    // tried.
-	                    _serialPort.BaudRate = (int) _baudrate;
+	                    _serialPort.BaudRate = _baudrate;
 	                }
                     _app.stackPanel1.Children.Remove(_protocolSearchLabel);
 	            }

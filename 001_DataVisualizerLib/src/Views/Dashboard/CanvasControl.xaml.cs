@@ -275,7 +275,7 @@ namespace DataVisualizerLib.Views.Dashboard
                     {
                         Console.WriteLine(o.GetType().Name);
 
-                        _dragElement = (Object)o;
+                        _dragElement = o;
                         ConfigSelect((FrameworkElement)_dragElement);
 
                         _isElementHit = true;
@@ -286,8 +286,8 @@ namespace DataVisualizerLib.Views.Dashboard
                         // grab point under the cursor instead of snapping the corner to it. For
                         // example, a click at (120, 80) on an element at (100, 50) gives an offset
                         // of (20, 30).
-                        _canvasPoint = new Point(pos.X - Canvas.GetLeft((FrameworkElement)(Object)o),
-                                                   pos.Y - Canvas.GetTop((FrameworkElement)(Object)o));
+                        _canvasPoint = new Point(pos.X - Canvas.GetLeft((FrameworkElement)o),
+                                                   pos.Y - Canvas.GetTop((FrameworkElement)o));
                     }
                 }
                 else
@@ -332,17 +332,17 @@ namespace DataVisualizerLib.Views.Dashboard
                         // A right-click on the already selected element deletes it together with
                         // its resize handle. A right-click on any other element only changes the
                         // selection.
-                        if (_dashboard.GetSelected() != null && _dashboard.GetSelected().Equals((DependencyObject)o))
+                        if (_dashboard.GetSelected() != null && _dashboard.GetSelected().Equals(o))
                         {
                             //Remove the selected element
-                            canvas.Children.Remove((UIElement)(Object)o);
+                            canvas.Children.Remove((UIElement)o);
 
                             ResizeControl removeThis = null;
                             foreach (ResizeControl r in _resizeList)
                             {
                                 // If more than one handle points at the element, the last matching
                                 // one is the one removed.
-                                if (r.GetElement().Equals((DependencyObject)o))
+                                if (r.GetElement().Equals(o))
                                 {
                                     removeThis = r;
                                 }
@@ -358,7 +358,7 @@ namespace DataVisualizerLib.Views.Dashboard
                         }
                         else
                         {
-                            ConfigSelect((FrameworkElement)(Object)o);
+                            ConfigSelect((FrameworkElement)o);
 
                         }
                     }
@@ -482,7 +482,7 @@ namespace DataVisualizerLib.Views.Dashboard
                 if (_hitResultsList.Count > 0)
                 {
                     //Only add if the Z-index is higher
-                    if (Canvas.GetZIndex((UIElement)(Object)o) > Canvas.GetZIndex((UIElement)(Object)_hitResultsList[0]))
+                    if (Canvas.GetZIndex((UIElement)o) > Canvas.GetZIndex((UIElement)_hitResultsList[0]))
                     {
                         _hitResultsList.Add(o);
                     }

@@ -737,7 +737,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 	}
 
 	public void AddListener(LocatorListener listener) {
-	    listeners.Add((LocatorListener)listener);
+	    listeners.Add(listener);
 	}
 
 	public void RemoveListener(LocatorListener listener) {

@@ -110,7 +110,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
             var vi = AbstractChannel.ParseResult<ValueInfo>((Dictionary<String, Object>)result[2]);
             // Element 1 holds the raw bytes as Base64, and element 2 holds the value properties.
-            vi.Value = Convert.FromBase64String((string)result[1].ToString());
+            vi.Value = Convert.FromBase64String(result[1].ToString());
             // Values are normalised to little-endian so BitConverter in GetExpressionValueAsString
             // reads them on a little-endian host. BigEndian is cleared so a later call does not
             // swap the bytes back. An empty array is left alone.
@@ -182,7 +182,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
             {
                 exprInfo = AbstractChannel.ParseResult<ExpressionInfo>((Dictionary<String, Object>)result[2]);
                 valueInfo = AbstractChannel.ParseResult<ValueInfo>((Dictionary<String, Object>)result[3]);
-                valueInfo.Value = Convert.FromBase64String((string)result[1].ToString());
+                valueInfo.Value = Convert.FromBase64String(result[1].ToString());
 
                 valueType = AbstractChannel.ParseResult<SymbolInfo>((Dictionary<String, Object>)result[4]);
                 // Same endian normalisation as in Evaluate.

@@ -180,7 +180,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
             string param = Convert.ToBase64String(data);
             try
             {
-                string o1 = ((AbstractChannel)channel).DoCommand<string>(this, "write", new object[] { device, size, param }, 0, out o);
+                ((AbstractChannel)channel).DoCommand<string>(this, "write", new object[] { device, size, param }, 0, out o);
             }
             catch (Exception)
             {
