@@ -704,7 +704,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                     var p = tii.GetInterfaceProperties();
                     if (p == null)
                         return tii;
-                    tii.SetProperty("eraseonlaunchrule", 1.ToString());
+                    tii.SetProperty("eraseonlaunchrule", DebugTarget.EraseOnlyChangedPages.ToString());
                     if (ToolSdk.SupportsInterface("SWD"))
                     {
                         tii.SetInterface(ToolDeviceInterfaceName.Swd);
