@@ -8,9 +8,11 @@ using TcfBackend;
 using Teltarex.Studio.Services;
 using Teltarex.Studio.Services.Device;
 using Teltarex.VsIde.AvrStudio.Services.TargetService;
+using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory;
 using Tests.TCF;
+using TcfProtocol = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol.Protocol;
 using Xunit;
 
 namespace Tests.Backend
@@ -46,6 +48,8 @@ namespace Tests.Backend
                 Assert.False(peer.HasASOServices());
                 Assert.Contains(f.Studio.Status.Statuses.ToArray(), s => s.Message.Contains("lacking services"));
                 peer.CloseChannels();
+                // The service list stays cached after the channels are closed.
+                Assert.False(peer.HasASOServices());
             }
         }
 
@@ -70,6 +74,16 @@ namespace Tests.Backend
 
             Assert.True(tool.ToolSdk.Disconnect());
             Assert.False(tool.IsConnected);
+            Assert.Null(tool.ToolContext);
+        }
+
+        [Fact]
+        public void ToolContextStaysUnsetWhenTheBackendRejectsItsId()
+        {
+            KnownTool tool = f.NewKnownTool();
+            tool.ToolContextId = "tool.unknown";
+
+            tool.RefreshToolContext();
             Assert.Null(tool.ToolContext);
         }
 
@@ -131,6 +145,9 @@ namespace Tests.Backend
 
                 f.Server.Target.Find("fuses").Data[1] = 0x99;
                 Assert.False(target.VerifyRegisters(Isp, Device, written, null, out status));
+
+                // Lock bits 0x0F leave the security bit unset.
+                Assert.False(target.VerifySecurityBit(Isp, Device, null).IsOk());
             }
             finally
             {
@@ -218,6 +235,36 @@ namespace Tests.Backend
             }
         }
 
+        [Fact]
+        public void DebugWireOptionsKeepTheStoredClockDivider()
+        {
+            var info = new ToolInstanceInfo(ToolInstanceInfo.CreateDefaultProperties());
+            info.SetInterface("debugWIRE");
+            info.SetClock(4, false);
+
+            var iface = (Dictionary<string, object>)info.GetOptionsInTargetFormat(false)["InterfaceProperties"];
+            Assert.Equal(4, iface["DebugWireClockDiv"]);
+        }
+
+        [Fact]
+        public void StreamEventReachesTheProxyOnceWhateverListenersItHas()
+        {
+            var stream = new StreamProxy(f.Peer.GetChannel(true));
+            var other = new OtherStreamListener();
+            stream.AddListener(other);
+            int count = 0;
+            var seen = new ManualResetEventSlim();
+            stream.OnStreamEvent += (s, e) => { Interlocked.Increment(ref count); seen.Set(); };
+
+            f.Server.SendEvent("Stream", "data", "edbg", "id", 5L);
+            Assert.True(seen.Wait(5000));
+            // Every listener hears the event in the same dispatch, which is over once this returns.
+            TcfProtocol.InvokeAndWait(new Run(() => { }));
+            Assert.Equal(1, count);
+            stream.RemoveListener(other);
+            stream.RemoveListener(stream);
+        }
+
         private static List<TargetRegister> Registers(IDevice device)
         {
             return device.GetFuses().Concat(device.GetRegister("Lockbits"))
@@ -237,6 +284,12 @@ namespace Tests.Backend
                 text.Append(':').Append(string.Concat(record.Select(b => b.ToString("X2")))).Append('\n');
             }
             return text.Append(":00000001FF\n").ToString();
+        }
+
+        private class OtherStreamListener : IStreamListener
+        {
+            public void OnCreated(object sender, EventArgs e) { }
+            public void OnDisposed(object sender, EventArgs e) { }
         }
 
         private class RecordingListener : IDeviceListener

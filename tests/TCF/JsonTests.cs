@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol;
 using Xunit;
 
@@ -26,6 +28,16 @@ namespace Tests.TCF
             Assert.Equal(long.MinValue, back[1]);
             Assert.Equal(ulong.MaxValue, back[2]);
             Assert.Equal(7L, back[3]);
+        }
+
+        [Fact]
+        public void RegisterContextReadsItsListsAsParsed()
+        {
+            var props = (Dictionary<string, object>)new JSON().ParseOne("{\"ID\":\"r0\",\"Bits\":[0,1,7],\"CanSearch\":[\"Value\"]}");
+            var context = new RegistersContext(null, null, props);
+
+            Assert.Equal(new List<int> { 0, 1, 7 }, context.GetBitNumbers());
+            Assert.Equal(new List<string> { "Value" }, context.CanSearch());
         }
     }
 }

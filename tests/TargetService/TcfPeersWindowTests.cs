@@ -9,6 +9,7 @@ using TcfBackend;
 using Teltarex.Studio.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Core;
+using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Local;
 using Tests.TCF;
 using TargetServiceClass = Teltarex.VsIde.AvrStudio.Services.TargetService.TargetService;
 using TcfProtocol = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol.Protocol;
@@ -69,10 +70,12 @@ namespace Tests.TargetService
                     Assert.Contains("**** TESTS COMPLETED SUCESSFULLY ****", log);
                     Assert.Equal(1024, Regex.Matches(log, @"--\) C \S+ Diagnostics echo ").Count);
                     Assert.Equal(2048, Regex.Matches(log, @"--\) C \S+ Diagnostics echoFP ").Count);
+
+                    control.Dispose();
+                    Assert.DoesNotContain(LocatorService.GetListeners().ToArray(), l => l == control.tcfPeerList);
                 }
                 finally
                 {
-                    TcfProtocol.GetLocator().RemoveListener(control.tcfPeerList);
                     TcfProtocol.RemoveChannelOpenListener(control.tcfLogViewer);
                     TcfProtocol.SetLogger(null);
                     asoPeer.CloseChannels();
