@@ -18,27 +18,27 @@ using Xunit;
 namespace Tests.Backend
 {
     /// <summary>
-    /// The target service's jobs through its own classes (ASOPeer, ToolProxy, KnownTool,
+    /// The target service through its own classes (ASOPeer, ToolProxy, KnownTool,
     /// ProgrammingTarget, DeviceProxy, MemoryProxy) against the backend stand-in.
     /// </summary>
     [Collection("Backend")]
-    public class TargetServiceJobTests
+    public class TargetServiceBackendTests
     {
         private const string Device = SimulatedTarget.DeviceName;
         private const string Isp = "ISP";
-        private readonly BackendFixture f;
+        private readonly BackendFixture fixture;
 
-        public TargetServiceJobTests(BackendFixture fixture)
+        public TargetServiceBackendTests(BackendFixture fixture)
         {
-            f = fixture;
+            this.fixture = fixture;
             // Other tests hand ATServiceProvider IDE stand-ins of their own backends.
-            ATServiceProvider.ServiceProvider = f.Studio;
+            ATServiceProvider.ServiceProvider = fixture.Studio;
         }
 
         [Fact]
         public void PeerCheckAcceptsTheBackendAndRefusesOneLackingAService()
         {
-            Assert.True(f.Peer.HasASOServices());
+            Assert.True(fixture.Peer.HasASOServices());
 
             using (var lacking = new TcfServer(0))
             {
@@ -46,7 +46,7 @@ namespace Tests.Backend
                 lacking.Start();
                 var peer = new ASOPeer(null, TcfSetup.NewPeer(lacking.Port));
                 Assert.False(peer.HasASOServices());
-                Assert.Contains(f.Studio.Status.Statuses.ToArray(), s => s.Message.Contains("lacking services"));
+                Assert.Contains(fixture.Studio.Status.Statuses.ToArray(), s => s.Message.Contains("lacking services"));
                 peer.CloseChannels();
                 // The service list stays cached after the channels are closed.
                 Assert.False(peer.HasASOServices());
@@ -56,7 +56,7 @@ namespace Tests.Backend
         [Fact]
         public void AttachedToolBecomesAKnownToolWithTheBackendsSerialNumber()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
 
             Assert.Equal(SimulatedTarget.SerialNumber, tool.ToolSerialNumber);
             Assert.Equal(SimulatedTarget.ToolType, tool.ToolInfo.Type);
@@ -66,7 +66,7 @@ namespace Tests.Backend
         [Fact]
         public void ToolConnectsAndDisconnects()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
 
             Assert.True(tool.ToolSdk.Connect());
             Assert.True(tool.IsConnected);
@@ -80,7 +80,7 @@ namespace Tests.Backend
         [Fact]
         public void ToolContextStaysUnsetWhenTheBackendRejectsItsId()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             tool.ToolContextId = "tool.unknown";
 
             tool.RefreshToolContext();
@@ -90,7 +90,7 @@ namespace Tests.Backend
         [Fact]
         public void ProgramsAHexFileVerifiesAndReadsItBack()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             ProgrammingTarget target = tool.CreateProgrammingTarget();
             string hex = Path.GetTempFileName(), bin = Path.ChangeExtension(Path.GetTempFileName(), ".bin");
             try
@@ -109,7 +109,7 @@ namespace Tests.Backend
                 Assert.Equal(data, image.Skip(0x100).Take(data.Length).ToArray());
                 Assert.All(image.Take(0x100), b => Assert.Equal(0xFF, b));
 
-                f.Server.Target.Find("prog").Data[0x105] ^= 0xFF;
+                fixture.Server.Target.Find("prog").Data[0x105] ^= 0xFF;
                 Assert.False(target.Verify("flash", Isp, Device, hex, null, out status));
                 Assert.Contains("address=0x0105", status.Message);
             }
@@ -124,7 +124,7 @@ namespace Tests.Backend
         [Fact]
         public void FusesAndLockBitsAreWrittenReadAndVerified()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             ProgrammingTarget target = tool.CreateProgrammingTarget();
             try
             {
@@ -135,15 +135,15 @@ namespace Tests.Backend
                 IStatus status;
 
                 Assert.True(target.WriteRegisters(Isp, Device, written, null, out status), status.Message);
-                Assert.Equal(new byte[] { 0xE2, 0xD1, 0x05 }, f.Server.Target.Find("fuses").Data);
-                Assert.Equal(0x0F, f.Server.Target.Find("lockbits").Data[0]);
+                Assert.Equal(new byte[] { 0xE2, 0xD1, 0x05 }, fixture.Server.Target.Find("fuses").Data);
+                Assert.Equal(0x0F, fixture.Server.Target.Find("lockbits").Data[0]);
 
                 List<TargetRegister> read = Registers(device);
                 Assert.True(target.ReadRegisters(Isp, Device, ref read, null, out status), status.Message);
                 Assert.All(read, r => Assert.Equal(values[r.Name], r.Value));
                 Assert.True(target.VerifyRegisters(Isp, Device, written, null, out status), status.Message);
 
-                f.Server.Target.Find("fuses").Data[1] = 0x99;
+                fixture.Server.Target.Find("fuses").Data[1] = 0x99;
                 Assert.False(target.VerifyRegisters(Isp, Device, written, null, out status));
 
                 // Lock bits 0x0F leave the security bit unset.
@@ -158,7 +158,7 @@ namespace Tests.Backend
         [Fact]
         public void MemoryIsWrittenAndReadThroughTheMemoryProxy()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             Assert.True(tool.ToolSdk.Connect());
             try
             {
@@ -172,7 +172,7 @@ namespace Tests.Backend
 
                 Assert.Empty(memory.SetMemory(eeprom, 0x10, 1, data.Length, 0, data, out status));
                 Assert.Equal(data, memory.GetMemory(eeprom, 0x10, 1, data.Length, 0, out errors, out status));
-                Assert.Equal(data, f.Server.Target.Find("eeprom").Data.Skip(0x10).Take(4).ToArray());
+                Assert.Equal(data, fixture.Server.Target.Find("eeprom").Data.Skip(0x10).Take(4).ToArray());
 
                 Assert.Null(memory.GetMemory(eeprom, 1020, 1, 8, 0, out errors, out status));
                 Assert.False(status.IsOk());
@@ -188,7 +188,7 @@ namespace Tests.Backend
         [Fact]
         public void FirmwareCheckAndSelfTestFollowTheToolsFirmware()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             IStatus status;
             string message;
 
@@ -196,7 +196,7 @@ namespace Tests.Backend
             Assert.True(tool.RunToolSelfTest(out message, out status));
             Assert.Equal("Self test passed OK.", message);
 
-            f.Server.Target.FirmwareVersion = "1.10";
+            fixture.Server.Target.FirmwareVersion = "1.10";
             try
             {
                 Assert.False(tool.CheckFirmware(out status));
@@ -205,14 +205,14 @@ namespace Tests.Backend
             }
             finally
             {
-                f.Server.Target.FirmwareVersion = f.Server.Target.BundledFirmwareVersion;
+                fixture.Server.Target.FirmwareVersion = fixture.Server.Target.BundledFirmwareVersion;
             }
         }
 
         [Fact]
         public void PowerStateEventsReachTheDeviceListener()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             Assert.True(tool.ToolSdk.Connect());
             var listener = new RecordingListener();
             IDeviceContext device = null;
@@ -249,14 +249,14 @@ namespace Tests.Backend
         [Fact]
         public void StreamEventReachesTheProxyOnceWhateverListenersItHas()
         {
-            var stream = new StreamProxy(f.Peer.GetChannel(true));
+            var stream = new StreamProxy(fixture.Peer.GetChannel(true));
             var other = new OtherStreamListener();
             stream.AddListener(other);
             int count = 0;
             var seen = new ManualResetEventSlim();
             stream.OnStreamEvent += (s, e) => { Interlocked.Increment(ref count); seen.Set(); };
 
-            f.Server.SendEvent("Stream", "data", "edbg", "id", 5L);
+            fixture.Server.SendEvent("Stream", "data", "edbg", "id", 5L);
             Assert.True(seen.Wait(5000));
             // Every listener hears the event in the same dispatch, which is over once this returns.
             TcfProtocol.InvokeAndWait(new Run(() => { }));
