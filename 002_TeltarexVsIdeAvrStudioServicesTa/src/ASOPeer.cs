@@ -20,7 +20,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
 	/// </summary>
 	public class ASOPeer : IToolServiceListener
 	{
-        private readonly TargetTracker _super;
+        private readonly TargetTracker _tracker;
         
 		// underlying facade peer for this wrapper
         private readonly RemotePeer _facadePeer;
@@ -45,12 +45,12 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         /**
 		 * Creates a new remote tcf peer
 		 * 
-		 * @param facadee a remote peer representing this peer
+		 * @param facadePeer a remote peer representing this peer
 		 */
-        public ASOPeer(TargetTracker super, RemotePeer facadee)
+        public ASOPeer(TargetTracker tracker, RemotePeer facadePeer)
         {
-            _super = super;
-            _facadePeer = facadee;
+            _tracker = tracker;
+            _facadePeer = facadePeer;
 
             // Opens the channel eagerly so that the later lookups, which call GetChannel(false),
             // can find an open connection.
@@ -117,9 +117,10 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                             fnd += service + ",";
                         }
                         string host = "";
-                        // Reaching here means the service list was read through an open channel,
-                        // so _channels has been created.
-                        ChannelTCP tc = _channels[0] as ChannelTCP;
+                        // The service list may still be cached after the channels were closed,
+                        // so _channels can be null here.
+                        IChannel[] channels = _channels;
+                        ChannelTCP tc = channels != null ? channels[0] as ChannelTCP : null;
                         if (tc != null)
                         {
                             host = tc.GetHostString();
@@ -223,14 +224,14 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
         public override void attachedToolsChanged(List<TCF.Services.Connection> attachedTools)
         {
             // The peer passes itself so the tracker can tell which peer the tool list came from.
-            _super.SetNewTargetList(this, attachedTools);
+            _tracker.SetNewTargetList(this, attachedTools);
         }
 
         public override void connectionLost(System.Collections.Generic.List<string> toolsThatLostConnection)
         {
             foreach (string toolid in toolsThatLostConnection)
             {
-                _super.ConnectionLost(toolid);
+                _tracker.ConnectionLost(toolid);
             }
         }
 

@@ -45,7 +45,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
         protected Int32 _byteCounter;
         protected List<byte[]> _dataToSend;
 
-        protected MainControl bd;
+        protected MainControl _mainControl;
         private readonly DispatcherTimer _sendDataTimer;
 
         protected DgiSubscription(UInt32 hndl)
@@ -64,7 +64,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
 
         public virtual void SetApp(MainControl app)
         {
-            bd = app;
+            _mainControl = app;
         }
 
         public virtual int GetId()
@@ -174,7 +174,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                     buffer = new byte[packet.Count];
                     i = 0;
                     foreach (Packet p in packet)
-                        buffer[i++] = Convert.ToByte(p.Data);
+                        buffer[i++] = (byte)Convert.ToSByte(p.Data);
                     break;
 
                 case EndpointType.UInt8:
@@ -249,7 +249,7 @@ namespace DataVisualizerLib.Devices.DGI.Subscriptions
                     buffer = new byte[packet.Count];
                     i = 0;
                     foreach (Packet p in packet)
-                        buffer[i++] = (byte)(((Boolean)p.Data) ? 0 : 1);
+                        buffer[i++] = (byte)(((Boolean)p.Data) ? 1 : 0);
                     break;
 
                 case EndpointType.XY8:

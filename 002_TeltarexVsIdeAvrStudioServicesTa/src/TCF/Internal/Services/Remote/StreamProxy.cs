@@ -138,7 +138,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
                         // With no subscriber on OnStreamEvent this throws NullReferenceException,
                         // which the catch below swallows along with everything else.
-                        m_proxy.OnStreamEvent(m_proxy, new StreamEventArgs(name, device, id, size));
+                        if (m_listener == m_proxy)
+                            m_proxy.OnStreamEvent(m_proxy, new StreamEventArgs(name, device, id, size));
                     }
                 }
                 catch (Exception)
@@ -179,7 +180,7 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
             string param = Convert.ToBase64String(data);
             try
             {
-                string o1 = ((AbstractChannel)channel).DoCommand<string>(this, "write", new object[] { device, size, param }, 0, out o);
+                ((AbstractChannel)channel).DoCommand<string>(this, "write", new object[] { device, size, param }, 0, out o);
             }
             catch (Exception)
             {

@@ -8,35 +8,37 @@ using TcfBackend;
 using Teltarex.Studio.Services;
 using Teltarex.Studio.Services.Device;
 using Teltarex.VsIde.AvrStudio.Services.TargetService;
+using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory;
 using Tests.TCF;
+using TcfProtocol = Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Protocol.Protocol;
 using Xunit;
 
 namespace Tests.Backend
 {
     /// <summary>
-    /// The target service's jobs through its own classes (ASOPeer, ToolProxy, KnownTool,
+    /// The target service through its own classes (ASOPeer, ToolProxy, KnownTool,
     /// ProgrammingTarget, DeviceProxy, MemoryProxy) against the backend stand-in.
     /// </summary>
     [Collection("Backend")]
-    public class TargetServiceJobTests
+    public class TargetServiceBackendTests
     {
         private const string Device = SimulatedTarget.DeviceName;
         private const string Isp = "ISP";
-        private readonly BackendFixture f;
+        private readonly BackendFixture fixture;
 
-        public TargetServiceJobTests(BackendFixture fixture)
+        public TargetServiceBackendTests(BackendFixture fixture)
         {
-            f = fixture;
+            this.fixture = fixture;
             // Other tests hand ATServiceProvider IDE stand-ins of their own backends.
-            ATServiceProvider.ServiceProvider = f.Studio;
+            ATServiceProvider.ServiceProvider = fixture.Studio;
         }
 
         [Fact]
         public void PeerCheckAcceptsTheBackendAndRefusesOneLackingAService()
         {
-            Assert.True(f.Peer.HasASOServices());
+            Assert.True(fixture.Peer.HasASOServices());
 
             using (var lacking = new TcfServer(0))
             {
@@ -44,15 +46,17 @@ namespace Tests.Backend
                 lacking.Start();
                 var peer = new ASOPeer(null, TcfSetup.NewPeer(lacking.Port));
                 Assert.False(peer.HasASOServices());
-                Assert.Contains(f.Studio.Status.Statuses.ToArray(), s => s.Message.Contains("lacking services"));
+                Assert.Contains(fixture.Studio.Status.Statuses.ToArray(), s => s.Message.Contains("lacking services"));
                 peer.CloseChannels();
+                // The service list stays cached after the channels are closed.
+                Assert.False(peer.HasASOServices());
             }
         }
 
         [Fact]
         public void AttachedToolBecomesAKnownToolWithTheBackendsSerialNumber()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
 
             Assert.Equal(SimulatedTarget.SerialNumber, tool.ToolSerialNumber);
             Assert.Equal(SimulatedTarget.ToolType, tool.ToolInfo.Type);
@@ -62,7 +66,7 @@ namespace Tests.Backend
         [Fact]
         public void ToolConnectsAndDisconnects()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
 
             Assert.True(tool.ToolSdk.Connect());
             Assert.True(tool.IsConnected);
@@ -74,9 +78,19 @@ namespace Tests.Backend
         }
 
         [Fact]
+        public void ToolContextStaysUnsetWhenTheBackendRejectsItsId()
+        {
+            KnownTool tool = fixture.NewKnownTool();
+            tool.ToolContextId = "tool.unknown";
+
+            tool.RefreshToolContext();
+            Assert.Null(tool.ToolContext);
+        }
+
+        [Fact]
         public void ProgramsAHexFileVerifiesAndReadsItBack()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             ProgrammingTarget target = tool.CreateProgrammingTarget();
             string hex = Path.GetTempFileName(), bin = Path.ChangeExtension(Path.GetTempFileName(), ".bin");
             try
@@ -95,7 +109,7 @@ namespace Tests.Backend
                 Assert.Equal(data, image.Skip(0x100).Take(data.Length).ToArray());
                 Assert.All(image.Take(0x100), b => Assert.Equal(0xFF, b));
 
-                f.Server.Target.Find("prog").Data[0x105] ^= 0xFF;
+                fixture.Server.Target.Find("prog").Data[0x105] ^= 0xFF;
                 Assert.False(target.Verify("flash", Isp, Device, hex, null, out status));
                 Assert.Contains("address=0x0105", status.Message);
             }
@@ -110,7 +124,7 @@ namespace Tests.Backend
         [Fact]
         public void FusesAndLockBitsAreWrittenReadAndVerified()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             ProgrammingTarget target = tool.CreateProgrammingTarget();
             try
             {
@@ -121,16 +135,19 @@ namespace Tests.Backend
                 IStatus status;
 
                 Assert.True(target.WriteRegisters(Isp, Device, written, null, out status), status.Message);
-                Assert.Equal(new byte[] { 0xE2, 0xD1, 0x05 }, f.Server.Target.Find("fuses").Data);
-                Assert.Equal(0x0F, f.Server.Target.Find("lockbits").Data[0]);
+                Assert.Equal(new byte[] { 0xE2, 0xD1, 0x05 }, fixture.Server.Target.Find("fuses").Data);
+                Assert.Equal(0x0F, fixture.Server.Target.Find("lockbits").Data[0]);
 
                 List<TargetRegister> read = Registers(device);
                 Assert.True(target.ReadRegisters(Isp, Device, ref read, null, out status), status.Message);
                 Assert.All(read, r => Assert.Equal(values[r.Name], r.Value));
                 Assert.True(target.VerifyRegisters(Isp, Device, written, null, out status), status.Message);
 
-                f.Server.Target.Find("fuses").Data[1] = 0x99;
+                fixture.Server.Target.Find("fuses").Data[1] = 0x99;
                 Assert.False(target.VerifyRegisters(Isp, Device, written, null, out status));
+
+                // Lock bits 0x0F leave the security bit unset.
+                Assert.False(target.VerifySecurityBit(Isp, Device, null).IsOk());
             }
             finally
             {
@@ -141,7 +158,7 @@ namespace Tests.Backend
         [Fact]
         public void MemoryIsWrittenAndReadThroughTheMemoryProxy()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             Assert.True(tool.ToolSdk.Connect());
             try
             {
@@ -155,7 +172,7 @@ namespace Tests.Backend
 
                 Assert.Empty(memory.SetMemory(eeprom, 0x10, 1, data.Length, 0, data, out status));
                 Assert.Equal(data, memory.GetMemory(eeprom, 0x10, 1, data.Length, 0, out errors, out status));
-                Assert.Equal(data, f.Server.Target.Find("eeprom").Data.Skip(0x10).Take(4).ToArray());
+                Assert.Equal(data, fixture.Server.Target.Find("eeprom").Data.Skip(0x10).Take(4).ToArray());
 
                 Assert.Null(memory.GetMemory(eeprom, 1020, 1, 8, 0, out errors, out status));
                 Assert.False(status.IsOk());
@@ -171,7 +188,7 @@ namespace Tests.Backend
         [Fact]
         public void FirmwareCheckAndSelfTestFollowTheToolsFirmware()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             IStatus status;
             string message;
 
@@ -179,7 +196,7 @@ namespace Tests.Backend
             Assert.True(tool.RunToolSelfTest(out message, out status));
             Assert.Equal("Self test passed OK.", message);
 
-            f.Server.Target.FirmwareVersion = "1.10";
+            fixture.Server.Target.FirmwareVersion = "1.10";
             try
             {
                 Assert.False(tool.CheckFirmware(out status));
@@ -188,14 +205,14 @@ namespace Tests.Backend
             }
             finally
             {
-                f.Server.Target.FirmwareVersion = f.Server.Target.BundledFirmwareVersion;
+                fixture.Server.Target.FirmwareVersion = fixture.Server.Target.BundledFirmwareVersion;
             }
         }
 
         [Fact]
         public void PowerStateEventsReachTheDeviceListener()
         {
-            KnownTool tool = f.NewKnownTool();
+            KnownTool tool = fixture.NewKnownTool();
             Assert.True(tool.ToolSdk.Connect());
             var listener = new RecordingListener();
             IDeviceContext device = null;
@@ -218,6 +235,36 @@ namespace Tests.Backend
             }
         }
 
+        [Fact]
+        public void DebugWireOptionsKeepTheStoredClockDivider()
+        {
+            var info = new ToolInstanceInfo(ToolInstanceInfo.CreateDefaultProperties());
+            info.SetInterface("debugWIRE");
+            info.SetClock(4, false);
+
+            var iface = (Dictionary<string, object>)info.GetOptionsInTargetFormat(false)["InterfaceProperties"];
+            Assert.Equal(4, iface["DebugWireClockDiv"]);
+        }
+
+        [Fact]
+        public void StreamEventReachesTheProxyOnceWhateverListenersItHas()
+        {
+            var stream = new StreamProxy(fixture.Peer.GetChannel(true));
+            var other = new OtherStreamListener();
+            stream.AddListener(other);
+            int count = 0;
+            var seen = new ManualResetEventSlim();
+            stream.OnStreamEvent += (s, e) => { Interlocked.Increment(ref count); seen.Set(); };
+
+            fixture.Server.SendEvent("Stream", "data", "edbg", "id", 5L);
+            Assert.True(seen.Wait(5000));
+            // Every listener hears the event in the same dispatch, which is over once this returns.
+            TcfProtocol.InvokeAndWait(new Run(() => { }));
+            Assert.Equal(1, count);
+            stream.RemoveListener(other);
+            stream.RemoveListener(stream);
+        }
+
         private static List<TargetRegister> Registers(IDevice device)
         {
             return device.GetFuses().Concat(device.GetRegister("Lockbits"))
@@ -237,6 +284,12 @@ namespace Tests.Backend
                 text.Append(':').Append(string.Concat(record.Select(b => b.ToString("X2")))).Append('\n');
             }
             return text.Append(":00000001FF\n").ToString();
+        }
+
+        private class OtherStreamListener : IStreamListener
+        {
+            public void OnCreated(object sender, EventArgs e) { }
+            public void OnDisposed(object sender, EventArgs e) { }
         }
 
         private class RecordingListener : IDeviceListener
