@@ -218,9 +218,14 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService
                 ATServiceProvider.StatusService.ReportStatus(status);
             }
 
-            // The session is always ended here. Note that status is overwritten by the end-session
-            // result, so a command failure reaches the caller only through the report above.
-            EndProgrammingSession(out status);
+            // The session is always ended here. A command failure is returned as it is; otherwise
+            // the end-session result is.
+            IStatus endStatus;
+            EndProgrammingSession(out endStatus);
+            if (status.IsOk())
+            {
+                status = endStatus;
+            }
 
             return status;
         }

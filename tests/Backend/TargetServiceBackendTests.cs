@@ -8,6 +8,7 @@ using TcfBackend;
 using Teltarex.Studio.Services;
 using Teltarex.Studio.Services.Device;
 using Teltarex.VsIde.AvrStudio.Services.TargetService;
+using Teltarex.VsIde.AvrStudio.Services.TargetService.TargetCommands;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.Remote;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services;
 using Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Services.Memory;
@@ -112,6 +113,10 @@ namespace Tests.Backend
                 fixture.Server.Target.Find("prog").Data[0x105] ^= 0xFF;
                 Assert.False(target.Verify("flash", Isp, Device, hex, null, out status));
                 Assert.Contains("address=0x0105", status.Message);
+
+                // A failing command fails its command set, though the session ends well.
+                var set = new TargetCommandSet(new ITargetCommand[] { new WriteMemory(Isp, Device, "flash", hex + ".none", true, true) }, null);
+                Assert.False(target.SetupProgrammingSessionAndExecuteCommandSet(set).IsOk());
             }
             finally
             {
@@ -177,12 +182,32 @@ namespace Tests.Backend
                 Assert.Null(memory.GetMemory(eeprom, 1020, 1, 8, 0, out errors, out status));
                 Assert.False(status.IsOk());
                 Assert.Contains("outside eeprom", status.UserMessage);
+
+                // DebugTarget reads through the cache: a failed read fails again when repeated.
+                var cached = new CachingMemoryService(memory);
+                cached.GetMemory(eeprom, 1020, 1, 8, 0, out errors, out status);
+                Assert.Null(cached.GetMemory(eeprom, 1020, 1, 8, 0, out errors, out status));
+                Assert.False(status.IsOk());
                 Assert.True(device.EndSession());
             }
             finally
             {
                 tool.ToolSdk.Disconnect();
             }
+        }
+
+        [Fact]
+        public void LaunchAndComputeFailWhenTheBackendIsGone()
+        {
+            var channel = TcfSetup.OpenPair()[0];
+            channel.Close();
+            IStatus status;
+            Assert.Null(new ProcessesProxy(channel).launch("a.elf", Device, new Dictionary<string, object>(), out status));
+            Assert.False(status.IsOk());
+
+            ExpressionInfo expression; ValueInfo value; SymbolInfo symbol;
+            Assert.False(new ExpressionsProxy(channel).Compute("stack", "C", "x", out expression, out value, out symbol, out status));
+            Assert.False(status.IsOk());
         }
 
         [Fact]

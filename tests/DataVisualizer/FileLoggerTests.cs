@@ -86,6 +86,8 @@ namespace Tests.DataVisualizer
             string wide = LogAndClose(p => new AsciiFileLogger(EndpointType.UInt16, "S", p), At(0, (ushort)0x4869));
             Assert.Equal("Hi", File.ReadAllText(path));
             Assert.Equal("Hi", File.ReadAllText(wide));
+            string signed = LogAndClose(p => new AsciiFileLogger(EndpointType.Int8, "S", p), At(0, (sbyte)-1));
+            Assert.Equal("\u00FF", File.ReadAllText(signed));
         }
 
         [Fact]

@@ -61,6 +61,11 @@ namespace Tests.DataVisualizer
             Assert.Equal(10, buffer.DeleteBuffer());
             Assert.Equal(25, buffer.TotalSampleCount());
             Assert.Equal(5.0, buffer.GetXSample(0));
+
+            var timed = new PlotBuffer(10, 2);
+            timed.AddData(new[] { 100.0, 200.0, 300.0 }, new[] { 1.0, 2.0, 3.0 });
+            timed.GetAllData(out rx, out ry);
+            Assert.Equal(new[] { 1.0, 2.0, 3.0 }, ry);
         }
 
         [Fact]

@@ -91,6 +91,9 @@ namespace Tests.TCF
             Assert.Null(report);
             Assert.False(AbstractChannel.SendSyncroneouslyReturnBool(pair[0], probe, null, "fail", out report));
             Assert.Equal(131121, report.GetErrorCode());
+
+            Assert.True(new TCFTraceSession(pair[0], probe, new System.Collections.Generic.Dictionary<string, object>()).Deactivate("ctx", out status));
+            Assert.True(status.IsOk());
             pair[0].Close();
         }
 
@@ -178,7 +181,7 @@ namespace Tests.TCF
             {
                 object result = name == "get"
                     ? new System.Collections.Generic.Dictionary<string, object> { { "Name", JSON.ParseSequence(data)[0] }, { "Size", 5 }, { "Address", ulong.MaxValue } }
-                    : name == "void" ? null : (object)(name == "yes");
+                    : name == "void" ? null : (object)(name == "yes" || name == "deactivate");
                 object error = name == "fail"
                     ? new System.Collections.Generic.Dictionary<string, object> { { "Code", 131121 }, { "Format", "memories are locked" } }
                     : null;

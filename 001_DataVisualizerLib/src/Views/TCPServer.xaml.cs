@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -78,22 +79,32 @@ namespace DataVisualizerLib.Views
                     // inner loop ends.
                     _statusMessage = "Connected to " + ((IPEndPoint)_client.Client.RemoteEndPoint).Address;
 
-                    NetworkStream vClientNetworkStream = _client.GetStream();
-
-                    byte[] msg = new byte[100];
-                    msg = Encoding.Default.GetBytes("I am a message!");
-                    vClientNetworkStream.Write(msg, 0, msg.Length);
-
-
-                    while (!_stopServer && _client.Connected)
+                    try
                     {
-                        if (vClientNetworkStream.DataAvailable)
+                        NetworkStream vClientNetworkStream = _client.GetStream();
+
+                        byte[] msg = new byte[100];
+                        msg = Encoding.Default.GetBytes("I am a message!");
+                        vClientNetworkStream.Write(msg, 0, msg.Length);
+
+
+                        while (!_stopServer && _client.Connected)
                         {
-                            //Sample for receiving byte data directly
-                            byte[] RxData = new byte[1024];
-                            vClientNetworkStream.Read(RxData, 0, RxData.Length);
-                            Console.WriteLine(Encoding.Default.GetString(RxData));
+                            // Readable means data has come or the client has closed its side.
+                            if (_client.Client.Poll(0, SelectMode.SelectRead))
+                            {
+                                //Sample for receiving byte data directly
+                                byte[] RxData = new byte[1024];
+                                // Nothing read: the client has closed, so the next one is awaited.
+                                if (vClientNetworkStream.Read(RxData, 0, RxData.Length) == 0)
+                                    break;
+                                Console.WriteLine(Encoding.Default.GetString(RxData));
+                            }
                         }
+                    }
+                    catch (IOException)
+                    {
+                        // The client dropped the connection during a write or read.
                     }
 
                     _client.Close();
@@ -150,10 +161,10 @@ namespace DataVisualizerLib.Views
                     _statusMessage = "Server waiting for incoming connection...";
 
                 }
-                catch (FormatException)
+                catch (Exception)
                 {
-                    // Reset so the next click attempts a start again instead of taking the stop
-                    // branch.
+                    // A bad or missing address or port, or a port in use. Reset so the next click
+                    // attempts a start again instead of taking the stop branch.
                     _server = null;
                 }
             }

@@ -23,9 +23,8 @@ namespace DataVisualizerLib.Views.Logging
 
 		public override void Log8 ( List< Packet > packet )
 		{
-			// The signed byte is converted to char, so negative values take the sign-extended char
-			// code. For example, -1 becomes U+FFFF, not U+00FF.
-			foreach ( Packet packet1 in packet ) file.Write ( ( char ) ( SByte ) packet1.Data );
+			// The signed byte is written as its one byte. For example, -1 becomes U+00FF.
+			foreach ( Packet packet1 in packet ) file.Write ( ( char ) ( Byte ) ( SByte ) packet1.Data );
 		}
 
 		public override void Logu8 ( List< Packet > packet )
@@ -121,9 +120,9 @@ namespace DataVisualizerLib.Views.Logging
 			foreach ( Packet packet1 in packet )
 			{
 				var tuple = ( Tuple< SByte, SByte > ) packet1.Data;
-				// X is written before Y. Each item becomes one char.
-				file.Write ( ( char ) tuple.Item1 );
-				file.Write ( ( char ) tuple.Item2 );
+				// X is written before Y. Each item becomes one char, its one byte.
+				file.Write ( ( char ) ( Byte ) tuple.Item1 );
+				file.Write ( ( char ) ( Byte ) tuple.Item2 );
 			}
 		}
 

@@ -22,6 +22,12 @@ namespace DataVisualizerLib.Views.Graph.Plots
         /// </summary>
         private readonly List<Packet> _buffer = new List<Packet>();
 
+        /// <summary>
+        /// Every marker this plot added, so ClearEvents can remove them from the chart's shared
+        /// marker list.
+        /// </summary>
+        private readonly List<ChartEventMarker> _allMarkers = new List<ChartEventMarker>();
+
         private readonly LightningChartUltimate _chart;
         private readonly AxisY _axisY;
 
@@ -84,6 +90,7 @@ namespace DataVisualizerLib.Views.Graph.Plots
                 ev.Label.Text = ((uint)data).ToString("X8");
 
                 _chart.ViewXY.ChartEventMarkers.Add(ev);
+                _allMarkers.Add(ev);
             }
             _chart.EndUpdate();
         }
@@ -95,6 +102,11 @@ namespace DataVisualizerLib.Views.Graph.Plots
 
         public void ClearEvents()
         {
+            foreach (var ev in _allMarkers)
+            {
+                _chart.ViewXY.ChartEventMarkers.Remove(ev);
+            }
+            _allMarkers.Clear();
         }
     }
 }

@@ -326,6 +326,9 @@ namespace DataVisualizerLib.Views.Graph.UI
 
                 if (obj is HCursorControl)
                     (obj as HCursorControl).ClearPlot();
+
+                if (obj is EventControl)
+                    (obj as EventControl).ClearString();
             }
 
             Axis0Panel.Children.Clear();

@@ -220,7 +220,7 @@ namespace DataVisualizerLib.Views.Graph.Plots.Buffering
         public void GetAllData(out double[] x, out double[] y)
         {
             long totalSamples = TotalSampleCount();
-            this.GetData(0d, (double)totalSamples, out x, out y);
+            this.GetData(0L, (int)totalSamples, out x, out y);
         }
 
         public long GetData(long offset, int count, out double[] x, out double[] y)

@@ -82,8 +82,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                 if (memCache.ContainsKey(key))
                 {
                     errRanges = errCache[key];
-                    // A hit never reaches the target, so it reports success regardless of the
-                    // status the original read returned.
+                    // A hit never reaches the target. Only successful reads are stored, so it
+                    // reports success.
                     status = new Status(20100, StatusResponse.Success, "Operation successful.");
                     return memCache[key];
                 }
@@ -95,9 +95,9 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
             lock (this)
             {
-                // Re-checked because another thread may have stored this key while the lock was
-                // released; the first stored result wins.
-                if (!memCache.ContainsKey(key))
+                // Only a successful read is stored. Re-checked because another thread may have
+                // stored this key while the lock was released; the first stored result wins.
+                if (status.IsOk() && !memCache.ContainsKey(key))
                 {
                     memCache.Add(key, bytes);
                     errCache.Add(key, errRanges);

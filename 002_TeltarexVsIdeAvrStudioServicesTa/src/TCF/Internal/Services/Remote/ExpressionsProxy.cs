@@ -101,7 +101,9 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
             if (synCMD.WaitForReplyOrTimeout() != CommandState.RECEIVED_REPLY)
             {
-                ATServiceProvider.StatusService.ReportStatus(synCMD.ErrorReport.ToStatusObject());
+                // A timeout has no error report; the command has reported it already.
+                if (synCMD.ErrorReport != null)
+                    ATServiceProvider.StatusService.ReportStatus(synCMD.ErrorReport.ToStatusObject());
                 return null;
             }
             object[] result = synCMD.Reply;
@@ -136,8 +138,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
             exprInfo = null;
             status = null;
 
-            // With no reply and no error report, this returns true even though all outputs are
-            // still null. Callers have to check the outputs as well as the result.
+            // With no reply, the error report gives the status; without one (a timeout) the
+            // command's state does.
             if (synCMD.WaitForReplyOrTimeout() != CommandState.RECEIVED_REPLY)
             {
                 if (synCMD.ErrorReport != null)
@@ -147,7 +149,8 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                 }
                 else
                 {
-                    return true;
+                    status = new Status(20100, StatusSeverity.Error, "TCF command: " + GetName() + ":compute failed: " + synCMD.State);
+                    return false;
                 }
             }
             object[] result = synCMD.Reply;

@@ -110,11 +110,15 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
                 }
                 else
                 {
-                    // A timeout with no error report still leaves status set to success. Callers
-                    // see that case only through the returned Result.
+                    // The error report gives the status; without one (a timeout or a closed
+                    // channel) the launch fails with the command's state.
                     if (res.ErrorReport != null)
                     {
                         status = res.ErrorReport.ToStatusObject(StatusSeverity.Error);
+                    }
+                    else
+                    {
+                        status = new Status(20000, StatusSeverity.Error, "TCF command: " + GetName() + ":launch failed: " + res.State);
                     }
 
                     return (string)res.Result;

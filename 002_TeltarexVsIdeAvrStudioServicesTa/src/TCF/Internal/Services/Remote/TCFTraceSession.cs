@@ -85,13 +85,18 @@ namespace Teltarex.VsIde.AvrStudio.Services.TargetService.TCF.Internal.Services.
 
         public bool Deactivate(string contextId, out IStatus status)
         {
-            // Pre-set so the out parameter is always assigned; it is replaced only when an error
-            // report comes back.
+            // Pre-set so the out parameter is always assigned; it is replaced when the backend
+            // confirms the deactivation or an error report comes back.
             status = new Status(42000, StatusResponse.Error, "OK");
 
             ErrorReport report;
             bool bOK = AbstractChannel.SendSyncroneouslyReturnBool(m_channel, m_service, new object[] { GetId(), contextId }, "deactivate",
                 out report);
+
+            if (bOK)
+            {
+                status = new Status(42000, StatusResponse.OK, "OK");
+            }
 
             if (report != null)
             {
