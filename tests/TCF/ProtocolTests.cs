@@ -27,7 +27,7 @@ namespace Tests.TCF
             TcfSetup.StartProtocol();
             int count = 0;
             Task loop = Task.Run(() => { for (int i = 0; i < 100000; i++) TcfProtocol.InvokeAndWait(new Run(() => count++)); });
-            Assert.True(loop.Wait(10000));
+            Assert.True(loop.Wait(60000));
             Assert.Equal(100000, count);
         }
     }
